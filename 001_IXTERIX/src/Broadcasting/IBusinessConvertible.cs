@@ -1,0 +1,7 @@
+namespace IXTERIX.Broadcasting
+{
+	public interface IBusinessConvertible
+	{
+		Business ToBusiness();
+	}
+}

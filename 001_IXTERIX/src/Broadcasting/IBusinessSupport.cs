@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace IXTERIX.Broadcasting
+{
+	public interface IBusinessSupport
+	{
+		void RegisterRequest(List<IBusinessResolver> registry);
+
+	}
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace IXTERIX.Broadcasting
+{
+	public interface IOutputSupport
+	{
+		void RegisterRequest(List<IOutput> registry);
+	}
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace IXTERIX.Broadcasting
+{
+	public interface IPromptConverterSupport
+	{
+		void RegisterRequest(List<IPromptConverter> registry);
+	}
+}

@@ -1,0 +1,7 @@
+namespace IXTERIX.Broadcasting
+{
+	public interface IScriptReleaverHost
+	{
+		bool CanSpeak(string langage, string talker, out string engineName);
+	}
+}

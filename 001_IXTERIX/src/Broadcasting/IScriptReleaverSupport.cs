@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace IXTERIX.Broadcasting
+{
+	public interface IScriptReleaverSupport
+	{
+		void RegisterRequest(List<IScriptReleaver> registry);
+	}
+}

@@ -1,0 +1,7 @@
+using IXTERIX.Broadcasting.Base;
+using IXTERIX.Scripting;
+
+namespace IXTERIX.Broadcasting
+{
+	public delegate void LanguageQueryEventHandler(object sender, LanguageQueryEventArgs e);
+}

@@ -1,0 +1,10 @@
+namespace IXTERIX.Broadcasting.SoundCache
+{
+	public enum MessageCode
+	{
+		Unknown = 0,
+
+		DataRequest = 1,
+		Data = 2
+	}
+}

@@ -1,0 +1,9 @@
+namespace IXTERIX.Net
+{
+    public enum ConnectState : byte
+    {
+        Disconnected,
+        Connecting,
+        Connected
+    }
+}

@@ -1,0 +1,27 @@
+namespace Plugin.PlayManager.Default
+{
+    /// <summary>
+    /// Members take implicit values from their order, so inserting or reordering changes every
+    /// later code.
+    /// </summary>
+    public enum MessageCode
+    {
+        /// <summary>
+        /// Zero, so a default or unset code reads as Unknown.
+        /// </summary>
+        Unknown,
+        PlayStatus,
+        Play,
+        StopStatus,
+        Stop,
+        StopBehaviorRequest,
+        StopBehavior,
+        LanguageChange,
+        RepeatChange,
+        IntervalChange,
+        FadeOut,
+        ScriptIntervalChange,
+        ScriptIntervalPitchChange,
+        PlayScriptChange
+    }
+}

@@ -1,0 +1,9 @@
+namespace Plugin.PromptConverter
+{
+    /// <summary>
+    /// Exists so shared helpers are reached under this namespace.
+    /// </summary>
+    class SharedFunction : IXTERIX.Common.SharedFunction
+    {
+    }
+}
