@@ -158,7 +158,7 @@ namespace IXTERIX.Net.Tcp
         {
             if (_server == null)
                 throw new ApplicationException("破棄されています。");
-            if (this.ServerState != ServerState.Stopped)
+            if (this.ServerState == ServerState.Listening)
                 throw new ApplicationException("すでにListen中です。");
 
             IPAddress ipAny = IPAddress.Any;

@@ -48,11 +48,15 @@ namespace IXTERIX.Common
         /// <summary>
         /// コンピューターSIDから求めたインストールID
         /// </summary>
-        public static readonly string InstallId = GetInstallId();
+        public static string InstallId
+        {
+            get { return _installId ?? (_installId = GetInstallId()); }
+        }
+        private static string _installId;
 
         /// <summary>
         /// The install id is the MD5 of the computer's account domain SID, written as 32 lowercase
-        /// hex characters with no dashes. It is computed once, when the class is first used, so it
+        /// hex characters with no dashes. It is computed once, when InstallId is first read, so it
         /// stays fixed for the whole process.
         /// </summary>
         private static string GetInstallId()
@@ -65,7 +69,7 @@ namespace IXTERIX.Common
 
         /// <summary>
         /// The SID is found by translating the local "Administrator" account. If the lookup fails,
-        /// the type initializer of Constz throws, and every member of the class becomes unusable.
+        /// reading InstallId throws.
         /// </summary>
         private static string GetComputerSid()
         {

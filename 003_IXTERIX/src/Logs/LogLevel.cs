@@ -11,5 +11,15 @@ namespace IXTERIX.Logs
 	   Information = 4,
 	   InformationSub = 5,
 	   Debug = 6,
+	   // Names used by other versions of the callers, as aliases of the nearest level.
+	   Fatal = Critical,
+	   Alert = Critical,
+	   ERROR = Error,
+	   ERR = Error,
+	   Warn = Warning,
+	   WARN = Warning,
+	   Minor = Warning,
+	   Info = Information,
+	   Message = Information,
 	}
 }

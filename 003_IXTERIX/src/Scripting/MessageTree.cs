@@ -5,11 +5,10 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using IXTERIX.Common;
+using IXTERIX.Extensions;
 
 namespace IXTERIX.Scripting
 {
-	public enum BlockType { Authored, Sentence }
-	public enum PromptType { Control, Normal }
 	[Serializable]
 	public class Block : TreeBase
 	{
@@ -26,7 +25,7 @@ namespace IXTERIX.Scripting
 		public Block(XElement elem)
 			: this()
 		{
-			// Any element other than "sentence" leaves Type as Authored, the enum's first value.
+			// Any element other than "sentence" leaves Type as Block, the enum's first value.
 			if (elem.Name.LocalName == "sentence")
 			{
 				Type = BlockType.Sentence;
@@ -199,6 +198,7 @@ namespace IXTERIX.Scripting
 			return false;
 		}
 	}
+	[Serializable]
 	public class Case
 	{
 		//exp. "not ja-**"
@@ -222,6 +222,7 @@ namespace IXTERIX.Scripting
 			}
 		}
 	}
+	[Serializable]
 	public class CaseCollection : List<Case>
 	{
 		public Case TryGet(string key)

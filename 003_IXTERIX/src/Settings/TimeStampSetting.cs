@@ -27,6 +27,7 @@ namespace IXTERIX.Settings
 			: base(GetConfigPath(executingAssembly), create)
 		{
 			_target = target;
+			Load(create);
 		}
 
 		public TimeStampSetting(string configPath, bool create)

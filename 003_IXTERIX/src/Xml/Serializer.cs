@@ -76,9 +76,8 @@ namespace IXTERIX.Xml {
                             entryCount++;
                         }
                     }
-                    // At least a root and one child are required. For example, "<list/>" has one
-                    // element and is rejected as having no entries.
-                    if(entryCount < 2) {
+                    // At least a root is required; "<list/>" is a saved empty list.
+                    if(entryCount < 1) {
                         throw new XmlException("エントリーが見つかりません。");
                     }
                 } catch(Exception ex) {

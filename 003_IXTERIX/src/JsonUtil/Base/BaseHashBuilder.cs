@@ -59,7 +59,7 @@ namespace IXTERIX.JsonUtil.Base
         {
             // Adding a key twice throws from Dictionary.Add on _data before _quates is touched, so
             // the two dictionaries stay in step.
-            _data.Add(key, JsonUtil.ValueConverter.ValueToString(value));
+            _data.Add(key, JsonUtil.Base.ValueConverter.ValueToString(value));
             _quates.Add(key, false);
         }
 

@@ -65,6 +65,17 @@ namespace IXTERIX.Settings.Base
 		public SettingsBase(string configPath, bool create)
 		{
 			_filePath = configPath;
+			Load(create);
+		}
+
+		/// <summary>
+		/// Reads the file, or creates the document, and prepares the root node. A subclass whose
+		/// root node depends on its own fields calls it again once they are set.
+		/// </summary>
+		protected void Load(bool create)
+		{
+			string configPath = _filePath;
+			_doc = new XDocument();
 			if (File.Exists(configPath) && !create)
 			{
 				try
@@ -473,16 +484,15 @@ namespace IXTERIX.Settings.Base
 			}
 			try
 			{
-				// This load only checks that the file on disk is readable XML; it throws and skips
-				// the save when the file is absent or corrupt, so a brand-new setting is never
-				// written here.
-				XDocument.Load(_filePath);
+				// This load only checks that a file on disk is readable XML; it throws and skips
+				// the save when the file is corrupt. An absent file is written anew.
+				if (File.Exists(_filePath)) XDocument.Load(_filePath);
 				if (force || _isModified)
 				{
 					// OnSave runs even if the file turns out to be locked, so the document may
 					// change without being written.
 					OnSave(_doc);
-					if (!IsFileLocked())
+					if (!File.Exists(_filePath) || !IsFileLocked())
 					{
 						// The modified flag is never cleared after saving, so each later Save
 						// writes again.
