@@ -10,7 +10,7 @@ namespace IXTERIX.Broadcasting {
         /// Key names the entry; Data always starts as an empty dictionary.
         /// </summary>
         public string Key { get; set; }
-        public Dictionary<string, object> Data { get; set; } = new Dictionary<string, object>();
+        public Dictionary<string, dynamic> Data { get; set; } = new Dictionary<string, dynamic>();
 
     }
 }

@@ -1,4 +1,3 @@
-using IXTERIX.Broadcasting.Base;
 using IXTERIX.Scripting;
 
 namespace IXTERIX.Broadcasting

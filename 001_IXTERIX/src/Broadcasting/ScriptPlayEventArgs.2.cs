@@ -1,4 +1,3 @@
-using IXTERIX.Broadcasting.Base;
 using IXTERIX.Scripting;
 
 namespace IXTERIX.Broadcasting
@@ -21,7 +20,14 @@ namespace IXTERIX.Broadcasting
 
 		LineNotExists = 7,
 
-		Busy = 8
+		Busy = 8,
+
+		// Names used by other versions of the callers.
+		OK = Complete,
+
+		Failure = PlayerError,
+
+		PlayerNotFound = LineNotExists
 	}
 
 	public delegate void ScriptPlayEventHandler(object sender, ScriptPlayEventArgs e);

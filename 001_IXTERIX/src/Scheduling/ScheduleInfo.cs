@@ -913,6 +913,7 @@ namespace IXTERIX.Scheduling
         /// </summary>
         [field: NonSerialized]
         public event PropertyChangedEventHandler PropertyChanged;
+        [field: NonSerialized]
         public event PropertyChangedEventHandler IsEventCancelPropertyChanged;
     }
 }

@@ -1,8 +1,4 @@
-using Logger;
 using IXTERIX.Broadcasting;
-using IXTERIX.DataBinding;
-using IXTERIX.DataProvider;
-using IXTERIX.Extension;
 using BC = IXTERIX.Broadcasting;
 using SC = IXTERIX.Scripting;
 
@@ -20,6 +16,11 @@ namespace IXTERIX.Scheduling
         /// </summary>
         None = 0,
         Modified = 1,
-        OnAir = 2
+        OnAir = 2,
+        // Names used by other versions of the callers.
+        Owned = None,
+        Edit = Modified,
+        Executing = OnAir,
+        Enabled = OnAir
     }
 }

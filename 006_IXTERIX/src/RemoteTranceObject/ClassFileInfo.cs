@@ -38,6 +38,25 @@ namespace RemoteTranceObject
                 set { m_message = value; }
             }
             /// <summary>
+            /// バイト列引数（BinaryFormatterで直列化したオブジェクト）のイベント
+            /// </summary>
+            private byte[] m_param;
+            public byte[] Param
+            {
+                get { return m_param; }
+                set { m_param = value; }
+            }
+            public ClassFileInfoEventArg(int command, byte[] param)
+            {
+                this.m_command = command;
+                this.m_param = param;
+            }
+            public ClassFileInfoEventArg(string message, byte[] param)
+            {
+                this.m_message = message;
+                this.m_param = param;
+            }
+            /// <summary>
             /// Value stays zero here.
             /// </summary>
             public ClassFileInfoEventArg(int command, string message)
@@ -55,6 +74,26 @@ namespace RemoteTranceObject
             }
         }
 
+        /// <summary>
+        /// 放送プログラムとUIの間のコマンド
+        /// </summary>
+        public enum Command
+        {
+            None = 0,
+            HelloWorld = 1,
+            MessageBoxReady = 2,
+            MessageBoxKokoniIruyo = 3,
+            MessageBoxIkiteruyo = 4,
+            MessageBoxTouchUiNyukoutei = 5,
+            MessageBoxTouchUiNonyukoutei = 6,
+            Shown = 7,
+            Hidden = 8,
+            BeginConvert = 9,
+            ConvertProgressed = 10,
+            ConvertCompleted = 11,
+            Shutdown = 12,
+        }
+
         public delegate void CallEventHandler(ClassFileInfoEventArg e);
         public event CallEventHandler OnTrance;
 
@@ -65,6 +104,32 @@ namespace RemoteTranceObject
             if (OnTrance != null)
             {
                 OnTrance(new ClassFileInfoEventArg(command, message));
+            }
+        }
+
+        public void MessageTrance(Command command, string message)
+        {
+            MessageTrance((int)command, message);
+        }
+
+        public void ParamTrance(int command)
+        {
+            ParamTrance(command, null);
+        }
+
+        public void ParamTrance(int command, byte[] param)
+        {
+            if (OnTrance != null)
+            {
+                OnTrance(new ClassFileInfoEventArg(command, param));
+            }
+        }
+
+        public void MessageAndParamTrance(string message, byte[] param)
+        {
+            if (OnTrance != null)
+            {
+                OnTrance(new ClassFileInfoEventArg(message, param));
             }
         }
 

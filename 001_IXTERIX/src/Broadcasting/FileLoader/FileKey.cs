@@ -1,7 +1,5 @@
 using Newtonsoft.Json;
 using IXTERIX.Common;
-using IXTERIX.Common.Io;
-using IXTERIX.Common.Xml;
 using IXTERIX.Exceptions;
 using IXTERIX.Logs;
 

@@ -6,6 +6,7 @@ using IXTERIX.Broadcasting.Library.Base;
 using IXTERIX.Events;
 using IXTERIX.Plugin;
 using IXTERIX.Scripting;
+using Condition = IXTERIX.Scripting.Condition;
 
 namespace IXTERIX.Broadcasting.Proxies {
 	/// <summary>
