@@ -270,8 +270,8 @@ namespace IXTERIX.Net.Tcp
 		public void SendZip(int target,int message,string fileInfo, string root, List<string> fileList, CompressionLevel compressionLevel)
 		{
 			var wkBytes = Encoding.GetBytes(fileInfo);
-			if (!root.EndsWith(@"\"))
-				root += @"\";
+			if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
+				root += Path.DirectorySeparatorChar;
 			using (var ms = new MemoryStream())
 			{
 				ms.Write(wkBytes, 0, wkBytes.Length);
