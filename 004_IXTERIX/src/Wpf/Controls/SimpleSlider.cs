@@ -1,0 +1,21 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace IXTERIX.Wpf.Controls
+{
+    /// <summary>
+    /// スライダー(Slider)
+    /// </summary>
+    /// <remarks>
+    /// Value, SmallChange and ValueChanged come from Slider. The default template steps by
+    /// SmallChange with its two buttons and shows Value as a whole number.
+    /// </remarks>
+    public class SimpleSlider : Slider
+    {
+        static SimpleSlider()
+        {
+            // デフォルトスタイルキーを変更
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(SimpleSlider), new FrameworkPropertyMetadata(typeof(SimpleSlider)));
+        }
+    }
+}
