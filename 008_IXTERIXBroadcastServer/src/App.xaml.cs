@@ -4,7 +4,7 @@ using System.Windows.Threading;
 using IXTERIX.Common;
 using IXTERIX.Exceptions;
 using IXTERIX.Logs;
-using MELDARIA.DotNetHelper;
+using MELDARIA.WPFHelper;
 
 namespace IXTERIX.BroadcastServer
 {

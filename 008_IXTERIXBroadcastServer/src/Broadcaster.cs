@@ -17,7 +17,6 @@ using IXTERIX.Broadcasting.SoundCache;
 using IXTERIX.Broadcasting.ScriptSyncer;
 using IXTERIX.Common;
 using IXTERIX.BroadcastServer.DataViews;
-using IXTERIX.BroadcastServer.DataAccess;
 using IXTERIX.Exceptions;
 using IXTERIX.Logs;
 using IXTERIX.Plugin;

@@ -229,7 +229,7 @@ namespace IXTERIX.BroadcastServer
         /// <summary>
         /// ファイルパス
         /// </summary>
-        public class File
+        public class File : Common.Constz.Folder
         {
             /// <summary>
             /// カテゴリファイルパス

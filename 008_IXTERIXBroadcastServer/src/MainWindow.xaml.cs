@@ -16,7 +16,7 @@ namespace IXTERIX.BroadcastServer {
     using System.Text;
     using System.Windows.Data;
     using System.IO;
-    using AIM.BroadcastServer.Authorization;
+    using IXTERIX.BroadcastServer.Authorization;
     using IXTERIX.Broadcasting;
     using static IXTERIX.BroadcastServer.Constz;
     using IXTERIX.BroadcastServer.Properties;
@@ -129,8 +129,8 @@ namespace IXTERIX.BroadcastServer {
 
         private void timer() {
             if (this._onRemoting == true) {
-                var processes    = Process.GetProcessesByName("AIM.TouchUi");
-                var processVshost = Process.GetProcessesByName("AIM.TouchUi.vshost");
+                var processes    = System.Diagnostics.Process.GetProcessesByName("AIM.TouchUi");
+                var processVshost = System.Diagnostics.Process.GetProcessesByName("AIM.TouchUi.vshost");
                 // The server keeps running if either process name is found.
                 if (processes.Count() == 0 && processVshost.Count() == 0) {
 
@@ -161,16 +161,16 @@ namespace IXTERIX.BroadcastServer {
             } catch (Exception) { }
 
             // Upgrade settings from appl. installations.
-            if (Settings.Default.IsFirstTime) {
+            if (Properties.Settings.Default.IsFirstTime) {
                 try {
-                    Settings.Default.Upgrade();
+                    Properties.Settings.Default.Upgrade();
                 } catch {
                 }
 
-                Settings.Default.IsFirstTime = false;
+                Properties.Settings.Default.IsFirstTime = false;
             }
 
-            var rect = Settings.Default.MainWindowRect;
+            var rect = Properties.Settings.Default.MainWindowRect;
             // A saved rectangle is used only when it has a size and lies entirely inside the work
             // area. The default "0,0,0,0" fails this test, so the centered position from the
             // constructor stays.
@@ -189,19 +189,19 @@ namespace IXTERIX.BroadcastServer {
             // Any LogMethod other than "daily" (case-insensitive), including null, selects the
             // size-capped cyclic files. The same setting is megabytes in that mode and days to
             // keep in daily mode, so the default 30 keeps 30 days.
-            if (Settings.Default.LogMethod?.ToLower() != "daily") {
-                this._dispatcher.AddListner(new LogFileCyclicListener(Path.Combine(Folder.Log, AssemblyInfo.Name + ".log"), 
-                                                                      Path.Combine(Folder.Log, AssemblyInfo.Name + ".back.log"), 
-                                                                      Path.Combine(Folder.Log, AssemblyInfo.Name + ".err.log")) {
-                    CyclicSizeMB = Settings.Default.LogCyclicSizeMBOrDailyKeepDays,
+            if (Properties.Settings.Default.LogMethod?.ToLower() != "daily") {
+                this._dispatcher.AddListner(new LogFileCyclicListener(Path.Combine(Folder.Log, Constz.AssemblyInfo.Name + ".log"), 
+                                                                      Path.Combine(Folder.Log, Constz.AssemblyInfo.Name + ".back.log"), 
+                                                                      Path.Combine(Folder.Log, Constz.AssemblyInfo.Name + ".err.log")) {
+                    CyclicSizeMB = Properties.Settings.Default.LogCyclicSizeMBOrDailyKeepDays,
                     Encoding = Encoding.UTF8,
                     Delimiter = "\t",
                     ErrorPrefix = "BCS"
                 });
             } else {
-                this._dispatcher.AddListner(new LogFileDailyListener(Folder.Log, AssemblyInfo.Name + "-", "yyyy-MM-dd", ".log",
-                                                                      Path.Combine(Folder.Log, AssemblyInfo.Name + ".err.log")) {
-                    KeepDays = Settings.Default.LogCyclicSizeMBOrDailyKeepDays,
+                this._dispatcher.AddListner(new LogFileDailyListener(Folder.Log, Constz.AssemblyInfo.Name + "-", "yyyy-MM-dd", ".log",
+                                                                      Path.Combine(Folder.Log, Constz.AssemblyInfo.Name + ".err.log")) {
+                    KeepDays = Properties.Settings.Default.LogCyclicSizeMBOrDailyKeepDays,
                     Encoding = Encoding.UTF8,
                     Delimiter = "\t",
                     ErrorPrefix = "BCS"
@@ -212,7 +212,7 @@ namespace IXTERIX.BroadcastServer {
 
             // Linked after Start so the Log calls below reach the listeners.
             Log.LinkDispatcher(this._dispatcher);
-            this._assemblyLogHelper = new AssemblyLogHelper(AssemblyInfo);
+            this._assemblyLogHelper = new AssemblyLogHelper(Constz.AssemblyInfo);
             this._assemblyLogHelper.Refresh();
             Log.WriteEntry(tag, "起動。", this._assemblyLogHelper.Logdata);
             Log.WriteEntry(tag, string.Format("実行時の.NET Frameworkランタイムバージョンは「{0}」です。", Environment.Version.ToString()), this._assemblyLogHelper.LogdataGac);
@@ -424,7 +424,7 @@ namespace IXTERIX.BroadcastServer {
                 // Until ClosingLimitSeconds have passed since the first request, stops stay
                 // non-forced. After that Stop(true) is asked for. With the default of 10 and a
                 // first request at 12:00:00, the change comes after 12:00:10.
-                var limit = this._closeStaredTime.Value.AddSeconds(Settings.Default.ClosingLimitSeconds);
+                var limit = this._closeStaredTime.Value.AddSeconds(Properties.Settings.Default.ClosingLimitSeconds);
                 if (limit.CompareTo(DateTime.Now) > 0) {
                     if (!this._broadcaster.Stop(false)) {
                         e.Cancel = true;

@@ -6,7 +6,7 @@ using IXTERIX.Common;
 
 namespace IXTERIX.BroadcastServer
 {
-    class SharedFunction : AIM.Common.SharedFunction
+    class SharedFunction : IXTERIX.Common.SharedFunction
     {
         /// <summary>
         /// フォルダのアクセス権をチェックする。

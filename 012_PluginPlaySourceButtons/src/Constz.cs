@@ -14,5 +14,16 @@ namespace Plugin.PlaySource.Buttons
         /// グループから複数選択モード（＝直前のボタンはオフにならない）の値
         /// </summary>
         public const string SCRIPT_MULTISELECTMODE_FALSE = "複数";
+
+        internal class File
+        {
+            /// <summary>
+            /// ボタン情報ファイルパス（データフォルダの Buttons.xml。放送サーバーの Constz.File.Buttons と同じ）
+            /// </summary>
+            public static string Buttons
+            {
+                get { return System.IO.Path.Combine(Folder.ProgramDataRoot, "Buttons.xml"); }
+            }
+        }
     }
 }

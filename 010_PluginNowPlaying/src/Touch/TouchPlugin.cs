@@ -9,8 +9,6 @@ using IXTERIX.Broadcasting;
 using IXTERIX.Events;
 using IXTERIX.Plugin;
 using IXTERIX.Scripting;
-using IXTERIX.UI;
-using IXTERIX.UI.Wpf;
 using IXTERIX.Wpf.Controls;
 
 

@@ -16,7 +16,7 @@ namespace Plugin.PlaySource.History.Default.Broadcast
     /// <summary>
     /// History Plug-in Default の Broadcast Plugin。
     /// </summary>
-    public class BroadcastPlugin : PluginBase, IBroadcastPlugin
+    public class BroadcastPlugin : PluginBase, IBroadcastPlugin, IRemotingServer
     {
         private IBroadcastPluginHost _host = null;
         private IRemotingServerHost _remoteHost = null;

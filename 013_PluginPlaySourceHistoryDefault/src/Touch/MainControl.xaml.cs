@@ -17,6 +17,7 @@ using IXTERIX.Exceptions;
 using IXTERIX.Extensions;
 using IXTERIX.Logs;
 using IXTERIX.Scripting;
+using Condition = IXTERIX.Scripting.Condition;
 
 namespace Plugin.PlaySource.History.Default.Touch
 {

@@ -31,7 +31,7 @@ namespace Plugin.PlaySource.History.Default.Touch
                     MainUi = new MainControl();
                     // Both host services are taken here, so the Release overloads that set _host
                     // and _remoteHost must run before Initialize.
-                    MainUi.Initialize(_host.ScriptSource, _host.ApplyTouchCondition, _host.ConvertTouchVariable);
+                    MainUi.Initialize(_host.ScriptSource, _host.ApplyCondition, _host.ConvertVariable);
                     MainUi.RefreshRequest += MainUi_RefreshRequest;
                     MainUi.VisibleChanged += MainUi_IsVisibleChanged;
                     MainUi.HistorySelected += MainUi_HistorySelected;
@@ -41,7 +41,7 @@ namespace Plugin.PlaySource.History.Default.Touch
 
             // Asks for everything since _historySince. Each reply moves that mark forward, so
             // later requests fetch only newer entries.
-            _remoteHost.SendText(this, (int)TrafficType.RequestHistorys, _historySince.ToString("yyyy-MM-dd\\THH:mm:ss.ffffffzzz"));
+            _remoteHost.SendText(this, (int)MessageCode.RequestHistory, _historySince.ToString("yyyy-MM-dd\\THH:mm:ss.ffffffzzz"));
         }
 
         private void OnNowPlayingChanged(object sender, NowPlayingEventArgs e)
@@ -51,7 +51,7 @@ namespace Plugin.PlaySource.History.Default.Touch
 
         private void MainUi_RefreshRequest(object sender, EventArgs e)
         {
-            _remoteHost.SendText(this, (int)TrafficType.RequestHistorys, _historySince.ToString("yyyy-MM-dd\\THH:mm:ss.ffffffzzz"));
+            _remoteHost.SendText(this, (int)MessageCode.RequestHistory, _historySince.ToString("yyyy-MM-dd\\THH:mm:ss.ffffffzzz"));
         }
 
         private void MainUi_IsVisibleChanged(object sender, bool e)
@@ -106,10 +106,10 @@ namespace Plugin.PlaySource.History.Default.Touch
 
         protected override void OnRemoteCommand(ReceivedTextEventArgs e)
         {
-            var message = (TrafficType)e.Message;
+            var message = (MessageCode)e.Message;
             switch (message)
             {
-                case TrafficType.ReplyHistorys:
+                case MessageCode.History:
                     {
                         // Texts[0] is the new since-mark in the same round-trip format as the
                         // request, and Texts[1] is a JSON array of histories. Adding them appends,

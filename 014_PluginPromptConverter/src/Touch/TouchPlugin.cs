@@ -13,8 +13,6 @@ using IXTERIX.Util;
 using System.Security;
 using System.Windows.Threading;
 
-using IXTERIX.Touch.Common;
-using IXTERIX.Touch.ViewModel;
 using IXTERIX.Common;
 using IXTERIX.Scripting;
 using IXTERIX.Broadcasting;

@@ -4,7 +4,7 @@ using MELDARIA.AuthClient;
 using IXTERIX.Exceptions;
 using IXTERIX.Logs;
 
-namespace IXTERIX.TouchUi.Authorization
+namespace IXTERIX.BroadcastServer.Authorization
 {
     class MeldariaFileAuthorizer : AuthorizerBase
     {

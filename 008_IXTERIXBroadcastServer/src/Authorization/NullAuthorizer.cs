@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
-using MELDARIA.AuthClient;
 
-namespace IXTERIX.TouchUi.Authorization
+namespace IXTERIX.BroadcastServer.Authorization
 {
     class NullAuthorizer : AuthorizerBase
     {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Xml.Linq;
 
-namespace IXTERIX.BroadcastServer
+namespace Plugin.PlaySource.Buttons
 {
     public class ScriptButtonGroup
     {
@@ -22,9 +22,15 @@ namespace IXTERIX.BroadcastServer
             }
         }
 
+        [Newtonsoft.Json.JsonConstructor]
         public ScriptButtonGroup(string title)
         {
             Title = title;
+        }
+
+        public List<string> GetKeys()
+        {
+            return Keys;
         }
     }
 }

@@ -1,0 +1,30 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using IXTERIX.Settings;
+using IXTERIX.Settings.Base;
+
+namespace Plugin.PlaySource.History.Default.Touch
+{
+    /// <summary>
+    /// タッチパネル画面用の設定クラス。言語コードと表示文字の対応（011・016 の Languages と同じ）。
+    /// </summary>
+    class Settings
+    {
+        public static readonly HistoryValue<Dictionary<string, string>> Languages = new HistoryValue<Dictionary<string, string>>();
+
+        static Settings()
+        {
+            string path = SettingsBase.GetConfigPath(Assembly.GetExecutingAssembly());
+            var config = new TimeStampSetting(path, !File.Exists(path));
+            // 設定が無ければ既定の4言語
+            Languages.Initilize(config.GetDictionary<string, string>("Languages") ?? new Dictionary<string, string>
+            {
+                { "ja", "日" },
+                { "en", "英" },
+                { "zh", "中" },
+                { "ko", "韓" }
+            });
+        }
+    }
+}
