@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Forms;
 using MELDARIA.DotNetHelper;
 using MELDARIA.AuthClient;
-using IXTERIX.Common.Constz;
+using static IXTERIX.Common.Constz;
 using IXTERIX.TouchUi.Properties;
 
 namespace IXTERIX.TouchUi
@@ -132,7 +132,7 @@ namespace IXTERIX.TouchUi
         /// <returns>
         /// 認証に成功したら true、失敗したら false が返ります。
         /// </returns>
-        public bool ReAuth(Window owner)
+        public bool ReAuth(System.Windows.Window owner)
         {
             // Unlike Auth, this starts by asking the user, because it runs after an expiry was
             // found while the app is open.
@@ -198,7 +198,7 @@ namespace IXTERIX.TouchUi
         /// ライセンスファイル選択のダイアログを表示します。
         /// 認証成功の場合にコールバック関数を呼び出します。
         /// </summary>
-        public void SelectLicense(Window owner, Action<ResultCode, string, Dictionary<string, string>> callback)
+        public void SelectLicense(System.Windows.Window owner, Action<ResultCode, string, Dictionary<string, string>> callback)
         {
             // Nothing changes when the dialog is cancelled or the chosen file is missing; the
             // callback does not run.
@@ -305,7 +305,7 @@ namespace IXTERIX.TouchUi
         /// Returns -1 when expired, the days left when expiry is under 90 days away, and 0
         /// otherwise or when "support_to" is missing or unparsable. LicenseInfo must be set first.
         /// </summary>
-        public int CheckLicenseExpiration(Window owner, DateTime signalTime, bool atFirstTime)
+        public int CheckLicenseExpiration(System.Windows.Window owner, DateTime signalTime, bool atFirstTime)
         {
             int rtnValue = 0;
             if (this.LicenseInfo.ContainsKey("support_to"))

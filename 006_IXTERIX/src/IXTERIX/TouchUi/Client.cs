@@ -7,7 +7,7 @@ using IXTERIX.Broadcasting.FileLoader;
 using IXTERIX.Broadcasting.ScriptSyncer;
 using IXTERIX.Net;
 using IXTERIX.Timers;
-using IXTERIX.Common.Constz;
+using static IXTERIX.TouchUi.Constz;
 using IXTERIX.Net.Udp;
 using IXTERIX.Exceptions;
 using IXTERIX.Logs;
@@ -139,7 +139,7 @@ namespace IXTERIX.TouchUi
                     socket.Close();
                 }
                 // Reached only when every attempt times out.
-                throw new BaseException(LogLevel.Error, 2020, "放送プログラムを発見することができませんでした。");
+                throw new BaseException(LogLevel.Error, 2020, "放送プログラムを発見することができませんでした。", null);
             }
             #endregion
         }

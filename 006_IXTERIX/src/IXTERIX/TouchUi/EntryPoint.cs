@@ -11,8 +11,7 @@ using System.Xml.XPath;
 using IXTERIX.Wcf;
 using IXTERIX.Exceptions;
 using IXTERIX.Logs;
-using IXTERIX.Common.Constz;
-using IXTERIX.TouchUi.Helper;
+using static IXTERIX.Common.Constz;
 using IXTERIX.TouchUi.Properties;
 
 namespace IXTERIX.TouchUi

@@ -6,7 +6,7 @@ namespace IXTERIX.TouchUi
     /// <summary>
     /// ImportModeSelectWindow.xaml の相互作用ロジック
     /// </summary>
-    public partial class ImportModeSelectWindow : Window
+    public partial class ImportModeSelectWindow : System.Windows.Window
     {
         #region field
         private System.Action<string> _callback;

@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using IXTERIX.TouchUi.Helper;
 using IXTERIX.TouchUi.Properties;
 
 namespace IXTERIX.TouchUi

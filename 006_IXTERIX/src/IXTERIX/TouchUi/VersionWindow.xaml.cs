@@ -8,7 +8,7 @@ namespace IXTERIX.TouchUi
     /// <summary>
     /// Interaction ロジック Version.xaml
     /// </summary>
-    public partial class VersionWindow : Window
+    public partial class VersionWindow : System.Windows.Window
     {
         /// <summary>
         /// Shows the given text as-is. The window sizes to its content and centres on its Owner

@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using IXTERIX.Exceptions;
-using IXTERIX.Localization;
 
 namespace IXTERIX.TouchUi.Window
 {
