@@ -57,6 +57,7 @@ namespace IXTERIX.TouchUi
         private IPlayManagerClient _playManager;
         private IRemotePlayAgent _remotePlayAgent;
         private ClassFileInfo _receiver;
+        private ClassFileInfo _serverLink;
         private Dictionary<string, Grid> _grids;
         private ObservableCollection<SettingItemView> _settingItems = new ObservableCollection<SettingItemView>();
         private int _zIndex = 0;
@@ -129,6 +130,7 @@ namespace IXTERIX.TouchUi
 
             this.LoadPlugins();
             this.SetupRemotePlayAgent();
+            this.SetupBroadcastServerLink();
 
             Client.Clock.Register(new ProcessCheckTimer(this.ClockTimer));
             Client.Clock.Start();
@@ -141,6 +143,12 @@ namespace IXTERIX.TouchUi
             try
             {
                 this._serviceHost.Close();
+            }
+            catch { }
+            try
+            {
+                // 放送プログラムに終了を知らせる
+                this._serverLink?.MessageTrance(ClassFileInfo.Command.Shutdown, "Shutdown");
             }
             catch { }
             Client.Remote.Host.Dispose();
@@ -278,8 +286,40 @@ namespace IXTERIX.TouchUi
             }
         }
 
+        /// <summary>
+        /// 放送プログラム（008）との .NET Remoting (IPC)。受信 ipc://ai200ml_from_core_to_ui/message（受信オブジェクトは
+        /// スケジュールアプリ用と共用）、送信先 ipc://ai200ml_from_ui_to_core/message。起動時に「ここにいるよ」を送ります。
+        /// </summary>
+        private void SetupBroadcastServerLink()
+        {
+            try
+            {
+                var props = new Dictionary<string, string> { { "name", "ipc core" }, { "portName", "ai200ml_from_core_to_ui" } };
+                ChannelServices.RegisterChannel(new IpcServerChannel(props, null), true);
+                if (ChannelServices.GetChannel("ipc client") == null)
+                {
+                    ChannelServices.RegisterChannel(new IpcClientChannel(), true);
+                }
+                if (this._receiver == null)
+                {
+                    this._receiver = new ClassFileInfo();
+                    RemotingServices.Marshal(this._receiver, "message", typeof(ClassFileInfo));
+                }
+                this._serverLink = (ClassFileInfo)Activator.GetObject(typeof(ClassFileInfo), "ipc://ai200ml_from_ui_to_core/message");
+                this._serverLink.MessageTrance(ClassFileInfo.Command.MessageBoxKokoniIruyo, "Here");
+            }
+            catch (Exception ex)
+            {
+                Log.WriteEntry(this._tags["SetupBroadcastServerLink"], "放送プログラムとの通信を準備できませんでした。" + ex.Message, LogLevel.Warning);
+            }
+        }
+
         private void Receiver_OnTrance(ClassFileInfo.ClassFileInfoEventArg e)
         {
+            if (this._remotePlayAgent == null)
+            {
+                return;
+            }
             if ((e.Command == TouchUiActiveCommand || e.Command == ManualOffCommand) && e.Message != "Manual" && e.Message != "Schedule")
             {
                 this.Dispatcher.BeginInvoke(new Action(() =>
