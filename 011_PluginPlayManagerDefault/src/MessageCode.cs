@@ -22,6 +22,14 @@ namespace Plugin.PlayManager.Default
         FadeOut,
         ScriptIntervalChange,
         ScriptIntervalPitchChange,
-        PlayScriptChange
+        PlayScriptChange,
+
+        // Names the server's replies and notices go by; each is the wire number the touch side
+        // already uses for it (STATUS, STOPSTATUS, SETTINGSTATUS, SETFADEOUT, INTERVALSTATUS).
+        ListenNowPlay = PlayStatus,
+        ListenStopStatus = StopStatus,
+        ListenStopBehavior = StopBehaviorRequest,
+        ListenFadeOut = FadeOut,
+        ListenPlaying = PlayScriptChange
     }
 }

@@ -7,7 +7,7 @@ namespace IXTERIX.Broadcasting
 	public interface IPlayManagerServerHost : IPlayManagerHost
 	{
 		bool OutputAddQueue(ScriptPlayInfo[] spi);
-		bool OutputCancel(int lineIndex, OutputCancelMode mode);
+		bool OutputCancel(int lineIndex, OutputCancelMode mode = OutputCancelMode.Immediate);
 
 		void OutputSoundFiles(ScriptPlayInfo spi, Dictionary<string, string> parameters, Action<string, string, string, bool> cbkAction, Action<string, List<string>> cbkError);
 

@@ -572,7 +572,7 @@ namespace Plugin.PlayManager.Default.Touch
                 _remoteHost.SendBinary(this, (int)MessageCode.STOP, ms.ToArray());
                 if (withRemote)
                 {
-                    PressStopButton(ms.ToArray());
+                    PressStopButton(new bool[] { withRemote });
                 }
             }
         }
@@ -583,7 +583,7 @@ namespace Plugin.PlayManager.Default.Touch
             {
                 if (item != null)
                 {
-                    System.IO.MemoryStream stopData = item as System.IO.MemoryStream;
+                    bool[] stopData = item as bool[];
                     _sender.ParamTrance((int)RemotePlayCommand.TOUCHIUIPRESSSTOPBUTTON, stopData.ToBinary());
                 }
             }
