@@ -129,11 +129,10 @@ namespace AIM.ScheduleApp
                             var attr_offset = parent.GetAttribute("offset");
                             DateTime offsetTime;
                             // A missing or unparsable offset falls back to the configured offset.
-                            // A parsed offset is normalised to the current culture's short time
-                            // format.
+                            // A parsed offset is normalised to "H:mm", which readers split at ':'.
                             if (DateTime.TryParse(attr_offset, out offsetTime))
                             {
-                                attr_offset = offsetTime.ToShortTimeString();
+                                attr_offset = offsetTime.ToString("H:mm", System.Globalization.CultureInfo.InvariantCulture);
                             }
                             else
                             {
@@ -153,11 +152,10 @@ namespace AIM.ScheduleApp
                                     var attr_time = cldnode.GetAttribute("time");
                                     DateTime dt;
                                     // Entries whose time does not parse are skipped silently.
-                                    // Parsed times are stored as long time strings in the current
-                                    // culture.
+                                    // Parsed times are stored as "H:mm:ss", which readers split at ':'.
                                     if (DateTime.TryParse(attr_time, out dt))
                                     {
-                                        attr_time = dt.ToLongTimeString();
+                                        attr_time = dt.ToString("H:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
                                         var attr_scriptkey = cldnode.GetAttribute("scriptkey");
                                         var attr_title = cldnode.GetAttribute("title");
                                         // Languages are '/'-separated and reordered to the

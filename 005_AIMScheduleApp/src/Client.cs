@@ -11,8 +11,6 @@ using IXTERIX.Broadcasting.ScriptSyncer;
 using IXTERIX.Exceptions;
 using IXTERIX.Logs;
 using IXTERIX.Net;
-using IXTERIX.Net.Common;
-using IXTERIX.Net.Remoting.Core;
 using IXTERIX.Net.Tcp;
 using IXTERIX.Net.Udp;
 using IXTERIX.Timers;

@@ -7,6 +7,9 @@ using System.Windows.Documents;
 using IXTERIX.Broadcasting;
 using IXTERIX.Scripting;
 using IXTERIX.Wpf.Controls;
+using Plugin.PlayManager.Default.Touch;
+using Plugin.PlayManager.Default.Touch.DataViews;
+using Block = IXTERIX.Scripting.Block;
 
 namespace AIM.ScheduleApp
 {
@@ -20,7 +23,7 @@ namespace AIM.ScheduleApp
         private Script _script;
         private Grid _mainWindowOverlay;
         private List<ColorSelectableButton> _buttons = new List<ColorSelectableButton>();
-        private EditControl _editControl = new EditControl();
+        private EditControl _editControl = new EditControl(null);
         public CreateVariableButton(Grid mainWindowOverlay)
         {
             _mainWindowOverlay = mainWindowOverlay;
@@ -78,9 +81,9 @@ namespace AIM.ScheduleApp
                     // FindResource throws if the style cannot be found in the resource lookup
                     // chain.
                     button.Style = (Style)FindResource("ScriptEditVariableButtonStyle");
-                    DataViews.PromptItemView pview = new DataViews.PromptItemView();
+                    PromptItemView pview = new PromptItemView();
                     pview.Text = variable.ToString();
-                    pview.VariableOrCondition = variable;
+                    pview.Variable = variable;
                     button.DataContext = pview;
 
                     this._textInline.Add(button);

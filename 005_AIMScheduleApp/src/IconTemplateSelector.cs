@@ -1,4 +1,5 @@
 using AIM.ScheduleApp.DataViews;
+using IXTERIX.Scheduling;
 using System.Windows;
 using System.Windows.Controls;
 namespace AIM.ScheduleApp

@@ -3,14 +3,11 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using IXTERIX.Broadcasting;
 using IXTERIX.Scripting;
-using IXTERIX.Presentation;
 using IXTERIX.Exceptions;
 using AIM.Core;
 using AIM.ScheduleApp.Touch;
-using AIM.Communication.Remoting;
 using System.Collections.Generic;
 using System.Linq;
-using IXTERIX.Communication.Authentication;
 using System.IO.Pipes;
 using IXTERIX.Extensions;
 using IXTERIX.Logs;
@@ -20,18 +17,16 @@ using System.ComponentModel;
 using System.Windows.Controls;
 using System.Windows.Data;
 using AIM.ScheduleApp.DataViews;
+using IXTERIX.Scheduling;
 using System.Collections.ObjectModel;
-using AIM.ScheduleApp.Extensions;
-using IXTERIX.Parsers.Script;
 using Microsoft.Win32;
-using IXTERIX.Startup;
 
 namespace AIM.ScheduleApp
 {
     /// <summary>
     /// MainWindow.xaml の相互作用ロジック
     /// </summary>
-    public partial class MainWindow : Window, INotifyPropertyChanged, IRemotePlayAgent
+    public partial class MainWindow : System.Windows.Window, INotifyPropertyChanged, IRemotePlayAgent
     {
         private ObservableCollection<ScheduleInfoView> CheckTimeOverlap (IEnumerable<ScheduleInfoView> schedule)
         {
@@ -122,8 +117,8 @@ namespace AIM.ScheduleApp
                     ScheduleTitle = selectSchedule.Key;
                     // The base and the working schedule are separate deep copies, so cancelling or
                     // editing events in the running schedule never touches the master list.
-                    _baseOperatingSchedule = DeepCopyExtension.DeepCopy(selectSchedule.Value); // 運用スケジュール
-                    _copySchedule = DeepCopyExtension.DeepCopy(_baseOperatingSchedule);
+                    _baseOperatingSchedule = BinaryExtension.DeepCopy(selectSchedule.Value); // 運用スケジュール
+                    _copySchedule = BinaryExtension.DeepCopy(_baseOperatingSchedule);
                     _nowOperatingSchedule = _copySchedule;
                     // This refreshes _copySchedule again in the background; it may replace the
                     // copy made just above after this method has already continued.
@@ -135,8 +130,8 @@ namespace AIM.ScheduleApp
             {
                 var scheduleItem = (KeyValuePair<string, ObservableCollection<ScheduleInfoView>>)item;
                 ScheduleTitle = scheduleItem.Key; // 滞留対策とか
-                _baseOperatingSchedule = DeepCopyExtension.DeepCopy(scheduleItem.Value);
-                _copySchedule = DeepCopyExtension.DeepCopy(_baseOperatingSchedule);
+                _baseOperatingSchedule = BinaryExtension.DeepCopy(scheduleItem.Value);
+                _copySchedule = BinaryExtension.DeepCopy(_baseOperatingSchedule);
                 _nowOperatingSchedule = _copySchedule;
 
                 copySchedule(_baseOperatingSchedule);
@@ -241,7 +236,7 @@ namespace AIM.ScheduleApp
             var ct = _ctForCopySch.Token;
             await Task.Run(() =>
             {
-                _copySchedule = DeepCopyExtension.DeepCopy(schedule);
+                _copySchedule = BinaryExtension.DeepCopy(schedule);
                 // The token only stops the task before it starts; once the copy has begun, it
                 // still finishes and writes its result.
                 _ctForCopySch = null ;
@@ -430,6 +425,7 @@ namespace AIM.ScheduleApp
                 if (DateTime.TryParse(_assembleScheduleFileOffsetList.FirstOrDefault(n => n._name == _operationgScheduleName)._offset, out parseOffsetTime))
                 {
                     _lastCheckTime = SearchOffset(_parseTime, parseOffsetTime.Hour, parseOffsetTime.Minute);
+                    _nowOffsetTime = parseOffsetTime; // ViewScheduleList below finds the next event with this offset
                 }
 
                 // 運用スケジュール順実行モード企画停止中

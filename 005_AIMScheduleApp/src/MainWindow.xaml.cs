@@ -6,43 +6,21 @@ using System.Linq;
 using System.Threading;
 using System.Timers;
 using System.Windows;
-using AIM.ScheduleApp.Controls;
 using Microsoft.Win32;
-using Xceed.Wpf.Toolkit;
 using RemoteTranceObject;
 using System.Windows.Input;
-using MELDARIA.CoverArtist;
 using IXTERIX;
-using IXTERIX.Timekeeping;
 using IXTERIX.Broadcasting;
-using IXTERIX.Broadcasting.Output;
-using IXTERIX.Codec;
-using IXTERIX.Core;
-using IXTERIX.Communication;
-using IXTERIX.Configurations;
-using IXTERIX.Audio.NAudio;
-using IXTERIX.Audio.Wave;
 using IXTERIX.Extensions;
-using IXTERIX.Interchange.Agents;
 using IXTERIX.Logs;
-using IXTERIX.Presentation;
 using IXTERIX.Scripting;
-using IXTERIX.Strings;
-using IXTERIX.Windows.Util;
-using AIM.ScheduleApp.Controls.Forms;
 using System.Windows.Controls;
-using AIM.ScheduleApp.Controls.Expanders;
-using AIM.ScheduleApp.Controls.StackPanels;
-using ContentAlignment = IXTERIX.Strings.ContentAlignment;
-using ScheduleFile = AIM.ScheduleApp.Schedules.ScheduleFile;
-using IXTERIX.Codec.Video;
-using IXTERIX.Video.Presentation;
 using AIM.ScheduleApp.Touch;
 using AIM.ScheduleApp.Properties;
 using System.Windows.Interop;
-using IXTERIX.Agent.Services;
 using System.Windows.Automation;
 using AIM.ScheduleApp.DataViews;
+using IXTERIX.Scheduling;
 using WindowState = System.Windows.WindowState;
 using MessageBox = System.Windows.MessageBox;
 using Binding = System.Windows.Data.Binding;
@@ -53,7 +31,7 @@ namespace AIM.ScheduleApp
     /// <summary>
     /// MainWindow.xaml の相互作用ロジック
     /// </summary>
-    public partial class MainWindow : Window,INotifyPropertyChanged,IRemotePlayAgent
+    public partial class MainWindow : System.Windows.Window,INotifyPropertyChanged,IRemotePlayAgent
     {
         #region RemoteMethod
         public void PlayScript(Script script, Business business, int repeat, int interval, string[] langs)

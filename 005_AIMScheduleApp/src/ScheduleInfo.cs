@@ -1107,7 +1107,7 @@ namespace AIM.ScheduleApp
                 this._timespan = value;
                 if (this.PropertyChanged != null)
                 {
-                    this.PropertyChanged(this, new PropertyChangedEventArgs("_timespan"));
+                    this.PropertyChanged(this, new PropertyChangedEventArgs("TimeSpan"));
                 }
             }
         }

@@ -1,4 +1,5 @@
 using AIM.ScheduleApp.DataViews;
+using IXTERIX.Scheduling;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -6,7 +7,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows.Controls;
 using System.Windows.Input;
-using IXTERIX.Connector;
 using IXTERIX.Logs;
 
 namespace AIM.ScheduleApp.Touch

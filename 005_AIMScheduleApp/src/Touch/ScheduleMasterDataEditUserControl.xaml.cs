@@ -1,7 +1,5 @@
-using AIM.Broadcasting;
-using AIM.ScheduleApp.Data;
 using AIM.ScheduleApp.DataViews;
-using DataGridExtension;
+using IXTERIX.Scheduling;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -12,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Xml.Linq;
-using IXTERIX.TextFrame;
 
 namespace AIM.ScheduleApp.Touch
 {

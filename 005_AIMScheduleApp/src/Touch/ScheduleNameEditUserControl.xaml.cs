@@ -11,7 +11,7 @@ using System.Windows.Markup;
 
 namespace AIM.ScheduleApp.Touch {
 	/// <summary>スケジュール名編集画面</summary>
-	public partial class ScheduleNameEditUserControl : UserControl, IComponentConnector {
+	public partial class ScheduleNameEditUserControl : UserControl {
 		public class ScheduleName {
 			public string Name { get; set; }
 		}

@@ -340,7 +340,7 @@ namespace AIM.ScheduleApp.Touch {
 					} catch (Exception ex) {
 						// Any error in the check is rethrown as FileException with code 06012. It
 						// is raised inside the dispatcher callback, not in TextChanged.
-						throw new FileException(LogLevel.Error, 06012, ex.Message, ex: ex);
+						throw new FileException(LogLevel.Error, 06012, ex.Message, null, ex);
 
 					}
 				}

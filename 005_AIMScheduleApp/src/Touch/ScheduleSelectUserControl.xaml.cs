@@ -6,8 +6,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
-using AIM.ScheduleService;
 using AIM.ScheduleApp.DataViews;
+using Plugin.SchedulePlay.AimDefault.Touch.DataViews;
+using IXTERIX.Scheduling;
 using System.Linq;
 
 namespace AIM.ScheduleApp.Touch

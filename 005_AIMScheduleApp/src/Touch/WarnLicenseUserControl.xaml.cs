@@ -3,8 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using IXTERIX.Broadcasting;
-using IXTERIX.Core.Common;
-using IXTERIX.Utility;
 
 namespace AIM.ScheduleApp.Touch
 {

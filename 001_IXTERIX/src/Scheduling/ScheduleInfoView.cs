@@ -1,9 +1,10 @@
 using System;
 using System.ComponentModel;
 using IXTERIX.Broadcasting;
+using IXTERIX.Common;
 using IXTERIX.Scripting;
 
-namespace AIM.ScheduleApp.DataViews
+namespace IXTERIX.Scheduling
 {
     /// <summary>
     /// 案内情報
@@ -11,6 +12,8 @@ namespace AIM.ScheduleApp.DataViews
     [Serializable]
     public class ScheduleInfoView : INotifyPropertyChanged
     {
+        private static string BUSINESSES_NAME = "Schedule";
+
         /// <summary>
         /// 案内Id（読み込み専用）
         /// </summary>
@@ -201,7 +204,7 @@ namespace AIM.ScheduleApp.DataViews
             {
                 if (this._reason == value) return;
                 this._reason = value;
-                if (this.PropertyChanged != null) this.PropertyChanged(this, new PropertyChangedEventArgs("Delay"));
+                if (this.PropertyChanged != null) this.PropertyChanged(this, new PropertyChangedEventArgs("Reason"));
             }
         }
 
@@ -504,6 +507,18 @@ namespace AIM.ScheduleApp.DataViews
             }
         }
 
+        private bool _scheduleON;
+        public bool ScheduleON
+        {
+            get { return this._scheduleON; }
+            set
+            {
+                if (this._scheduleON == value) return;
+                this._scheduleON = value;
+                if (this.PropertyChanged != null) this.PropertyChanged(this, new PropertyChangedEventArgs("ScheduleON"));
+            }
+        }
+
         /// <summary>
         /// The attribute applies only to PropertyChanged, so its subscribers are left out when this
         /// [Serializable] object is serialized.
@@ -576,6 +591,7 @@ namespace AIM.ScheduleApp.DataViews
             this._lang = si.Lang;
             this._fixedBusiness = si.FixedBusiness;
             this._offset = si.Offset;
+            this._scheduleON = si.ScheduleON;
         }
         /// <summary>
         /// The record's Key is always Constz.BUSINESSES_NAME.
@@ -588,7 +604,7 @@ namespace AIM.ScheduleApp.DataViews
             // same values.
             Business biz = new Business
             {
-                Key = Constz.BUSINESSES_NAME,
+                Key = BUSINESSES_NAME,
                 Data =
                 {
                     ["time"] = (object) this._startDate,
@@ -613,6 +629,19 @@ namespace AIM.ScheduleApp.DataViews
             };
             return biz;
         }
+        /// <summary>
+        /// The ScheduleInfo this view was made from, given back the view's cancel flag, notice and
+        /// content, which the overlap check and the cancel screen change on the view.
+        /// </summary>
+        public ScheduleInfo ToScheduleInfo(ScheduleInfoView view)
+        {
+            ScheduleInfo si = view.Schedule;
+            si.IsEventCancel = view.IsEventCancel;
+            si.Notify = view.Notify;
+            si.Naiyou = view.Naiyou;
+            return si;
+        }
+
         public void FromBusiness(Business biz)
         {
             // Fields are assigned directly, so no PropertyChanged is raised and bound views won't
