@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml;
 using IXTERIX.Broadcasting;
@@ -79,7 +80,7 @@ namespace Plugin.SchedulePlay.AimDefault
                             try
                             {
                                 if (_importFiles != null)
-                                    throw new FileException(LogLevel.WARN, 6011, string.Format("{0}フォルダにschedule.xmlがありません。スケジュールの読み込みに失敗しました。", source));
+                                    throw new FileException(LogLevel.WARN, 6011, string.Format("{0}フォルダにschedule.xmlがありません。スケジュールの読み込みに失敗しました。", source), null);
                             }
                             catch (BaseException e)
                             {
@@ -124,11 +125,11 @@ namespace Plugin.SchedulePlay.AimDefault
                             var offset = schedule.GetAttribute("offset");
                             DateTime oft;
                             // An offset that is missing or does not parse falls back to the
-                            // setting; a parsed one is turned into short time text.
+                            // setting; a parsed one is turned into "HH:mm" text.
                             if (!DateTime.TryParse(offset, out oft))
                                 offset = _offsetFromSetting;
                             else
-                                offset = oft.ToShortTimeString();
+                                offset = oft.ToString("HH:mm", CultureInfo.InvariantCulture);
 
                             _scheduleOffsetList.Add(new ScheduleOffsetList(key, offset));
 
@@ -147,7 +148,7 @@ namespace Plugin.SchedulePlay.AimDefault
                                     // notice.
                                     if (DateTime.TryParse(time, out dt))
                                     {
-                                        time = dt.ToLongTimeString();
+                                        time = dt.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
 
                                         var scriptkey = el.GetAttribute("scriptkey");
                                         var title = el.GetAttribute("title");

@@ -201,7 +201,7 @@ namespace Plugin.SchedulePlay.AimDefault
                         if (length >= 1 && length <= 4)
                         {
                             var idx = Enumerable.Repeat(10, length).Aggregate(1, (acc, value) => acc * value);
-                            results = Enumerable.Range(0, idx).Select(number => new { number, value = string.Format("{0:D3}", number) })
+                            results = Enumerable.Range(0, idx).Select(number => new { number, value = string.Format("{0:D" + length + "}", number) })
                     .Select(a => new KeyValuePair<string, string>(a.value, a.value));
                         }
                     }

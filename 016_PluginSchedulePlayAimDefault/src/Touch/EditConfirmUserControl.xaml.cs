@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Logger = IXTERIX.Utility.Logger;
 
 namespace Plugin.SchedulePlay.AimDefault.Touch
 {

@@ -3,8 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using AMB = IXTERIX.Broadcasting;
-using AY = IXTERIX.Management.Applications;
-using Logger = IXTERIX.Utility.Logger;
 
 namespace Plugin.SchedulePlay.AimDefault.Touch
 {

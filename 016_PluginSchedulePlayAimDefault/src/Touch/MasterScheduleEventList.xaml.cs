@@ -14,7 +14,7 @@ using IXTERIX.Scripting;
 using System.ComponentModel;
 using Plugin.SchedulePlay.AimDefault.Touch;
 using System.Windows;
-using AssembleScheduleFile;
+using static Plugin.SchedulePlay.AimDefault.AssembleScheduleFile;
 
 namespace Plugin.SchedulePlay.AimDefault.Touch
 {
@@ -235,7 +235,7 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
             if (_nowOffsetTime != null)
             {
                 // Only the hour and minute parts of the offset are used.
-                offsettimes = _nowOffsetTime?.ToShortTimeString().Split(':');
+                offsettimes = _nowOffsetTime?.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture).Split(':');
             }
             else { offsettimes = Settings.Offset.Value.Split(':'); }
 

@@ -7,7 +7,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Threading;
 using IXTERIX.Broadcasting;
-using IXTERIX.Wpf.Behavior.Touch;
 using IXTERIX.Wpf.Controls;
 
 namespace Plugin.SchedulePlay.AimDefault.Touch
@@ -26,10 +25,10 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
 			Action<string> applyValue=null;
 			// applyValue stays null until setNumericPanel hands over the display updater, so every
 			// press redraws the digits before resultCallback is told of the change.
-			Action<string> callback = result =>
+			Action<string> callback = value =>
 			{
 				if (applyValue != null) { 
-					applyValue(result);
+					applyValue(value);
 				}
 				resultCallback("", null);
 			};

@@ -187,7 +187,7 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
                 // container lookup.
                 if (business.Data.ContainsKey(hint) && business.Data[hint] != null)
                 {
-                    ret = VariableContainer.GetInstance().QueryVariableKey(business, hint, business.Data[hint], converter);
+                    ret = VariableContainer.GetInstance().QueryVariableKey(hint, business.Data[hint], converter);
                 }
             }
             else
@@ -198,7 +198,7 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
                 }
                 if (business.Data.ContainsKey(key) && business.Data[key] != null)
                 {
-                    ret = VariableContainer.GetInstance().QueryVariableKey(business, hint, business.Data[key], converter);
+                    ret = VariableContainer.GetInstance().QueryVariableKey(hint, business.Data[key], converter);
                 }
             }
             return ret;

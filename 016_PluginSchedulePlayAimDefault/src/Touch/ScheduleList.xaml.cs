@@ -146,6 +146,14 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
             }
         }
 
+        /// <summary>
+        /// 次回放送時刻表示用（CheckNextScheduleEvent が選んだ待機イベントの開始時刻）
+        /// </summary>
+        public string ShowNextEventTime
+        {
+            get { return this._watingEvent != null ? this._watingEvent.StartDate.ToString("HH:mm:ss") : string.Empty; }
+        }
+
         //イベント場合分け用
         public string ERROR = "スケジュール読み込みエラー";
         public string OPERATING = "スケジュール運用中";

@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Xml;
 using IXTERIX.Scheduling;
-using Plugin.SchedulePlay.AimDefault.Common;
 using System.IO;
 using System.Collections.Generic;
 

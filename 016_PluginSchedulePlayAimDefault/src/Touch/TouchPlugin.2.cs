@@ -7,7 +7,6 @@ using System.Windows;
 using System.Xml.Linq;
 using System.Threading.Tasks;
 using IXTERIX.Broadcasting;
-using IXTERIX.Communication.Client;
 using IXTERIX.Plugin;
 using IXTERIX.Scheduling;
 using IXTERIX.Scripting;
@@ -322,7 +321,7 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
                     {
                         repeatInfo[1] = 0;
                     }
-                    string timingText = dt.ToLongTimeString();
+                    string timingText = dt.ToString("HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
 
                     scInfo = new ScheduleInfo(offset, timingText, script, langList, script.Key, business, false, repeatInfo[0], repeatInfo[1], repairBiz);
                     scInfo.ScriptData = script;

@@ -8,19 +8,12 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Xml.Linq;
 using IXTERIX;
-using IXTERIX.Authorize;
 using IXTERIX.Broadcasting;
-using IXTERIX.Contents;
 using IXTERIX.Exceptions;
 using IXTERIX.Extensions;
-using IXTERIX.Highlight;
-using IXTERIX.Infos;
 using IXTERIX.Logs;
-using IXTERIX.Miracle;
 using IXTERIX.Plugin;
-using MELDARIA.DataConverter;
 using MELDARIA.DotNetHelper;
-using V1B0 = IXTERIX.Broadcasting.V1B0;
 using Forms = System.Windows.Forms;
 
 namespace Plugin.SchedulePlay.AimDefault.Touch

@@ -14,13 +14,11 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using System.Xml.Linq;
-using Plugin.SchedulePlay.AimDefault.Validation;
 using IXTERIX.Broadcasting;
 using IXTERIX.Events;
 using IXTERIX.Extensions;
 using IXTERIX.Logs;
 using IXTERIX.Plugin;
-using IXTERIX.Presentation;
 using IXTERIX.Scheduling;
 using IXTERIX.Scripting;
 using Timer = System.Threading.Timer;
@@ -401,9 +399,9 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
             {
                 var cancel = false;
                 if (item.IsEventCancel) { cancel = true; }
-                // Each start time is re-based on the offset via its short time string, so any
+                // Each start time is re-based on the offset via its "HH:mm" text, so any
                 // seconds are dropped. The list is then ordered by AnalysisTime.
-                var infoview = new ScheduleInfoView(new ScheduleInfo(offset, item.StartDate.ToShortTimeString(), item.ScriptData, item.LangList, item.Key, item.BusinessData, cancel, item.Repeat, item.TimeSpan, item.FixedBusiness));
+                var infoview = new ScheduleInfoView(new ScheduleInfo(offset, item.StartDate.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture), item.ScriptData, item.LangList, item.Key, item.BusinessData, cancel, item.Repeat, item.TimeSpan, item.FixedBusiness));
 
                 tempCollection.Add(infoview);
             }
@@ -423,6 +421,26 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
             }
         }
 
+
+        /// <summary>
+        ///     スケジュール用スクリプト（キーが「場所_分類_題名」のもの）をホストのスクリプトソースから取得する
+        /// </summary>
+        private void FetchScripts()
+        {
+            var source = _host.ScriptSource;
+            var keys = source.GetList().Select(script => script.Key).Where(key => key != null && key.Split('_').Length >= 3).ToList();
+            var scripts = new List<Script>();
+            var reason = new StringBuilder();
+            if (!GetScripts(source, keys, scripts, ref reason))
+            {
+                Log.WriteEntry("FetchScripts", reason.ToString(), LogLevel.Warning);
+                return;
+            }
+            _scripts = scripts;
+            _buttontitles = scripts.Select(script => script.Key.Split('_')[1]).Distinct().ToArray();
+            _categoryGroupingScriptList = new Dictionary<string, List<Script>>();
+            CreateCategroyGroupingList(scripts.Select(script => new KeyValuePair<string, Script>(script.Key, script)).ToList());
+        }
 
         /// <summary>
         ///     スクリプトを読み込む処理

@@ -17,15 +17,9 @@ using IXTERIX.Broadcasting;
 using IXTERIX.Logs;
 using IXTERIX.Scripting;
 using IXTERIX.Plugin;
-using IXTERIX.Utility;
 using IXTERIX.Extensions;
-using IXTERIX.Measuring;
 using IXTERIX.Net;
-using IXTERIX.Players;
-using IXTERIX.Presentation;
-using IXTERIX.Presentation.Utility;
 using IXTERIX.Scheduling;
-using IXTERIX.Plugin.Info;
 using IXTERIX.Extensions.Xml;
 
 
@@ -80,6 +74,14 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
             }
             // Joined with "/"; null or unmatched input gives an empty string.
             return string.Join("/", langTypeStr);
+        }
+
+        /// <summary>
+        /// 放送文字列が持つ言語を設定の言語順で書式化する
+        /// </summary>
+        private string FormatLanguage(Script sc)
+        {
+            return FormatLanguage(sc, _langlist.Keys.ToArray());
         }
 
         /// <summary>
@@ -291,12 +293,12 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
                                 varp.Text = topPriorityVariable.Value;
 
                                 // 書き換え文字列のparamKeyを代入する
-                                foreach (var item in others)
+                                foreach (var other in others)
                                 {
-                                    if ((item != null) && item.Key != null && item.Hint != null && item.Key == vKey &&
-                                        item.Hint == cond["hint"])
+                                    if ((other != null) && other.Key != null && other.Hint != null && other.Key == vKey &&
+                                        other.Hint == cond["hint"])
                                     {
-                                        item.ParamKey = topPriorityVariable.Key;
+                                        other.ParamKey = topPriorityVariable.Key;
                                     }
                                 }
                             }
@@ -322,12 +324,12 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
                             varp.RealText = varp.Text;
 
                             // 取得したparamKeyを格納
-                            foreach (var item in others)
+                            foreach (var other in others)
                             {
-                                if ((item != null) && item.Key != null && item.Hint != null && item.Key == vKey &&
-                                    item.Hint == cond["hint"])
+                                if ((other != null) && other.Key != null && other.Hint != null && other.Key == vKey &&
+                                    other.Hint == cond["hint"])
                                 {
-                                    item.ParamKey = variable.Key;
+                                    other.ParamKey = variable.Key;
                                 }
                             }
                         }
@@ -543,6 +545,75 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
 
         public void SchedulePlay(Script script, Business business, int repeat, int interval, string[] langs)
         {
+        }
+
+        public void PressedStopButton()
+        {
+        }
+
+        public void GetScript(string scriptKey, Action<Script, Business> callback)
+        {
+        }
+
+        public void GetVariables(Script script, string variableKey, Business business, Action<List<Dictionary<string, string>>, string> callback)
+        {
+        }
+
+        public void SelectVariable(Script script, string variableKey, string paramKey, Business business, Action<Script, Business> changedCallback)
+        {
+        }
+
+        public void ModifyTime(Script script, string variableKey, DateTime dtValue, Business business, Action<Script, Business> changedCallback)
+        {
+        }
+
+        public void GetPlayManagerLangSetting(Action<Dictionary<string, string>> callback)
+        {
+        }
+
+        public bool IsSelectedOperationSchedule()
+        {
+            return ScheduleListUi != null && !string.IsNullOrEmpty(ScheduleListUi.ScheduleTitle);
+        }
+
+        public void ShowImportProgressFromTouchUi()
+        {
+            Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                _importingprogressUserControl.ImportStatusMessage.Text = "インポート中";
+                _host.ShowRegisterd(this, "Overlay", _importingprogressUserControl);
+            }));
+        }
+
+        // 放送状態はプレイマネージャーのもの（このプラグインはホスト経由で参照する）
+        public int[] GetNowPlayingLineIndexes()
+        {
+            return new int[0];
+        }
+
+        public bool IsNowPlaying(int lineIndex)
+        {
+            return false;
+        }
+
+        public int[] GetStopPlayingLineIndexes()
+        {
+            return new int[0];
+        }
+
+        public ScriptPlayInfo[] GetCurrent(int lineIndex)
+        {
+            return null;
+        }
+
+        public ScriptPlayInfo[] GetNowPlaying(int lineIndex)
+        {
+            return null;
+        }
+
+        public bool FromPlayWithRemote()
+        {
+            return false;
         }
 
         public void GetOperationTime(DateTime? time, ArrayList list)

@@ -10,21 +10,17 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using IXTERIX;
-using IXTERIX.BackYard.Bootstrap;
 using IXTERIX.Broadcasting;
-using IXTERIX.Compilation;
 using IXTERIX.Events;
 using IXTERIX.Extensions;
 using IXTERIX.Logs;
 using IXTERIX.Net;
 using IXTERIX.Net.Tcp.Events;
-using IXTERIX.Persistence;
 using IXTERIX.Plugin;
 using IXTERIX.Scheduling;
 using IXTERIX.Scripting;
 using IXTERIX.Timers;
-using IXTERIX.Utility;
-using IXTERIX.Windows.General;
+using Plugin.SchedulePlay.AimDefault.Touch.DataViews;
 
 namespace Plugin.SchedulePlay.AimDefault.Touch
 {
@@ -42,7 +38,7 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
         ScheduleInfoView _changeScheduleEventData;
         
         AssembleScheduleFile _scheduleData;
-        DateTime _today = Clock.Now;
+        DateTime _today = DateTime.Now;
         Dictionary<string, string> _langlist;
         bool _initialized = false;
         bool _isNowPlaying = false;
@@ -72,6 +68,22 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
         CancellationTokenSource _ctForCopySch;
         #endregion
 
+        List<Script> _scripts = new List<Script>();
+        Dictionary<string, ObservableCollection<ScheduleInfo>> _masterScheduleList = new Dictionary<string, ObservableCollection<ScheduleInfo>>();
+        Dictionary<string, List<Script>> _categoryGroupingScriptList;
+        string[] _buttontitles;
+        /// <summary>
+        /// 設定ファイルの設定名とその説明（設定ファイルにコメントとして書く）
+        /// </summary>
+        Dictionary<string, string> _settings;
+        string _nowOperationOffset;
+        ObservableCollection<ScheduleInfoView> _scheduleViewData;
+        ObservableCollection<ScheduleInfo> _schedules;
+        /// <summary>
+        /// 次回放送時刻の表示
+        /// </summary>
+        Label labelTime;
+
         #region IPluginCore のメンバ
 
         // このプラグイン上で発生した放送を他のプラグインで反映させるためのイベントを公開する
@@ -89,6 +101,112 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
             _host = host;
         }
 
+        public void Initialize()
+        {
+            _langlist = Settings.Languages.Value;
+            _settings = new Dictionary<string, string>
+            {
+                { "Languages", "言語コードと表示名" },
+                { "OperationScheduleName", "参照先のスケジュール名を設定する。" },
+                { "ScheduleOperation", "スケジュール運用（ON/OFF）" },
+                { "Offset", "日替わり時刻" },
+                { "TestOperation", "運用開始前テスト運用（ONで有効）" },
+                { "Repeats", "繰り返し回数の選択肢（カンマ区切り、-1は∞）" },
+                { "Intervals", "繰り返し間隔（秒）の選択肢（カンマ区切り）" }
+            };
+            ConfirmSetting();
+
+            // 日替わり時刻とマスタースケジュールの読込
+            _scheduleData = new AssembleScheduleFile(_langlist);
+            _masterScheduleList = ScheduleListLoader.Load(GetScheduleFilePath(null));
+
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                ScheduleListUi = new ScheduleList();
+                ScheduleListUi.SelectionChanged += ScheduleListUi_SelectionChanged;
+                ScheduleListUi.VisibleChanged += ScheduleListUi_IsVisibleChanged;
+                ScheduleListUi.ShowScheduleSelect += ScheduleListUi_ShowScheduleSelect;
+                ScheduleListUi.CreateNewEvent += ScheduleListUi_CreateNewEvent;
+                ScheduleListUi.CopyEvent += ScheduleListUi_CopyEvent;
+                ScheduleListUi.EditEvent += ScheduleListUi_EditEvent;
+                ScheduleListUi.CancelEditEvent += ScheduleListUi_CancelEditEvent;
+                ScheduleListUi.ScheduleStop = ScheduleStop;
+                ScheduleListUi.SettingList.ItemsSource = new List<SettingItemView>
+                {
+                    new SettingItemView("マスタースケジュール編集", SelectMasterSchedule),
+                    new SettingItemView("スケジュールインポート", ImportSelection),
+                    new SettingItemView("スケジュール名称変更", ScheduleNameEdit),
+                    new SettingItemView("日替わり時刻変更", ScheduleOffsetEdit)
+                };
+                ScheduleListUi.ScheduleMenuPopupButton.Click += (sender, e) => ScheduleListUi.ScheduleMenuPopup.IsOpen = true;
+                ScheduleListUi.Initialize(new ObservableCollection<ScheduleInfo>(), SetScheduleData);
+
+                MasterScheduleEventListUi = new MasterScheduleEventList();
+                MasterScheduleEventListUi.CreateNewEvent += MasterScheduleEventListUi_CreateNewEvent;
+                MasterScheduleEventListUi.CopyEvent += MasterScheduleEventListUi_CopyEvent;
+                MasterScheduleEventListUi.EditEvent += MasterScheduleEventListUi_EditEvent;
+                MasterScheduleEventListUi.ConfirmDelete += MasterScheduleEventListUi_ConfirmDelete;
+                MasterScheduleEventListUi.Closed += MasterScheduleEventListUi_Closed;
+                MasterScheduleEventListUi.HideMasterUi += MasterScheduleListUi_HideMasterUi;
+
+                var names = _masterScheduleList.Keys.ToList();
+                _scheduleSelectUserControl = new ScheduleSelectUserControl(names, "スケジュール選択", "運用するスケジュールを選択してください");
+                _scheduleSelectUserControl._callback = ScheduleSelectUserControl_ScheduleSelected;
+                PlayStatusChaged += _scheduleSelectUserControl.PlayStatusChanged;
+                _masterScheduleSelectUserControl = new ScheduleSelectUserControl(names, "マスタースケジュール編集", "編集するスケジュールを選択してください");
+                _masterScheduleSelectUserControl._callback = CreateMasterEventListUi;
+
+                _scheduleEventEditUserControl = new ScheduleEventEditUserControl(_host, () => _categoryGroupingScriptList, _langlist);
+                _scheduleEventEditUserControl.EditSaved += ScheduleEventEditUserControl_EditSaved;
+                _scheduleEventEditUserControl.Closed += ScheduleEventEditUserControl_Closed;
+                _masterScheduleEventEditUserControl = new MasterScheduleEventEditUserControl(_host, () => _categoryGroupingScriptList, _langlist);
+                _masterScheduleEventEditUserControl.EditSaved += MasterScheduleEventEditUserControl_EditSaved;
+                _masterScheduleEventEditUserControl.Closed += MasterScheduleEventEditUserControl_Closed;
+                _editConfirmUserControl = new EditConfirmUserControl(null, null);
+                _editConfirmUserControl.ConfirmClosed += EditConfirmUserControl_ConfirmClosed;
+                _scheduleEventCancelUserControl = new ScheduleEventCancelUserControl(null);
+                _scheduleEventCancelUserControl.ScheduleCancelClose += ScheduleEventCancelUserControl_ScheduleCancelClose;
+                _manualPlayUserControl = new ManualPlayUserControl();
+                _manualPlayUserControl.ManualCanPlay = ManualCanPlay;
+                _manualPlayUserControl.ManualPlay += ManualPlay;
+                _masterEventDeleteConfirmUserControl = new MasterEventDeleteConfirmUserControl();
+                _importConfirmUserControl = new ImportConfirmUserControl(Import);
+                _importingprogressUserControl = new ImportProgressUserControl(_host.ImportFinishedClose);
+                labelTime = new Label();
+                if (_mainClockPanel != null)
+                    _mainClockPanel.Children.Add(labelTime);
+
+                _host.RegisterMain(this, ScheduleListUi, "スケジュール", Icon, 51);
+                foreach (FrameworkElement block in new FrameworkElement[] { MasterScheduleEventListUi, _scheduleEventEditUserControl, _masterScheduleEventEditUserControl, _scheduleEventCancelUserControl })
+                {
+                    block.Visibility = Visibility.Hidden;
+                    _host.Register(this, "Main", block);
+                }
+                foreach (FrameworkElement block in new FrameworkElement[] { _editConfirmUserControl, _scheduleSelectUserControl, _masterScheduleSelectUserControl, _masterEventDeleteConfirmUserControl, _importConfirmUserControl, _importingprogressUserControl })
+                {
+                    block.Visibility = Visibility.Hidden;
+                    _host.Register(this, "Overlay", block);
+                }
+                _host.Register(this, "SecondBar", _manualPlayUserControl);
+                _host.ShowRegisterd(this, "SecondBar", _manualPlayUserControl);
+            });
+            _host.NowPlayingChanged += Host_NowPlayingChanged;
+
+            FetchScripts();
+            _host.ScriptSource.ScriptChanged += (sender, e) => FetchScripts();
+
+            // 前回の運用状態と運用スケジュールを引き継ぐ
+            bool scheduleOn = Settings.ScheduleOperation.Value == "ON";
+            Application.Current.Dispatcher.Invoke(() => ChangeScheduleON(scheduleOn));
+            _host.ChangeScheduleOperation(scheduleOn);
+            string operationScheduleName = Settings.OperationScheduleName.Value ?? string.Empty;
+            if (_masterScheduleList.ContainsKey(operationScheduleName))
+            {
+                ScheduleSelectUserControl_ScheduleSelected(this, operationScheduleName);
+            }
+            _initialized = true;
+        }
+
         public void Release(IPlayManagerClientHost playManagerClientHostProxy)
         {
             _playManagerHost = playManagerClientHostProxy;
@@ -97,6 +215,8 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
         public void GetClockPanel(StackPanel panel)
         {
             _mainClockPanel = panel;
+            if (_mainClockPanel != null && labelTime != null && labelTime.Parent == null)
+                _mainClockPanel.Children.Add(labelTime);
             // In test operation the clock panel is stacked vertically and its first grid is shown.
             if (_mainClockPanel != null && Settings.TestOperation.Value == "ON")
             {
@@ -397,6 +517,10 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
             {
            		ScheduleListUi.TimeManager(_operationTime);
             	MasterScheduleEventListUi.TimeManager(_operationTime);
+            	// 運用時刻で放送開始（開始時刻のイベントをホストのSchedulePlayへ）と日替わりを確認する
+            	ScheduleListUi.Schedule_timer(_host.SchedulePlay);
+            	if (_baseOperatingSchedule != null)
+            	    Application.Current.Dispatcher.Invoke(ClearSchedule);
             	// The label is updated asynchronously so the tick thread is not blocked by the UI.
             	Application.Current.Dispatcher.BeginInvoke(new System.Threading.ThreadStart(delegate { labelTime.Content = ScheduleListUi.ShowNextEventTime; }));                
             }
@@ -571,7 +695,7 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
                         repeatList[1] = 0; //bug fix:2013/08/27
                     }
 
-                    string tempStartTime = calcStartTime.ToLongTimeString();
+                    string tempStartTime = calcStartTime.ToString("HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
                     var scheinfo = new ScheduleInfo(tempOffset, tempStartTime,
                         tempScript, tempLang, tempScript.Key, tempBiz, false,
                         repeatList[0], repeatList[1], tempOperateBiz);
