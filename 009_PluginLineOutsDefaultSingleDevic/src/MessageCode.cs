@@ -1,8 +1,6 @@
 using IXTERIX.Events;
 using IXTERIX.Net.Tcp.Events;
-using IXTERIX.Player;
 using IXTERIX.Plugin;
-using IXTERIX.Plugin.Visualization;
 
 namespace Plugin.LineOuts.DefaultSingleDevice
 {

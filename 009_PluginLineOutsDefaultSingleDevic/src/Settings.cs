@@ -1,5 +1,3 @@
-using IXTERIX.Attribute;
-using IXTERIX.Device;
 using IXTERIX.Exceptions;
 using IXTERIX.Logs;
 using IXTERIX.Settings;
@@ -11,7 +9,6 @@ using System.Windows;
 using System.Xml.Linq;
 using System.Reflection;
 using System.IO;
-using AIM.Broadcasting.Adapters;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using NAudio.Dsp;

@@ -1,16 +1,6 @@
-using AIM.Core.Interface;
-using AIM.Presentation;
-using AIM.Presentation.Extensions;
-using AIM.Presentation.Dialogs;
 
 using IXTERIX.Common;
-using IXTERIX.Device;
 using IXTERIX.Events;
-using IXTERIX.Presentation;
-using IXTERIX.Presentation.Interface;
-using IXTERIX.Settings.Interface;
-using IXTERIX.Wpf.Util;
-using IXTERIX.Extensions.WpfUI;
 using IXTERIX.Settings;
 
 namespace Plugin.LineOuts.DefaultSingleDevice

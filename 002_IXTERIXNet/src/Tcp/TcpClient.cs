@@ -250,6 +250,7 @@ namespace IXTERIX.Net.Tcp
 				{
 					zip.CompressionLevel = compressionLevel;
 					zip.AlternateEncoding = ZIP_FILENAME_ENCODING;
+					zip.AlternateEncodingUsage = ZipOption.AsNecessary;
 					zip.AddDirectory(folder);
 
 					using (var mswk = new MemoryStream())

@@ -268,7 +268,7 @@ namespace IXTERIX.Net.Tcp
             {
                 foreach (TcpClient cli in _acceptedClients)
                 {
-                    cli.SendBinary(target, message, data);
+                    cli.SendBinary(target, message, data, compress);
                 }
             }
         }

@@ -59,8 +59,9 @@ namespace IXTERIX.Xml {
 
             // Moves from the wrapper element to its first child. An empty wrapper means there are
             // no entries.
+            bool isEmpty = reader.IsEmptyElement;
             reader.Read();
-            if(reader.IsEmptyElement) {
+            if(isEmpty) {
                 return;
             }
 
@@ -110,8 +111,7 @@ namespace IXTERIX.Xml {
         }
 
         /// <summary>
-        /// Returns null on any failure instead of throwing, including invalid XML or fewer than two
-        /// elements.
+        /// Returns null on any failure instead of throwing, including invalid XML.
         /// </summary>
         public static Dictionary<TKey, TValue> FromXml(string serializedXml) {
             try {

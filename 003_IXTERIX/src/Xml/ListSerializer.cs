@@ -48,8 +48,9 @@ namespace IXTERIX.Xml {
             XmlSerializer serializer = new XmlSerializer(typeof(T));
 
             // Moves to the first child element; an empty wrapper yields an empty list.
+            bool isEmpty = reader.IsEmptyElement;
             reader.Read();
-            if(reader.IsEmptyElement) {
+            if(isEmpty) {
                 return;
             }
 

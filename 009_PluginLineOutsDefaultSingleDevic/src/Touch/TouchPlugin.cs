@@ -10,7 +10,7 @@ namespace Plugin.LineOuts.DefaultSingleDevice.Touch
     /// Touch-side plugin: pushes the volume set in its settings page to the remote player as a
     /// float fraction and mirrors volume reports back into that page.
     /// </summary>
-    public class TouchPlugin : PluginBase, ITouchPlugin
+    public class TouchPlugin : PluginBase, ITouchPlugin, IXTERIX.Net.IRemotingClient
     {
         /// <summary>
         /// Replies arriving before this time are dropped so a late report does not move the control

@@ -156,6 +156,25 @@ namespace IXTERIX.Settings.Base
 
 
 		// --------
+		private const string ColorTypeName = "System.Windows.Media.Color";
+
+		/// <summary>
+		/// Color settings are read here, apart from GetValue and GetValueOrDefault, so the WPF Color
+		/// type is loaded only when a Color is read (a runtime without WPF can still read the others).
+		/// A value that does not parse gives fallback, or Transparent when fallback is null.
+		/// </summary>
+		private static object ReadColor(string innerXml, object fallback)
+		{
+			try
+			{
+				return Wpf.ColorConverter.ConvertFromString(innerXml);
+			}
+			catch
+			{
+				return fallback ?? Colors.Transparent;
+			}
+		}
+
 		/// <summary>
 		/// valuesの値を設定として返す
 		/// </summary>
@@ -175,16 +194,9 @@ namespace IXTERIX.Settings.Base
 			{
 				return (T)(object)innerXml;
 			}
-			else if (type == typeof(Color))
+			else if (type.FullName == ColorTypeName)
 			{
-				try
-				{
-					ret = (T)(object)Wpf.ColorConverter.ConvertFromString(innerXml);
-				}
-				catch
-				{
-					ret = (T)(object)Colors.Transparent;
-				}
+				ret = ReadColor(innerXml, null);
 			}
 			else if (type.IsValueType)
 			{
@@ -229,16 +241,9 @@ namespace IXTERIX.Settings.Base
 				if (!string.IsNullOrEmpty(innerXml)) return (T)(object)innerXml;
 				return @default;
 			}
-			else if (type == typeof(Color))
+			else if (type.FullName == ColorTypeName)
 			{
-				try
-				{
-					ret = (T)(object)Wpf.ColorConverter.ConvertFromString(innerXml);
-				}
-				catch
-				{
-					ret = (T)(object)@default;
-				}
+				ret = ReadColor(innerXml, @default);
 			}
 			else if (type.IsValueType)
 			{
@@ -289,7 +294,7 @@ namespace IXTERIX.Settings.Base
 				SetInnerXml(name, (string)value);
 				return;
 			}
-			else if (type.IsValueType)
+			else if (type.IsValueType && Nullable.GetUnderlyingType(type) == null)
 			{
 				if (type == typeof(DateTime))
 				{
