@@ -3,7 +3,7 @@ using IXTERIX.Scripting;
 
 namespace Plugin.PlayManager.Default.Touch.DataViews
 {
-    internal class PromptItemView : INotifyPropertyChanged
+    public class PromptItemView : INotifyPropertyChanged
     {
         private string _text;
         public event PropertyChangedEventHandler PropertyChanged;
