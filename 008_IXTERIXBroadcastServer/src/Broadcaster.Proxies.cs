@@ -12,8 +12,8 @@ namespace IXTERIX.BroadcastServer
     {
       //プラグイン全般
       _host = new BroadcastPluginHostProxy(this.GetXamlParts, this.RegisterUi, this.SendInterPluginMessage);
-      //アウトプット(音声の要求と取得を受け持つものはないので、音声合成だけをつなぐ)
-      _outputHostProxy = new OutputHostProxy(null, null, this.SpeakText);
+      //アウトプット(音声の要求と取得はサウンドキャッシュ、音声合成は放送本体)
+      _outputHostProxy = new OutputHostProxy(_soundCache.RequestSound, _soundCache.GetSound, this.SpeakText);
       //プレイマネージャ
       _playManagerServerHostProxy = new PlayManagerServerHostProxy(
         this.BusinessResolvers_ApplyCondition,

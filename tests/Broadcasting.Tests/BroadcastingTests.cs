@@ -157,6 +157,29 @@ namespace Broadcasting.Tests
         }
 
         [Fact]
+        public void SoundCache_gives_sounds_by_prompt_key_in_the_requested_format()
+        {
+            var folder = Path.Combine(_dir, "Sound");
+            Directory.CreateDirectory(Path.Combine(folder, "sys", "l", "ja"));
+            using (var w = new NAudio.Wave.WaveFileWriter(Path.Combine(folder, "sys", "l", "ja", "gate.wav"), new NAudio.Wave.WaveFormat(8000, 16, 1)))
+            {
+                w.Write(new byte[1600], 0, 1600); // 0.1 s
+            }
+            File.WriteAllText(Path.Combine(folder, "note.txt"), "x");
+            var cache = new IXTERIX.Broadcasting.SoundCache.SoundCacheServer { SoundFolders = new[] { folder, Path.Combine(_dir, "none") }, SoundFileExtentions = IXTERIX.Common.Constz.SoundFileExtentions };
+
+            Assert.True(cache.RequestSound("sys.l.ja.gate", 16000, 2));
+            using (var r = new NAudio.Wave.WaveFileReader(new MemoryStream(cache.GetSound("sys.l.ja.gate", 16000, 2))))
+            {
+                Assert.Equal(new NAudio.Wave.WaveFormat(16000, 16, 2), r.WaveFormat);
+                Assert.InRange(r.TotalTime.TotalMilliseconds, 90, 110);
+            }
+            Assert.False(cache.RequestSound("note", 16000, 2));
+            Assert.Null(cache.GetSound("sys.l.ja.none", 16000, 2));
+            Assert.Single(cache.GetFiles());
+        }
+
+        [Fact]
         public void PluginInfo_finds_and_creates_plugin_in_sub_folder()
         {
             var sub = Path.Combine(_dir, "Plugins", "Fake");
