@@ -86,6 +86,8 @@ namespace IXTERIX.BroadcastServer
             }).ToArray();
 
             var values = EnumVariableParams(host, hints);
+            // 値を列挙する案件リゾルバが無ければnull(ApplyVariablesはnullなら変数を当てはめない)
+            if (values == null) return null;
 
             Dictionary<string, List<KeyValuePair<string, string>>> keyMap = new Dictionary<string, List<KeyValuePair<string, string>>>();
 

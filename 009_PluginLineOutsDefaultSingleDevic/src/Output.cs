@@ -347,7 +347,12 @@ namespace Plugin.LineOuts.DefaultSingleDevice
 			}
 			if (_cancelNow) result = ScriptPlayResult.Canceled;
 			spi.PlayCount++;
-			spi.AddHistory(new PlayResult(result) { Start = start, End = DateTime.Now, Languages = languages.ToArray() });
+			// キューが積んだ履歴(Enqueued)をこの再生の結果にします(履歴の記録は先頭の履歴に開始時刻があるものだけを書きます)。
+			var played = spi.CurrentResult;
+			played.Result = result;
+			played.Start = start;
+			played.End = DateTime.Now;
+			played.Languages = languages.ToArray();
 		}
 
 		private void AddItems(List<ISampleProvider> parts, IEnumerable<TreeBase> items, string language, string talker, List<IDisposable> readers, ref bool missing)

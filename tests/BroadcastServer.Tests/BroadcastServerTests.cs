@@ -27,18 +27,20 @@ namespace BroadcastServer.Tests
     class FakeHost : IPlayManagerServerHost
     {
         public readonly List<int> Numbers = new List<int>();
+        /// <summary>As the server's own host while no business resolver plug-in is loaded: no values (null).</summary>
+        public bool NoParams;
         public event ScriptPlayEventHandler ScriptPlayEnd;
         public event ScriptPlayEventHandler ScriptPlayChange;
         public event LanguageQueryEventHandler LanguageSetBeforePlay;
 
         public Dictionary<string, List<KeyValuePair<string, string>>> EnumVariableParams(string[] hints)
         {
-            return hints.ToDictionary(h => h, h => new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("1", "いち"), new KeyValuePair<string, string>("2", "に") });
+            return NoParams ? null : hints.ToDictionary(h => h, h => new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("1", "いち"), new KeyValuePair<string, string>("2", "に") });
         }
 
         public void OutputSoundFiles(ScriptPlayInfo spi, Dictionary<string, string> parameters, Action<string, string, string, bool> cbkAction, Action<string, List<string>> cbkError)
         {
-            int n = spi.Business.Data["num"];
+            int n = spi.Business.Data.ContainsKey("num") ? spi.Business.Data["num"] : 0;
             Numbers.Add(n);
             var file = Path.Combine(parameters["folderpath"], "ja", "v" + n + ".mp3");
             cbkAction(file, "ja", spi.FixedScript.ToString(), true);
@@ -176,6 +178,17 @@ namespace BroadcastServer.Tests
                 Assert.Equal(new[] { "j1.ja//B", "e1.en//B" }, langs[0]);
                 Assert.Equal(new[] { "j2.ja//B", "e2.en//B" }, langs[1]);
             }
+        }
+
+        [Fact]
+        public void Converter_joins_and_renders_each_script_once_when_no_resolver_enumerates_values()
+        {
+            var converter = new Converter();
+            var host = new FakeHost { NoParams = true };
+            converter.SetScripts(new List<Script> { new Script(XElement.Parse("<script key='k1'><languageset lang='ja'><variable key='num' hint='numeric'>n</variable></languageset></script>")) });
+            converter.Release(host);
+            converter.Begin(Path.Combine(_dir, "MBS.db"), null);
+            Assert.Equal(new[] { 0 }, host.Numbers);
         }
 
         private static void Exec(SQLiteConnection con, string sql)

@@ -122,9 +122,10 @@ namespace Plugins.LineOutTts.Tests
             Assert.True(o.AddQueue(g2));
             Assert.Equal(new[] { 0.1, 0.6, 0.3, 0.5, 0.6, 0.4 }, Levels(Pull(o)));
             Assert.Equal(new[] { "start s1", "change s1", "change s2", "tts ja テスト", "end s1", "start s3", "change s3", "end s3" }, _events);
-            Assert.Equal(new[] { ScriptPlayResult.Enqueued, ScriptPlayResult.Complete }, g1[0].History.Select(h => h.Result).ToArray());
-            Assert.Equal(new[] { "ja" }, g1[0].CurrentResult.Languages);
-            Assert.True(g1[0].CurrentResult.Start <= g1[0].CurrentResult.End);
+            // the play fills the entry the queue made, so the first entry has the start the history writer (013) looks for
+            Assert.Equal(new[] { ScriptPlayResult.Complete }, g1[0].History.Select(h => h.Result).ToArray());
+            Assert.Equal(new[] { "ja" }, g1[0].History[0].Languages);
+            Assert.True(g1[0].History[0].Start <= g1[0].History[0].End);
             Assert.Equal(1, g1[1].PlayCount);
             Assert.Equal(ScriptPlayResult.PromptNotFound, g2[0].CurrentResult.Result);
         }

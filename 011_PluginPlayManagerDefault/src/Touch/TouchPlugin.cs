@@ -22,7 +22,7 @@ using Condition = IXTERIX.Scripting.Condition;
 
 namespace Plugin.PlayManager.Default.Touch
 {
-    public class TouchPlugin : PluginBase, ITouchPlugin, IPlayManagerClient, IRemotePlayAgent, ISubscriber<string>
+    public class TouchPlugin : PluginBase, ITouchPlugin, IRemotingClient, IPlayManagerClient, IRemotePlayAgent, ISubscriber<string>
     {
         private IRemotingClientHost _remoteHost = null;
 

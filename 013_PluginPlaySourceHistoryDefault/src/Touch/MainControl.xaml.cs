@@ -467,6 +467,8 @@ namespace Plugin.PlaySource.History.Default.Touch
         /// <param name="e">The <see cref="SelectionChangedEventArgs"/> instance containing the event data.</param>
         private void HistoryListbox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            // 選択があればプレイマネージャーを置く右側を開き、選択が外れたら閉じる
+            VisualStateManager.GoToElementState((FrameworkElement)this.Content, this.HistoryListbox.SelectedItem != null ? "OpenGrid" : "CloseGrid", true);
             if (e.AddedItems.Count > 0)
             {
                 HistorySelected?.Invoke(this, (e.AddedItems[0] as HistoryItemView).History);

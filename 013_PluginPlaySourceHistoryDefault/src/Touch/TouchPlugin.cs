@@ -35,6 +35,7 @@ namespace Plugin.PlaySource.History.Default.Touch
                     MainUi.RefreshRequest += MainUi_RefreshRequest;
                     MainUi.VisibleChanged += MainUi_IsVisibleChanged;
                     MainUi.HistorySelected += MainUi_HistorySelected;
+                    _host.RegisterMain(this, MainUi, "履歴", Icon, SortOrder);
                 }
             );
             _host.NowPlayingChanged += OnNowPlayingChanged;

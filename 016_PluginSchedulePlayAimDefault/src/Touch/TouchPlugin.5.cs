@@ -438,6 +438,8 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
             }
             _scripts = scripts;
             _buttontitles = scripts.Select(script => script.Key.Split('_')[1]).Distinct().ToArray();
+            // プレイマネージャーが自動放送アプリ（GETBUTTONTITLES）へ渡すカテゴリ
+            _host.SetScriptButtonKeys(_buttontitles);
             _categoryGroupingScriptList = new Dictionary<string, List<Script>>();
             CreateCategroyGroupingList(scripts.Select(script => new KeyValuePair<string, Script>(script.Key, script)).ToList());
         }

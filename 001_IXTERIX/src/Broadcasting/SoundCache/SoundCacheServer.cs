@@ -50,7 +50,8 @@ namespace IXTERIX.Broadcasting.SoundCache
         {
             lock (_lock)
             {
-                return Files.Values.ToArray();
+                // キーは相対パスの区切りを "." にしただけなので、パスの末尾のキーと拡張子の長さが相対パスです
+                return Files.Select(kvp => kvp.Value.Substring(kvp.Value.Length - kvp.Key.Length - Path.GetExtension(kvp.Value).Length)).ToArray();
             }
         }
 

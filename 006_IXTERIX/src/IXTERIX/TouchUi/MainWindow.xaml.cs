@@ -91,7 +91,7 @@ namespace IXTERIX.TouchUi
                 (business, searchinfo, dtValue, getVariables, funcConvert, changed) => this._businessResolvers.Any(r => r.ModifyTime(business, searchinfo, dtValue, getVariables, funcConvert, this.ConvertText, changed)),
                 this.GetAllVariables,
                 callback => this._businessResolvers.Any(r => r.GetColumns(callback)));
-            this._host = new TouchPluginHostProxy(() => XamlParts.Instance, () => this._scriptSource, this.Register, this.ShowRegisterd, this.RegisterMain, this.RegisterSetting, this.SendInterPluginMessage, this.ExitAppAsync, this.ApplyCondition, this.ConvertVariable, this.ScheduleModeIsEnabledChange, this.ScheduleImportSelect, this.GetAllVariables, null, this.ScheduleNameEdit, this.ScheduleOffsetEdit, null, null, null);
+            this._host = new TouchPluginHostProxy(() => XamlParts.Instance, () => this._scriptSource, this.Register, this.ShowRegisterd, this.RegisterMain, this.RegisterSetting, this.SendInterPluginMessage, this.ExitAppAsync, this.ApplyCondition, this.ConvertVariable, this.ScheduleModeIsEnabledChange, this.ScheduleImportSelect, this.GetAllVariables, this.Close, this.ScheduleNameEdit, this.ScheduleOffsetEdit, null, null, null);
 
             this._exitConfirmControl = new ExitConfirmControl() { Visibility = Visibility.Hidden };
             this._exitConfirmControl.CloseRequest += (sender, e) => this.Close();
@@ -359,6 +359,13 @@ namespace IXTERIX.TouchUi
         {
             return this.Dispatcher.Invoke(() =>
             {
+                // RegisterMain でタブにしたブロックはそのタブを開く（グリッドには置けない）
+                var tab = this.MainTabs.Items.OfType<TabItem>().FirstOrDefault(t => t.Content == block);
+                if (tab != null)
+                {
+                    this.MainTabs.SelectedItem = tab;
+                    return true;
+                }
                 if (!this.Register(plugin, gridKey, block))
                 {
                     return false;
