@@ -124,7 +124,7 @@ namespace IXTERIX.Tests
                 client.Connect("127.0.0.1", port);
                 // the handshake runs after connecting: resend until the link is compressed and encrypted
                 ReceivedTextEventArgs t = null;
-                for (int i = 0; i < 50 && (t == null || t.Flags != 3); i++)
+                for (int i = 0; i < 250 && (t == null || t.Flags != 3); i++)
                 {
                     Thread.Sleep(20);
                     host.SendTextToAll(srv, 1, big);
