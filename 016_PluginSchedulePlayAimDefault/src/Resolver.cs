@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 using IXTERIX.Broadcasting;
@@ -10,7 +11,7 @@ namespace Plugin.SchedulePlay.AimDefault
     /// Supplies condition checks and variable values for the "Schedule" and "Traffic" business
     /// data; any other business key is never handled here.
     /// </summary>
-    internal class Resolver : IBusinessResolver
+    internal class Resolver : IBusinessResolverWithoutUi
     {
         #region フィールド変数
 
@@ -36,6 +37,22 @@ namespace Plugin.SchedulePlay.AimDefault
         #endregion
 
         #region メソッド
+        /// <summary>
+        /// ヒントごとの可変部の値（キー, 変換したテキスト）の一覧。値の無いヒントは含まない
+        /// </summary>
+        public Dictionary<string, List<KeyValuePair<string, string>>> EnumVariableParams(string[] hints, Func<string, string, string> converter)
+        {
+            var ret = new Dictionary<string, List<KeyValuePair<string, string>>>();
+            foreach (var hint in hints.Where(h => !string.IsNullOrEmpty(h)).Distinct())
+            {
+                var values = VariableContainer.GetInstance().EnumVariableParams(hint, converter);
+                if (values != null)
+                {
+                    ret[hint] = values.ToList();
+                }
+            }
+            return ret;
+        }
         /// <summary>
         /// ホストを受け取る
         /// </summary>

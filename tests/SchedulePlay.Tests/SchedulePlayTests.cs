@@ -173,11 +173,15 @@ namespace SchedulePlay.Tests
             Assert.Equal("tokyo", vc.QueryDefaultVariable(traffic, new Dictionary<string, string> { { "hint", "dest" }, { "initvalue", "東京" } }, converter).Key);
             Assert.Equal("tokyo", vc.QueryDefaultVariable(traffic, new Dictionary<string, string> { { "hint", "dest" }, { "in", "group|area|east" } }, converter).Key);
 
-            // numeric and time choices
-            var twoDigits = vc.EnumVariableParams("numeric:2", converter).Select(kv => kv.Value).ToList();
-            Assert.Equal(100, twoDigits.Count);
-            Assert.Equal("07", twoDigits[7]);
-            Assert.Equal("01:01", vc.EnumVariableParams("time", converter).ElementAt(61).Value);
+            // numeric, time and variable choices, as the server-side resolver gives them to the converter
+            var registry = new List<IBusinessResolverWithoutUi>();
+            new Plugin.SchedulePlay.AimDefault.Broadcast.BroadcastPlugin().RegisterRequest(registry);
+            var choices = registry.Single().EnumVariableParams(new[] { "numeric:2", "time", "dest", "unknown" }, converter);
+            Assert.Equal(new[] { "numeric:2", "time", "dest" }, choices.Keys);
+            Assert.Equal(100, choices["numeric:2"].Count);
+            Assert.Equal("07", choices["numeric:2"][7].Value);
+            Assert.Equal("01:01", choices["time"][61].Value);
+            Assert.Equal("大阪", choices["dest"][1].Value);
 
             // selecting a value fills the script's blanks through the resolver
             var resolver = (IBusinessResolver)Activator.CreateInstance(typeof(VariableContainer).Assembly.GetType("Plugin.SchedulePlay.AimDefault.Resolver"), true);
