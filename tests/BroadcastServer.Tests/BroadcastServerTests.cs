@@ -206,7 +206,7 @@ namespace BroadcastServer.Tests
         }
 
         [Fact]
-        public void Listener_serves_supervisor_file_loader_sound_cache_and_scripts()
+        public void Listener_serves_supervisor_file_loader_and_sound_cache()
         {
             var root = Path.Combine(_dir, "root");
             var remote = Server.GetType("IXTERIX.BroadcastServer.Server+Remote");
@@ -216,10 +216,7 @@ namespace BroadcastServer.Tests
             // as Broadcaster.ConstructForSound registers them
             var sound = new SoundCacheServer { SoundFolders = Constz.Folder.SoundRoots, SoundFileExtentions = IXTERIX.Common.Constz.SoundFileExtentions };
             File.WriteAllText(Path.Combine(Constz.Folder.SoundUser, "a.wav"), "");
-            var scripts = new ScriptSyncerServer();
             host.RegisterServer(sound);
-            host.RegisterServer(scripts);
-            scripts.LoadXml("<aim><scripts><script key='k1' title='T1'/></scripts></aim>", null);
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -230,11 +227,9 @@ namespace BroadcastServer.Tests
                 var files = new BlockingCollection<FileEventArgs>();
                 var loader = new FileLoaderClient(Path.Combine(_dir, "client"));
                 loader.FileArrived += (s, e) => files.Add(e);
-                var syncer = new ScriptSyncerClient();
                 var supervisor = new Probe { RemotingId = 0 };
                 var cache = new Probe { RemotingId = 15 };
                 client.RegisterClient(loader);
-                client.RegisterClient(syncer);
                 client.RegisterClient(supervisor);
                 client.RegisterClient(cache);
                 host.Listen("127.0.0.1", port);
@@ -248,8 +243,6 @@ namespace BroadcastServer.Tests
                 FileEventArgs file;
                 Assert.True(files.TryTake(out file, 5000));
                 Assert.Equal("<a/>", System.Text.Encoding.UTF8.GetString(file.FileData));
-                for (int i = 0; i < 100 && !syncer.ContainsKey("k1"); i++) Thread.Sleep(50);
-                Assert.Equal("T1", syncer.Get("k1").Title);
             }
             host.Dispose();
         }

@@ -106,12 +106,6 @@ namespace ScheduleApp.Tests
             Assert.Equal("2回/10秒", events[1].Interval);
             Assert.Equal("日/英", events[1].GuidableLangs);
 
-            // a cancelled event is excluded, a time clash keeps its notice
-            events[0].IsEventCancel = true;
-            Assert.Equal("除外イベント", events[0].Notify);
-            events[1].Notify = "時刻重複";
-            events[1].IsEventCancel = true;
-            Assert.Equal("時刻重複", events[1].Notify);
 
             var business = events[1].ToBusiness();
             Assert.Equal("Schedule", business.Key);

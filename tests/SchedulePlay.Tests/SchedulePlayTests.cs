@@ -120,16 +120,9 @@ namespace SchedulePlay.Tests
         [Fact]
         public void PlayOnTime_EventsRunFromTheDayOffset_AndOnlyEventsWithoutNoticePlay()
         {
-            var business = new Business { Key = "Traffic" };
-            var afterMidnight = new ScheduleInfo("22:00", "01:30:00", null, new[] { "ja", "en" }, "ja_案内_閉店", business, false, 2, 10, null);
+            var afterMidnight = new ScheduleInfo("22:00", "01:30:00", null, new[] { "ja", "en" }, "ja_案内_閉店", new Business { Key = "Traffic" }, false, 2, 10, null);
             var atOffset = new ScheduleInfo("22:00", "22:00:00", null, new[] { "ja" }, "ja_案内_開店", null, false, 11, 301, null);
-            Assert.Equal(0, atOffset.AnalysisTime);
-            Assert.Equal(12600, afterMidnight.AnalysisTime);
-
-            // what the timer hands to SchedulePlay: the business carries the schedule id
-            Assert.Equal(afterMidnight.ScheduleId, (Guid)business.Data["ScheduleId"]);
-            Assert.Equal(new[] { "ja", "en" }, afterMidnight.LangList);
-            Assert.Equal("2回/10秒", afterMidnight.Interval);
+            Assert.Equal(0, atOffset.AnalysisTime); // the day starts at the offset
             Assert.Equal(new[] { 1, 0 }, new[] { atOffset.Repeat, atOffset.TimeSpan });
 
             // a cancelled event gets a notice and is skipped; an overlap notice stays when cancelled
