@@ -407,11 +407,14 @@ namespace IXTERIX.BroadcastServer
             }
           }
           //画面を登録する
-          var plv = new PluginView(plugin.AssemblyInfo)
+          if (_mainMenuItems != null)
           {
-            Image = IXTERIX.Broadcasting.Library.XamlParts.CreateInstanceByXaml(plugin.Icon)
-          };
-          if (_mainMenuItems != null) _mainMenuItems.Add(new IXTERIX.BroadcastServer.DataViews.MenuItemView(plugin.AssemblyInfo.Title, ContentType.Plugin, true, plv));
+            var plv = new PluginView(plugin.AssemblyInfo)
+            {
+              Image = IXTERIX.Broadcasting.Library.XamlParts.CreateInstanceByXaml(plugin.Icon)
+            };
+            if (_mainMenuItems != null) _mainMenuItems.Add(new IXTERIX.BroadcastServer.DataViews.MenuItemView(plugin.AssemblyInfo.Title, ContentType.Plugin, true, plv));
+          }
           //初期化
           try
           {
