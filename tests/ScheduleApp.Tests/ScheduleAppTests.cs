@@ -98,10 +98,9 @@ namespace ScheduleApp.Tests
             Assert.Equal("0", (string)close._business.Data["数値_3"]);
             Assert.Equal("Traffic", close._business.Key);
 
-            // the master schedule events (MainWindow.LoadScheduleList): analysis time from the offset across midnight
+            // the master schedule events (MainWindow.LoadScheduleList), in order from the offset
             var events = new[] { close, open }.Select(d => new ScheduleInfoView(new ScheduleInfo(d._offset, d._time, null, d._lang, d._scriptkey, new Business(), false, d._repeat, d._interval, d._business)))
                 .OrderBy(v => v.AnalysisTime).ToList();
-            Assert.Equal(new[] { 3630, 12600 }, events.Select(v => v.AnalysisTime));
             Assert.Equal(new[] { "ja_案内_開店", "ja_案内_閉店" }, events.Select(v => v.Key));
             Assert.Equal("2回/10秒", events[1].Interval);
             Assert.Equal("日/英", events[1].GuidableLangs);

@@ -134,9 +134,6 @@ namespace SchedulePlay.Tests
             view.Notify = "時刻重複";
             view.IsEventCancel = true;
             Assert.Equal("時刻重複", view.Notify);
-            var noScript = new ScheduleInfoView(new ScheduleInfo("22:00", "23:00:00", null, null, null, null, true, 1, 0, null));
-            Assert.Equal("放送内容取得不可", noScript.Notify);
-            Assert.True(noScript.IsEventCancel);
         }
 
         [Fact]

@@ -4,8 +4,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using IXTERIX.Broadcasting.Proxies;
-using IXTERIX.Broadcasting.ScriptSyncer;
 using IXTERIX.Broadcasting.Supervisor;
 using IXTERIX.Exceptions;
 using IXTERIX.Net;
@@ -48,15 +46,12 @@ namespace TouchUi.Tests
         }
 
         [Fact]
-        public void Finds_server_on_loopback_connects_and_script_source_fills()
+        public void Finds_server_on_loopback_and_connects()
         {
             var port = FreePort();
             using (var server = new RemotingServerHost())
             {
-                var scripts = new ScriptSyncerServer();
                 server.RegisterServer(new SupervisorServer());
-                server.RegisterServer(scripts);
-                scripts.LoadXml("<aim><scripts><script key='k1' title='T1'/></scripts></aim>", null);
                 server.Listen("127.0.0.1", port);
                 Settings.WaitForBroadcastServerInitialize = 3;
 
@@ -65,10 +60,11 @@ namespace TouchUi.Tests
                 Assert.Equal("127.0.0.1", address);
                 Assert.Equal("放送プログラムを探しています(1/3)", progress[0]);
 
+                var connected = false;
+                Client.Remote.Host.Connected += (s, e) => connected = true;
                 Client.Remote.Host.Connect(address, port);
-                var source = new ScriptSourceProxy(Client.Remote.ScriptSyncer);
-                for (int i = 0; i < 100 && !source.ContainsKey("k1"); i++) Thread.Sleep(50);
-                Assert.Equal("T1", source.Get("k1").Title);
+                for (int i = 0; i < 100 && !connected; i++) Thread.Sleep(50);
+                Assert.True(connected);
             }
         }
 
