@@ -16,17 +16,33 @@ namespace Plugin.SchedulePlay.AimDefault
         public static string scfName = "schedule.xml";
 
         /// <summary>
-        /// Paths are fixed when the class first loads.
+        /// PluginRoot and DataShared are fixed when the class first loads; ProgramData and Schedule
+        /// follow the data root the host sets (/datapath), as the schedule app's do.
         /// </summary>
         internal class Folder : IXTERIX.Common.Constz.Folder
         {
             public static string PluginRoot = System.IO.Path.GetDirectoryName(SharedFunction.GetDllPath(System.Reflection.Assembly.GetExecutingAssembly()));
             public static string DataShared = Path.Combine(PluginRoot, "DataShared");
             /// <summary>
-            /// Machine-wide data, e.g. C:\ProgramData\MELDARIA\AIM\Schedule on a default install.
+            /// The data root, e.g. C:\ProgramData\MELDARIA\AIM on a default install.
             /// </summary>
-            public static string ProgramData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"MELDARIA\AIM");
-            public static string Schedule = Path.Combine(ProgramData, @"Schedule");
+            public static string ProgramData;
+            public static string Schedule;
+
+            static Folder()
+            {
+                AddCallbackOnInitProgramDataRoot(OnInitProgramDataRoot);
+            }
+
+            /// <summary>
+            /// Creates the Schedule folder, so a new data root starts with an empty schedule list.
+            /// </summary>
+            private static void OnInitProgramDataRoot(string folder)
+            {
+                ProgramData = folder;
+                Schedule = Path.Combine(ProgramData, @"Schedule");
+                IXTERIX.Common.SharedFunction.CreateFolderCaseNotExists(Schedule);
+            }
         }
     }
 }

@@ -193,5 +193,26 @@ namespace SchedulePlay.Tests
             Assert.Equal(new DateTime(1, 1, 1, 9, 5, 0), host.Values.OfType<DateTime>().Single());
             Assert.Equal("15", numberBlank.Text);
         }
+
+        [Fact]
+        public void ScheduleFolder_FollowsTheDataRoot_AndAFreshRootLoadsAnEmptyList()
+        {
+            // the touch UI sets its data root (/datapath) before it loads the plug-in; no Schedule folder stands there yet
+            string root = Path.Combine(Path.GetTempPath(), "scheduleroot-" + Guid.NewGuid().ToString("N"));
+            IXTERIX.Common.Constz.Folder.OverrideProgramDataRoot(root);
+            try
+            {
+                var folder = (string)typeof(AssembleScheduleFile).Assembly.GetType("Plugin.SchedulePlay.AimDefault.Constz+Folder").GetField("Schedule").GetValue(null);
+                Assert.Equal(Path.Combine(root, "Schedule"), folder);
+                // as TouchPlugin.Initialize: GetScheduleFilePath lists the folder, then the master list and the day offsets load
+                Assert.Empty(Directory.GetFiles(folder, "schedule.xml"));
+                Assert.Empty(ScheduleListLoader.Load(Path.Combine(folder, "primary", "schedule.xml")));
+                Assert.Empty(ScheduleListLoader.LoadScheduleData(Langs)._scheduleOriginalData);
+            }
+            finally
+            {
+                Directory.Delete(root, true);
+            }
+        }
     }
 }

@@ -16,6 +16,8 @@ namespace IXTERIX.Wpf.Controls
         {
             // デフォルトスタイルキーを変更
             DefaultStyleKeyProperty.OverrideMetadata(typeof(SimpleSlider), new FrameworkPropertyMetadata(typeof(SimpleSlider)));
+            // 最大値を 100 に（Slider の既定は 10。音量などの 0～100 が上限まで届くように）
+            MaximumProperty.OverrideMetadata(typeof(SimpleSlider), new FrameworkPropertyMetadata(100d));
         }
     }
 }

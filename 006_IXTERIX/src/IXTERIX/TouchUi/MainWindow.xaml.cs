@@ -43,6 +43,8 @@ namespace IXTERIX.TouchUi
         /// </summary>
         private const int TouchUiActiveCommand = 111;
         private const int ManualOffCommand = 113;
+        /// <summary>スケジュールアプリの「こんにちは」（同 HELLOTOUCHUI）</summary>
+        private const int HelloTouchUiCommand = 118;
         /// <summary>ライセンスの残り日数をスケジュールアプリへ送るコマンド（同 TOUCHILICENSE）</summary>
         private const int LicenseCommand = 121;
 
@@ -109,6 +111,7 @@ namespace IXTERIX.TouchUi
             this._serviceHost.AddServiceEndpoint(typeof(IWcfService), new NetTcpBinding(), "net.tcp://localhost:8099/TouchUi");
 
             this.ButtonExit.Click += (sender, e) => this.ExitAppAsync();
+            this.ButtonStop.Click += this.ButtonStop_Click;
             this.ButtonVersion.Click += this.ButtonVersion_Click;
             Client.Remote.Host.Connected += this.Host_Connected;
             Client.Remote.Host.Disconnected += this.Host_Disconnected;
@@ -331,6 +334,11 @@ namespace IXTERIX.TouchUi
                 return;
             }
             this._remotePlayAgent.RemoteExec(e.Command, e.Value, e.Message, e.Param);
+            // 起動時に送った残り日数はリンク前で届かないので、スケジュールアプリの「こんにちは」に起動時と同じ確認で送り直す
+            if (e.Command == HelloTouchUiCommand)
+            {
+                this._remotePlayAgent.RemoteExec(LicenseCommand, AuthLicense.GetAuthLicense().CheckLicenseExpiration(this, DateTime.Now, true), null, null);
+            }
         }
         #endregion
 
@@ -416,6 +424,11 @@ namespace IXTERIX.TouchUi
                 item.Action();
             }
             this.SettingContent.Content = item.Block;
+            // ページ自身の「隠す」ボタンで隠れていても、選び直したら表示する
+            if (item.Block != null)
+            {
+                item.Block.Visibility = Visibility.Visible;
+            }
         }
 
         /// <summary>
@@ -538,6 +551,21 @@ namespace IXTERIX.TouchUi
         private void Host_Disconnected(object sender, EventArgs e)
         {
             this.Dispatcher.BeginInvoke(new Action(() => this.ShowRegisterd(null, "Overlay", this._offlineControl)));
+        }
+
+        /// <summary>
+        /// 放送中のラインを登録したプレイマネージャーで止める（スケジュールアプリからの放送なら 011 が withRemote を付ける）
+        /// </summary>
+        private void ButtonStop_Click(object sender, RoutedEventArgs e)
+        {
+            if (this._playManager == null)
+            {
+                return;
+            }
+            foreach (var line in this._playManager.GetNowPlayingLineIndexes())
+            {
+                this._playManager.StopPlaying(line, false);
+            }
         }
 
         private void ButtonVersion_Click(object sender, RoutedEventArgs e)
