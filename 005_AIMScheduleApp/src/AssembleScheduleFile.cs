@@ -201,9 +201,9 @@ namespace AIM.ScheduleApp
                                             foreach (XmlElement businessNode in businessNodes)
                                             {
                                                 var elemKey = businessNode.GetAttribute("key");
-                                                var elemValue = businessNode.InnerText;
+                                                dynamic elemValue = businessNode.InnerText;
                                                 // Time values are "H:M", e.g. "7:05" becomes
-                                                // 07:05:00 on 0001-01-01 rendered by ToString. A
+                                                // 07:05:00 on 0001-01-01, kept as a DateTime. A
                                                 // value without ':' or with non-numeric parts throws
                                                 // and aborts the group.
                                                 if (elemKey.IndexOf("時刻") >= 0)
@@ -212,7 +212,7 @@ namespace AIM.ScheduleApp
                                                     string[] timeValue = elemValue.Split(':');
                                                     var time = new DateTime(1, 1, 1, Int32.Parse(timeValue[0]),
                                                         Int32.Parse(timeValue[1]), 0);
-                                                    elemValue = time.ToString();
+                                                    elemValue = time;
                                                 }
                                                 if (elemKey.IndexOf("数値") >= 0)
                                                 {

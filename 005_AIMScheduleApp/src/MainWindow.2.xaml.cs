@@ -390,6 +390,7 @@ namespace AIM.ScheduleApp
 
                     ScheduleTitle = name;
                     Status = "マスタースケジュール編集中";
+                    MasterEditButtons.Visibility = Visibility.Visible;
                 }));
 
             });

@@ -321,12 +321,22 @@ namespace AIM.ScheduleApp
         }
 
         /// <summary>
-        /// タッチ操作プログラムへ戻る（このウィンドウを最小化する）
+        /// タッチ操作プログラムへ戻る（SWITCHAIM を送ってタッチ操作プログラムに手動放送の確認を出させ、このウィンドウを最小化する。
+        /// 答えは SWITCHAIM で返り、応答のコールバックが無いので CallbackActiveWindow が選ばれた方を前面にする）
         /// </summary>
         private void MoveTouchUi(object sender, RoutedEventArgs e)
         {
             _resumeSchesuleConfimUserControl.Visibility = Visibility.Hidden;
+            Request(RemotePlayCommand.TOUCHIACTIVE, null, new ArrayList());
             CallbackActiveWindow(false);
+        }
+
+        /// <summary>
+        /// 「停止」：このアプリから渡して放送中のスクリプトをタッチ操作プログラムで止める
+        /// </summary>
+        private void Stop_Click(object sender, RoutedEventArgs e)
+        {
+            StopPlaying(true);
         }
 
         private bool PlayStatusCheck()
@@ -535,6 +545,7 @@ namespace AIM.ScheduleApp
         {
             UserControlGrid.Children.Clear();
             UserControlGrid.Visibility = Visibility.Hidden;
+            MasterEditButtons.Visibility = Visibility.Collapsed;
             _masterEditControl = null;
             _eventEditControl = null;
             ScheduleTitle = _operationgScheduleName;
@@ -600,6 +611,14 @@ namespace AIM.ScheduleApp
         private void MasterSchedule_Click(object sender, RoutedEventArgs e)
         {
             ShowMasterScheduleSelectUserControl();
+        }
+
+        /// <summary>
+        /// マスタースケジュール編集画面の「保存」「閉じる」：編集画面へ Save / Close のコマンドを送る
+        /// </summary>
+        private void MasterEditCommand_Click(object sender, RoutedEventArgs e)
+        {
+            ((RoutedCommand)((Button)sender).Tag).Execute(null, _masterEditControl);
         }
 
         /// <summary>

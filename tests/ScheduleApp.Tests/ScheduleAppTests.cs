@@ -96,6 +96,7 @@ namespace ScheduleApp.Tests
             Assert.Equal(new[] { "ja", "en" }, open._lang);  // none given: all languages
             Assert.Equal(new[] { 2, 10, 1, 0 }, new[] { close._repeat, close._interval, open._repeat, open._interval });
             Assert.Equal("0", (string)close._business.Data["数値_3"]);
+            Assert.Equal(new DateTime(1, 1, 1, 9, 5, 0), (object)close._business.Data["時刻"]); // a DateTime, which the master editor saves as "H:mm"
             Assert.Equal("Traffic", close._business.Key);
 
             // the master schedule events (MainWindow.LoadScheduleList), in order from the offset

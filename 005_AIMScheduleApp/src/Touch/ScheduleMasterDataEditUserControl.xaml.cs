@@ -235,13 +235,18 @@ namespace AIM.ScheduleApp.Touch
 								for (int k = 0; k < s.FixedBusiness.Data.Count; k++)
 								{
 									var value = s.FixedBusiness.Data.ElementAt(k).Value;
+									// A time (a DateTime) is written as "H:mm", which the loader splits at ':'.
+									if (value is DateTime)
+									{
+										value = value.ToString("H:mm", System.Globalization.CultureInfo.InvariantCulture);
+									}
 									var variable = new XElement("variable", value);
 									var v = s.FixedBusiness.Data.ElementAt(k).Key;
 
 									// Keys without a time or numeric marker get the schedule's
-									// language prefix; for lang "ja" a key "駅名" is written as
-									// "ja_駅名".
-									if (v.IndexOf("時刻") < 0 && v.IndexOf("time.") < 0 && v.IndexOf("numeric") < 0)
+									// language prefix once; for lang "ja" a key "駅名" is written as
+									// "ja_駅名", and a loaded "ja_駅名" stays as it is.
+									if (v.IndexOf("時刻") < 0 && v.IndexOf("time.") < 0 && v.IndexOf("numeric") < 0 && v.IndexOf("数値") < 0 && !v.StartsWith(lang + "_"))
 									{
 										v = lang + "_" + v;
 									}
@@ -264,6 +269,13 @@ namespace AIM.ScheduleApp.Touch
 											counter = v.Substring(length);
 										}
 										v = "数値" + counter;
+									}
+									else if (v.IndexOf("数値") >= 0)
+									{
+										// A loaded key carries its digit count: "数値_2" is written as
+										// key "数値" with digit "2".
+										variable.SetAttributeValue("digit", v.Substring(v.LastIndexOf('_') + 1));
+										v = v.Substring(0, v.LastIndexOf('_'));
 									}
 									variable.SetAttributeValue("key", v);
 
