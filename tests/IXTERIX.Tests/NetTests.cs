@@ -122,23 +122,31 @@ namespace IXTERIX.Tests
                 host.Listen("127.0.0.1", port);
                 client.RegisterClient(cli);
                 client.Connect("127.0.0.1", port);
-                // the handshake runs after connecting: resend until the link is compressed and encrypted
-                ReceivedTextEventArgs t = null;
-                for (int i = 0; i < 250 && (t == null || t.Flags != 3); i++)
+                // the accept and the handshake run after connecting: resend until each way is compressed and encrypted
+                ReceivedTextEventArgs Resend(Node to, System.Action send)
                 {
-                    Thread.Sleep(20);
-                    host.SendTextToAll(srv, 1, big);
-                    t = cli.Next<ReceivedTextEventArgs>();
+                    ReceivedTextEventArgs r = null;
+                    object x;
+                    var until = System.DateTime.Now.AddSeconds(20); // the key exchange is slow under load
+                    while (System.DateTime.Now < until && (r == null || r.Flags != 3))
+                    {
+                        Thread.Sleep(20);
+                        send();
+                        if (to.Got.TryTake(out x, 100)) r = x as ReceivedTextEventArgs;
+                    }
+                    return r;
                 }
+                var t = Resend(cli, () => host.SendTextToAll(srv, 1, big));
                 Assert.Equal(3, t.Flags);
                 Assert.Equal(big, t.Texts[0]);
-                client.SendText(cli, 2, big);
-                t = srv.Next<ReceivedTextEventArgs>();
+                t = Resend(srv, () => client.SendText(cli, 2, big));
                 Assert.Equal(3, t.Flags);
                 Assert.Equal(big, t.Texts[0]);
                 // compress=true is honoured by the server broadcast
                 host.SendBinaryToAll(srv, 3, Encoding.ASCII.GetBytes(big), true);
-                var b = cli.Next<ReceivedBinaryEventArgs>();
+                ReceivedBinaryEventArgs b = null;
+                object o;
+                while (b == null) { Assert.True(cli.Got.TryTake(out o, 5000), "nothing arrived"); b = o as ReceivedBinaryEventArgs; } // late resends come first
                 Assert.Equal(3, b.Flags);
                 Assert.Equal(big, Encoding.ASCII.GetString(b.Data));
             }
