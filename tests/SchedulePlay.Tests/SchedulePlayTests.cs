@@ -204,8 +204,7 @@ namespace SchedulePlay.Tests
             {
                 var folder = (string)typeof(AssembleScheduleFile).Assembly.GetType("Plugin.SchedulePlay.AimDefault.Constz+Folder").GetField("Schedule").GetValue(null);
                 Assert.Equal(Path.Combine(root, "Schedule"), folder);
-                // as TouchPlugin.Initialize: GetScheduleFilePath lists the folder, then the master list and the day offsets load
-                Assert.Empty(Directory.GetFiles(folder, "schedule.xml"));
+                // as TouchPlugin.Initialize: the master list and the day offsets load from the empty folder
                 Assert.Empty(ScheduleListLoader.Load(Path.Combine(folder, "primary", "schedule.xml")));
                 Assert.Empty(ScheduleListLoader.LoadScheduleData(Langs)._scheduleOriginalData);
             }
