@@ -25,7 +25,7 @@ namespace IXTERIX.BroadcastServer
             // GUIPATHの再書き込み
             string appPath = ProfileHelper.GetAppPath();
             // GUIPATH is rewritten on every start so that the profile points at this executable.
-            ProfileHelper.WriteProfileString("BroadcastServer", "Settings", "GUIPATH", appPath);
+            ProfileHelper.WriteProfileString("AIM.BroadcastServer", "Settings", "GUIPATH", appPath);
         }
 
         /// <summary>
