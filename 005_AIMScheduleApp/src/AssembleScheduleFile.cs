@@ -5,6 +5,7 @@ using System.Xml;
 using System.IO;
 
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
 using System.Windows;
 
 using IXTERIX.Broadcasting;
@@ -353,6 +354,37 @@ namespace AIM.ScheduleApp
         private int Compare(KeyValuePair<string, int> x, KeyValuePair<string, int> y)
         {
             return x.Value.CompareTo(y.Value);
+        }
+
+        /// <summary>
+        /// ファイルのキー（時刻#n、数値#n_N、&lt;lang&gt;_k）で読んだ値を、スクリプトの可変部のキーで引き直す。
+        /// マスタースケジュール保存時のキーの付け方の逆で、値の無い可変部は既定値のままにする。
+        /// </summary>
+        public static IXTERIX.Broadcasting.Business ToScriptBusiness(IXTERIX.Scripting.Script script, string lang, IXTERIX.Broadcasting.Business loaded)
+        {
+            var business = new IXTERIX.Broadcasting.Business { Key = "Traffic" };
+            foreach (var key in script.EnumDescendants().OfType<IXTERIX.Scripting.VariablePrompt>().Where(vp => vp.Key != null).Select(vp => vp.Key).Distinct())
+            {
+                string counter = key.IndexOf("#") >= 0 ? key.Substring(key.IndexOf("#")) : "";
+                string found;
+                if (key.IndexOf("time.") >= 0)
+                {
+                    found = "時刻" + counter;
+                }
+                else if (key.IndexOf("numeric") >= 0)
+                {
+                    found = loaded.Data.Keys.FirstOrDefault(k => Regex.IsMatch(k, "^" + Regex.Escape("数値" + counter) + "(_[0-9]+)?$"));
+                }
+                else
+                {
+                    found = loaded.Data.ContainsKey(lang + "_" + key) ? lang + "_" + key : key;
+                }
+                if (found != null && loaded.Data.ContainsKey(found))
+                {
+                    business.Data[key] = loaded.Data[found];
+                }
+            }
+            return business;
         }
 
         /// <summary>

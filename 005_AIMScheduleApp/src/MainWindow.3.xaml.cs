@@ -363,8 +363,10 @@ namespace AIM.ScheduleApp
                     var events = schedule.Value.Select(data =>
                     {
                         var script = _scripts.FirstOrDefault(n => n.Key == data._scriptkey).Value;
+                        // 放送する値はスクリプトの可変部のキーで持ち、ファイルのキーのままの値は保存用に残す
                         return CreateScheduleEvent(offset, data._time, script == null ? null : script.DeepCopy(), data._lang, data._scriptkey,
-                            data._business.DeepCopy(), false, data._repeat, data._interval, data._business);
+                            script == null ? data._business.DeepCopy() : AssembleScheduleFile.ToScriptBusiness(script, schedule.Value[0]._scriptkey.Split('_')[0], data._business),
+                            false, data._repeat, data._interval, data._business);
                     });
                     master[schedule.Key] = CheckTimeOverlap(new ObservableCollection<ScheduleInfoView>(events.OrderBy(n => n.AnalysisTime)));
                 }

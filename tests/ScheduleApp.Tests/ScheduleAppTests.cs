@@ -6,9 +6,11 @@ using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Threading;
+using System.Xml.Linq;
 using AIM.ScheduleApp;
 using IXTERIX.Broadcasting;
 using IXTERIX.Scheduling;
+using IXTERIX.Scripting;
 using Xunit;
 
 namespace ScheduleApp.Tests
@@ -72,7 +74,8 @@ namespace ScheduleApp.Tests
             File.WriteAllText(Path.Combine(Root, "Schedule", "primary", "schedule.xml"),
                 "<aim><schedules name=\"平日\" offset=\"22:00\">" +
                 "<schedule time=\"1:30\" scriptkey=\"ja_案内_閉店\" title=\"閉店\" langs=\"en/ja/xx\" repeat=\"2\" interval=\"10\">" +
-                "<variable key=\"時刻\">9:05</variable><variable key=\"数値\" digit=\"9\"></variable></schedule>" +
+                "<variable key=\"時刻\">9:05</variable><variable key=\"数値\" digit=\"9\"></variable>" +
+                "<variable key=\"数値#2\" digit=\"2\">15</variable><variable key=\"ja_行先\">東京</variable></schedule>" +
                 "<schedule time=\"23:00:30\" scriptkey=\"ja_案内_開店\" repeat=\"5\" interval=\"30\" />" +
                 "</schedules><schedules name=\"休日\" /></aim>");
             var culture = Thread.CurrentThread.CurrentCulture;
@@ -98,6 +101,13 @@ namespace ScheduleApp.Tests
             Assert.Equal("0", (string)close._business.Data["数値_3"]);
             Assert.Equal(new DateTime(1, 1, 1, 9, 5, 0), (object)close._business.Data["時刻"]); // a DateTime, which the master editor saves as "H:mm"
             Assert.Equal("Traffic", close._business.Key);
+
+            // what is played: the values under the script's own variable keys, as the master editor saved them
+            var script = new Script(XElement.Parse("<script key='ja_案内_閉店'><languageset lang='ja'><variable key='time.hm' hint='time'>t</variable>" +
+                "<variable key='numeric' hint='numeric'>n</variable><variable key='numeric#2' hint='numeric'>n</variable><variable key='行先'>w</variable><variable key='番線'>w</variable></languageset></script>"));
+            var played = AssembleScheduleFile.ToScriptBusiness(script, "ja", close._business);
+            Assert.Equal(new[] { "time.hm", "numeric", "numeric#2", "行先" }, played.Data.Keys); // 番線 is not in the file: it keeps its default
+            Assert.Equal(new object[] { new DateTime(1, 1, 1, 9, 5, 0), "0", "15", "東京" }, played.Data.Values.Cast<object>());
 
             // the master schedule events (MainWindow.LoadScheduleList), in order from the offset
             var events = new[] { close, open }.Select(d => new ScheduleInfoView(new ScheduleInfo(d._offset, d._time, null, d._lang, d._scriptkey, new Business(), false, d._repeat, d._interval, d._business)))

@@ -110,7 +110,7 @@ namespace AIM.ScheduleApp.Touch
             IntervalListbox.SelectedValue = e.TimeSpan;
             if (e.ScriptData != null)
             {
-                SetScript(e.ScriptData.DeepCopy(), (e.FixedBusiness ?? e.BusinessData ?? new Business { Key = "Traffic" }).DeepCopy());
+                SetScript(e.ScriptData.DeepCopy(), (e.BusinessData ?? e.FixedBusiness ?? new Business { Key = "Traffic" }).DeepCopy());
                 foreach (var lang in LanguageListbox.Items.Cast<KeyValuePair<string, string>>().Where(l => e.LangList != null && e.LangList.Contains(l.Key)).ToList())
                     LanguageListbox.SelectedItems.Add(lang);
             }
