@@ -109,6 +109,9 @@ namespace SchedulePlay.Tests
                 Assert.Equal(new TimeSpan(19, 30, 0), info.StartDate.TimeOfDay);
                 Assert.Equal((19 * 3600 + 30 * 60) - 4 * 3600, info.AnalysisTime);
                 Assert.Equal(new[] { "ja", "en" }, info.LangList);
+                // the master save writes the variables back from the fixed business
+                Assert.Equal(new DateTime(1, 1, 1, 9, 5, 0), (DateTime)info.FixedBusiness.Data["time"]);
+                Assert.Equal("15", (string)info.FixedBusiness.Data["numeric_2"]);
             }
             finally
             {

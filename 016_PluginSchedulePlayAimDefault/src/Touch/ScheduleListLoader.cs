@@ -81,7 +81,7 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
                                 false,
                                 item._repeat,//予定ごとのリピート設定
                                 item._interval,
-                                null
+                                item._business//固定業務
                                 );
 
                         list.Add(info);
