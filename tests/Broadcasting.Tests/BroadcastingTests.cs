@@ -100,6 +100,35 @@ namespace Broadcasting.Tests
         }
 
         [Fact]
+        public void FileLoader_answers_a_missing_plugin_folder_and_sends_theme_globalization()
+        {
+            var root = Path.Combine(_dir, "server");
+            Directory.CreateDirectory(root);
+            using (var zip = new Ionic.Zip.ZipFile())
+            {
+                zip.AddDirectoryByName("Globalization");
+                zip.AddEntry("Globalization/ja.csv", "j");
+                zip.AddEntry("Theme/Globalization/en.csv", "e");
+                zip.AddEntry("a.xml", "<a/>");
+                zip.Save(Path.Combine(root, "Theme.zip"));
+            }
+            var loader = new FileLoaderClient(Path.Combine(_dir, "client"));
+            var arrived = new List<FileEventArgs>();
+            loader.FileArrived += (s, e) => { lock (arrived) arrived.Add(e); };
+            _server.RegisterServer(new FileLoaderServer(root));
+            _client.RegisterClient(loader);
+            Connect();
+
+            loader.PluginRequest("Plugins");
+            loader.ResouceDictionaryRequest("Theme.zip");
+            WaitFor(() => { lock (arrived) return arrived.Count == 2; });
+
+            Assert.Null(arrived.Single(a => a.FileInfo == "Plugins").FileData);
+            using (var zip = Ionic.Zip.ZipFile.Read(new MemoryStream(arrived.Single(a => a.FileInfo == "Theme.zip").FileData)))
+                Assert.Equal(new[] { "Globalization/en.csv", "Globalization/ja.csv", "a.xml" }, zip.EntryFileNames.OrderBy(n => n, StringComparer.Ordinal));
+        }
+
+        [Fact]
         public void ScriptSyncer_pushes_scripts_and_changes_to_client()
         {
             var server = new ScriptSyncerServer();

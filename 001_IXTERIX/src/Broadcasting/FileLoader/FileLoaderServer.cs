@@ -73,11 +73,11 @@ namespace IXTERIX.Broadcasting.FileLoader
 
 								foreach (ZipEntry ze in zip.SelectEntries("*.*"))
 								{
-									string target = ze.FileName;
+									string target = ze.FileName.Replace('/', '\\');
 
 									int startOfFolder = target.IndexOf(markerFolder, System.StringComparison.OrdinalIgnoreCase);
 
-									if (startOfFolder > 0)
+									if (startOfFolder >= 0 && !ze.IsDirectory)
 									{
 										string dummy = target.Substring(startOfFolder);
 
@@ -146,6 +146,7 @@ namespace IXTERIX.Broadcasting.FileLoader
 								using (var zip = new ZipFile())
 								{
 									zip.AlternateEncoding = TcpClient.ZIP_FILENAME_ENCODING;
+									zip.AlternateEncodingUsage = ZipOption.AsNecessary;
 
 									foreach (var kvp in list)
 									{
@@ -175,7 +176,7 @@ namespace IXTERIX.Broadcasting.FileLoader
 
 						var files = new List<string>();
 
-						var children = Directory.GetDirectories(pluginRoot);
+						var children = Directory.Exists(pluginRoot) ? Directory.GetDirectories(pluginRoot) : new string[0];
 
 						for (int i = 0; i < children.Length; i++)
 						{
