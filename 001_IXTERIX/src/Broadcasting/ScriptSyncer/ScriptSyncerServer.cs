@@ -95,7 +95,7 @@ namespace IXTERIX.Broadcasting.ScriptSyncer
         public void Register(List<Script> scripts)
         {
             // All old entries are removed first, then all new ones added. A duplicate key inside
-            // the batch therefore stays twice, because the second pass removes nothing.
+            // the batch keeps only its last script, because each add replaces the same key.
             foreach (var script in scripts)
             {
                 _scripts.RemoveAll(kvp => kvp.Key == script.Key);
@@ -103,6 +103,7 @@ namespace IXTERIX.Broadcasting.ScriptSyncer
 
             foreach (var script in scripts)
             {
+                _scripts.RemoveAll(kvp => kvp.Key == script.Key);
                 _scripts.Add(new KeyValuePair<string, Script>(script.Key, script));
             }
 
