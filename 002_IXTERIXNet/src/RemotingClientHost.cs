@@ -885,7 +885,17 @@ namespace IXTERIX.Net
                     // 接続
                     this._tcp.Connect(this._host, this._port);
 
-                    // Cleared as soon as Connect returns; Tcp_Connected clears it as well.
+                    // UDPも新しいTCPのローカルエンドポイントに合わせて作り直す
+                    this.RemoveHandlersUdp();
+                    try
+                    {
+                        this._udp?.Close();
+                    }
+                    catch { }
+                    this._udp = new UdpClient(this._tcp.LocalEndPoint);
+                    this.AddHandlersUdp();
+
+                    // Cleared once Connect returns and UDP is rebound; Tcp_Connected clears it as well.
                     this._isReconnecting = false;
                 }
                 else

@@ -177,6 +177,10 @@ namespace IXTERIX.Tests
                     Assert.False(client.SendMessage(cli, 2)); // this call reconnects
                     Assert.True(client.SendMessage(cli, 3));
                     Assert.Equal(3, srv.Next<ReceivedMessageEventArgs>().Message);
+                    host.UdpSendBinary(srv, srv.Peer, 4, new byte[] { 7 }); // UDP follows the new TCP port
+                    object o;
+                    while (cli.Got.TryTake(out o, 5000) && o is string) { } // "down" from the failed reconnect comes first
+                    Assert.Equal(new byte[] { 7 }, Assert.IsType<UdpReceivedBinaryEventArgs>(o).Data);
                 }
             }
         }
