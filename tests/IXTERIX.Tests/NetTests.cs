@@ -97,8 +97,8 @@ namespace IXTERIX.Tests
                 host.SendFileToAll(srv, 13, "i2", new byte[] { 4, 5 }, false);
                 Assert.Equal(new byte[] { 4, 5 }, cli.Next<ReceivedFileEventArgs>().FileData);
                 // the file list form the plug-in loader uses: files outside root are left out
-                host.SendZipToAll(srv, 14, "z2", dir, new List<string> { Path.Combine(dir, "sub", "b.xml"), dir + "x/c.txt" });
-                Assert.Equal("z2:sub/b.xml", cli.Next<string>());
+                host.SendZipToAll(srv, 14, "z2", dir, new List<string> { Path.Combine(dir, "日本.txt"), Path.Combine(dir, "sub", "b.xml"), dir + "x/c.txt" });
+                Assert.Equal("z2:sub/b.xml,日本.txt", cli.Next<string>());
                 host.SendMessageToAll(srv, 15);
                 Assert.Equal(15, cli.Next<ReceivedMessageEventArgs>().Message);
                 host.UdpSendBinary(srv, srv.Peer, 16, new byte[] { 7 });

@@ -281,13 +281,14 @@ namespace IXTERIX.Net.Tcp
 				using (var zip = new ZipFile())
 				{
 					zip.CompressionLevel = compressionLevel;
-					zip.AlternateEncoding = Encoding.GetEncoding(932);
+					zip.AlternateEncoding = ZIP_FILENAME_ENCODING;
+					zip.AlternateEncodingUsage = ZipOption.AsNecessary;
 
 					foreach (string file in fileList)
 					{
 						if (file.StartsWith(root))
 						{
-							var subfolder = Path.GetDirectoryName(file).Substring(root.Length);
+							var subfolder = (Path.GetDirectoryName(file) + @"\").Substring(root.Length);
 							zip.AddFile(file, subfolder);
 						}
 					}
