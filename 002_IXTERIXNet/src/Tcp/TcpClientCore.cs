@@ -352,9 +352,12 @@ namespace IXTERIX.Net.Tcp
                         }
 
                         //受信ワーカーを動かす
-                        if (!ReceiveWorker.IsBusy)
+                        lock (ReceiveWorker)
                         {
-                            ReceiveWorker.RunWorkerAsync();
+                            if (!ReceiveWorker.IsBusy)
+                            {
+                                ReceiveWorker.RunWorkerAsync();
+                            }
                         }
                     }
                     else
@@ -434,9 +437,12 @@ namespace IXTERIX.Net.Tcp
             {
                 if (_receiveQueue.Count > 0)
                 {
-                    if (!ReceiveWorker.IsBusy)
+                    lock (ReceiveWorker)
                     {
-                        ReceiveWorker.RunWorkerAsync();
+                        if (!ReceiveWorker.IsBusy)
+                        {
+                            ReceiveWorker.RunWorkerAsync();
+                        }
                     }
                 }
             }
