@@ -456,14 +456,14 @@ namespace IXTERIX.Net.Tcp
                     }
                     else
                     {
-                        this.Close();
+                        this.StopListen();
                         return;
                     }
                 }
             }
             catch
             {
-                this.Close();
+                this.StopListen();
                 return;
             }
             TcpClient currrentClient = this.CreateClient(currentClient);
@@ -490,7 +490,13 @@ namespace IXTERIX.Net.Tcp
                 currrentClient.Close();
             }
             //コールバックを設定し、非同期的な受け入れを開始
-            _server.BeginAccept(this.AcceptCallback, null);
+            lock (syncSocket)
+            {
+                if (_server != null)
+                {
+                    _server.BeginAccept(this.AcceptCallback, null);
+                }
+            }
         }
 
         private void Client_Disconnected(object sender, EventArgs e)
