@@ -228,10 +228,10 @@ namespace IXTERIX.Common
         /// <returns>結合した絶対パス</returns>
         public static string GetFullPathEx(string path1, string path2)
         {
-            // Substring(1, 2) throws if path2 has fewer than three characters, and it throws when
-            // path2 is null. A drive path or a UNC path is returned as given, without
+            // A path2 of fewer than three characters is combined with path1, and a null path2
+            // makes Path.Combine throw. A drive path or a UNC path is returned as given, without
             // normalization.
-            if ((path2.Substring(1, 2) == @":\") || (path2.StartsWith(@"\\")))
+            if (path2 != null && ((path2.Length >= 3 && path2.Substring(1, 2) == @":\") || (path2.StartsWith(@"\\"))))
                 return path2;
 
             return System.IO.Path.GetFullPath(System.IO.Path.Combine(path1, path2));
@@ -273,7 +273,7 @@ namespace IXTERIX.Common
                 // The BOM flag is taken to mean a 3-byte BOM, as in UTF-8. If the detected
                 // encoding used a BOM of another length, too many or too few bytes would be
                 // skipped.
-                return bom ? e.GetString(b, 3, b.Length - 3) : e.GetString(b);
+                return bom ? e.GetString(b, 3, b.Length - 3) : e.GetString(b).TrimStart('\uFEFF');
             }
             catch
             {
@@ -313,12 +313,13 @@ namespace IXTERIX.Common
         {
             try
             {
+                bool bom;
                 var b = ReadAllBytes(file);
-                var e = TextEncoding.GetEncoding(b);
+                var e = TextEncoding.GetEncoding(b, out bom);
                 // The separators are "\r\n", "\r" and "\n", and "\r\n" counts as a single break.
                 // Because empty entries are kept, a text that ends with a newline produces a
                 // trailing "" element.
-                return e.GetString(b).Split(NEW_LINE_STRINGS, StringSplitOptions.None);
+                return (bom ? e.GetString(b, 3, b.Length - 3) : e.GetString(b).TrimStart('\uFEFF')).Split(NEW_LINE_STRINGS, StringSplitOptions.None);
             }
             catch
             {
@@ -395,6 +396,8 @@ namespace IXTERIX.Common
             // index becomes nm.Length - 1.
             var si = ex.StackTrace.IndexOf(nm) + nm.Length;
             var ei = ex.StackTrace.IndexOf("(") - si;
+            if (si < nm.Length || ei < 0)
+                return null;
 
             return ex.StackTrace.Substring(si, ei);
         }
@@ -559,11 +562,15 @@ namespace IXTERIX.Common
                 di.Attributes = System.IO.FileAttributes.Directory;
             }
 
-            // When deleteRoot is false, nothing is deleted at all, not even the contents. The only
-            // effect is the clearing of read-only flags.
+            // When deleteRoot is false, the contents are deleted and the folder itself is kept.
             if (deleteRoot)
             {
                 di.Delete(true);
+            }
+            else
+            {
+                foreach (var fi in di.GetFiles())
+                    fi.Delete();
             }
         }
 
