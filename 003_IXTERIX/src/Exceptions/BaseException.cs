@@ -82,8 +82,15 @@ namespace IXTERIX.Exceptions {
             string header = ex.Source + ".";
             // This takes the text after "Source." up to the first "(". For example, "at
             // Lib.A.B(x)" with Source "Lib" gives "A.B".
-            int index1  = ex.StackTrace.IndexOf(header) + header.Length;
+            int index1  = ex.StackTrace.IndexOf(header);
+            if (index1 < 0) {
+                return null;
+            }
+            index1     += header.Length;
             int index2  = ex.StackTrace.IndexOf("(") - index1;
+            if (index2 < 0) {
+                return null;
+            }
             return ex.StackTrace.Substring(index1, index2);
         }
     }
