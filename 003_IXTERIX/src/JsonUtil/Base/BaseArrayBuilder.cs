@@ -84,9 +84,9 @@ namespace IXTERIX.JsonUtil.Base
         /// --------------------------------------------------------------------------------
         public void Add(decimal value)
         {
-            // decimal.ToString uses the current culture, so a culture with a comma decimal
-            // separator yields text such as 1,5 that reads as two array elements.
-            this._data.Add(value.ToString());
+            // The invariant culture is used so the decimal separator is always a period,
+            // whatever the current culture is.
+            this._data.Add(value.ToString(System.Globalization.CultureInfo.InvariantCulture));
             this._quates.Add(false);
         }
 
@@ -273,13 +273,10 @@ namespace IXTERIX.JsonUtil.Base
         /// --------------------------------------------------------------------------------
         public void AddRange(object[] values)
         {
-            // Unlike Add(object), this loop has no null check, so a null element throws
-            // NullReferenceException partway through and leaves the elements before it already
-            // added.
+            // Each element goes through Add(object), so a null element is written as null.
             foreach (var value in values)
             {
-                this._data.Add(value.ToString());
-                this._quates.Add(false);
+                this.Add(value);
             }
         }
 
