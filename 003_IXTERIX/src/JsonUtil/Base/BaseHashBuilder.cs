@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.Text;
 
 namespace IXTERIX.JsonUtil.Base
@@ -103,7 +104,7 @@ namespace IXTERIX.JsonUtil.Base
         /// <param name="value">小数值</param>
         public void Add(string key, decimal value)
         {
-            _data.Add(key, value.ToString());
+            _data.Add(key, value.ToString(CultureInfo.InvariantCulture));
             _quates.Add(key, false);
         }
 
@@ -234,9 +235,8 @@ namespace IXTERIX.JsonUtil.Base
                     }
                     else
                     {
-                        // Nested builder output and numbers are inserted raw; decimal.ToString
-                        // uses the current culture, so under a culture with a comma separator 1.5
-                        // is written as 1,5.
+                        // Nested builder output and numbers are inserted raw; decimals are
+                        // stored using the invariant culture, so 1.5 is written as 1.5.
                         sb.AppendFormat("{0}{1}{0}:{2}", _keyQuateString, value.Key, value.Value);
                     }
 
