@@ -184,6 +184,7 @@ namespace SchedulePlay.Tests
             var timeBlank = new VariablePrompt("abc.time", "", "time") { Language = "ja" };
             var numberBlank = new VariablePrompt("n1", "", "numeric") { Language = "ja" };
             var blanks = new[] { destBlank, timeBlank, numberBlank };
+            traffic.Data["abc.yes"] = "yes"; // an entry of another kind under the same prefix, listed first
             traffic.Data["abc.time"] = new DateTime(1, 1, 1, 9, 5, 0);
             traffic.Data["n1"] = "15";
             Dictionary<string, string> paramKeys = null;

@@ -24,9 +24,12 @@ namespace IXTERIX.Language
                 return _empty;
             }
             //キャッシュ検索
-            if (_history.ContainsKey(lang))
+            lock (_history)
             {
-                return _history[lang];
+                if (_history.ContainsKey(lang))
+                {
+                    return _history[lang];
+                }
             }
             //最初の登録
             string[] wls = lang.Split('-');
@@ -38,6 +41,10 @@ namespace IXTERIX.Language
             }
             lock (_history)
             {
+                if (_history.ContainsKey(lang))
+                {
+                    return _history[lang];
+                }
                 List<string> wll = new List<string>();
                 wll.Add(lang);
                 // E.g. "zh-Hant-TW" gives "zh-Hant-TW", "zh-Hant", "zh".
@@ -62,8 +69,8 @@ namespace IXTERIX.Language
                         wret.FallBack = "ko-KR";
                         break;
                 }
-                // Two threads missing the cache for the same tag reach this one after the other,
-                // and the second Add throws on the duplicate key.
+                // Two threads missing the cache for the same tag reach this one after the other;
+                // the second finds the entry under the lock and returns it.
                 _history.Add(lang, wret);
                 return wret;
             }
