@@ -112,7 +112,7 @@ namespace IXTERIX.Logs
                     IndicatorBlushIndex wi = _indicatorBrushIndex;
                     foreach (var item in eSrc.Logs)
                     {
-                        switch (item.Ex.Level)
+                        switch (item.IsException ? item.Ex.Level : item.Level)
                         {
                             case LogLevel.Warning:
                                 if (wi < IndicatorBlushIndex.Warning)
