@@ -192,6 +192,7 @@ namespace IXTERIX.Tests
             Assert.Equal("*", p.Talker);
             Assert.Equal("1", p.GetFutureParam("x"));
             Assert.True(p.HasMissingPrompt());
+            Assert.Equal("en", new Prompt("arrival.l.en.f1.gate", null).Language);
             Assert.False(new Prompt("ctrl.beep", null).HasMissingPrompt());
             var v = new VariablePrompt(XElement.Parse("<variable key='Num' hint='numeric' digit='9'>N</variable>"));
             Assert.Equal("num", v.Key);

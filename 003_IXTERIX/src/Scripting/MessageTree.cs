@@ -493,10 +493,10 @@ namespace IXTERIX.Scripting
 		private static readonly string[] DEFINED_PARMS = new string[] { "key", "lang", "talker" };
 
 		/// <summary>
-		/// Finds "l.&lt;lang&gt;.&lt;talker&gt;" anywhere in the key, e.g. "greet.l.ja.f1" gives
+		/// Finds "l.&lt;lang&gt;.&lt;talker&gt;" starting at any segment of the key, e.g. "greet.l.ja.f1" gives
 		/// lang "ja" and talker "f1"; an empty part becomes "*".
 		/// </summary>
-		private static Regex RegExLang = new Regex("^(?<before>.*?)(?<paramblock>l\\.(?<lang>[^.]*)\\.(?<talker>[^.]*))(?<after>.*)$");
+		private static Regex RegExLang = new Regex("^(?<before>.*?)(?<![^.])(?<paramblock>l\\.(?<lang>[^.]*)\\.(?<talker>[^.]*))(?<after>.*)$");
 
 		public PromptType Type;
 		public string Key;
