@@ -356,7 +356,8 @@ namespace IXTERIX.Wpf.Controls
         {
             base.OnTouchLeave(e);
 
-            if (this.IsTouchLeaveAsClick)
+            if (this.IsTouchLeaveAsClick && !this._isDragDropMode
+                && !new System.Windows.Rect(this.RenderSize).Contains(e.GetTouchPoint(this).Position))
             {
                 this.IsPressed = false;
                 this.OnClick();
