@@ -26,8 +26,8 @@ namespace IXTERIX.Wpf.Converters.ColorButton
             }
             var radius = (CornerRadius)values[0];
             var customThickness = (Thickness)values[1];
-            var nameThickness=(Thickness)values[2];
-            var bodyThickness=(Thickness)values[2];
+            var nameThickness=values.Length > 2 ? (Thickness)values[2] : new Thickness();
+            var bodyThickness=values.Length > 3 ? (Thickness)values[3] : new Thickness();
             // Each corner loses a quarter of the two adjoining sides of customThickness, half of
             // nameThickness and a quarter of bodyThickness, and never drops below 0. For example,
             // radius 10 with every side 2 gives 10 - 1 - 2 - 1 = 6.
