@@ -85,6 +85,7 @@ namespace AIM.ScheduleApp
                     pview.Text = variable.ToString();
                     pview.Variable = variable;
                     button.DataContext = pview;
+                    button.Click += Edit;
 
                     this._textInline.Add(button);
 
