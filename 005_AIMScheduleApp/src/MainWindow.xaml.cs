@@ -48,6 +48,8 @@ namespace AIM.ScheduleApp
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                if (this._nowPlayingScheduleEvent != null && this._nowPlayingScheduleEvent.ScriptData == script)
+                    this._nowPlayingScheduleEvent.Status = ScheduleStatus.None;
             }
         }
         public void StopPlaying(bool result)
@@ -86,6 +88,7 @@ namespace AIM.ScheduleApp
             catch(System.Runtime.Remoting.RemotingException ex)
             {
                 Console.WriteLine(ex.Message);
+                _callTable.Remove(RemotePlayCommand.GETCOLUMNS);
             }
         }
         public void RegisterPlayStatusCallback(Action<bool, bool> callback)
@@ -136,6 +139,7 @@ namespace AIM.ScheduleApp
             catch (System.Runtime.Remoting.RemotingException ex)
             {
                 Console.WriteLine(ex.Message);
+                _callTable.Remove(RemotePlayCommand.GETALLVARIABLES);
             }
         }
         public void GetTouchUiLang(Action<Dictionary<string,string>> callback)
@@ -151,6 +155,7 @@ namespace AIM.ScheduleApp
             catch (System.Runtime.Remoting.RemotingException ex)
             {
                 Console.WriteLine(ex.Message);
+                _callTable.Remove(RemotePlayCommand.GETLANGSETTING);
             }
         }
         #endregion 
