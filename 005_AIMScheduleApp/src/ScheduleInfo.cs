@@ -182,6 +182,7 @@ namespace AIM.ScheduleApp
         /// IsEventCancel reports changes only through this event, never through PropertyChanged.
         /// Anything bound through PropertyChanged does not see cancellation changes.
         /// </summary>
+        [field: NonSerialized]
         public event PropertyChangedEventHandler IsEventCancelPropertyChanged;
 
         /// <summary>
