@@ -300,13 +300,13 @@ namespace AIM.ScheduleApp
                             case "OperationScheduleName":
                                 if (String.IsNullOrEmpty(OperationScheduleName))
                                 {
-                                    setting = new XElement("setting", null);
+                                    setting = new XElement("setting", String.IsNullOrEmpty(name) ? null : name);
                                 }
                                 else
                                 {
                                     // The new name is written whenever it differs from the loaded
-                                    // one. When the loaded name is empty, an empty element is
-                                    // written and the argument is not used.
+                                    // one. When the loaded name is empty, the argument is written,
+                                    // or an empty element if the argument is empty too.
                                     if (OperationScheduleName != name)
                                     {
                                         setting = new XElement("setting", name);

@@ -66,6 +66,18 @@ namespace ScheduleApp.Tests
         }
 
         [Fact]
+        public void SaveSetting_WithoutASettingFile_KeepsTheChosenScheduleName()
+        {
+            File.Delete(Constz.File.ApplicationSetting);
+            Settings._callback = result => { };
+            Settings.Load();
+            Settings.SaveSetting("平日");
+            Settings.Load();
+
+            Assert.Equal("平日", Settings.OperationScheduleName);
+        }
+
+        [Fact]
         public void Schedules_FromScheduleXml_RunFromTheDayOffset_AndRoundTripThroughBusiness()
         {
             Settings.Repeats = new Dictionary<int, string> { { 1, "なし" }, { 2, "2回" }, { -1, "∞" } };
