@@ -102,7 +102,8 @@ namespace AIM.ScheduleApp.Touch
                             // 更新対象を探す(除外イベント、放送内容取得不可でないこと）
                             ScheduleInfoView nosc = ModifiedView.Where(n => n != siv && n.Notify != "除外イベント" && n.Notify != "放送内容取得不可").FirstOrDefault();
                             // 残っているtipsは自分以外１件だと思うので、それを解除する。（除外イベントを除く)
-                            if (nosc != null && nosc.Notify == "時刻重複")
+                            if (nosc != null && nosc.Notify == "時刻重複"
+                                && !ModifiedView.Any(n => n != siv && n.Notify != "除外イベント" && n.Notify != "放送内容取得不可" && !n.IsEventCancel))
                             {
                                 // This assignment raises this handler again for nosc with
                                 // IsEventCancel false, which runs the branch below.
@@ -119,10 +120,10 @@ namespace AIM.ScheduleApp.Touch
                         {
                             // 除外イベント、放送内容取得不可は除く
                             var ModifiedView2 = ModifiedView.Where(n => n.Notify != "除外イベント" && n.Notify != "放送内容取得不可");
-                            // The first eligible entry in collection order at that time is kept,
+                            // The entry just re-enabled is kept if eligible, otherwise the first eligible one at that time,
                             // and every other eligible one is marked as a duplicate and cancelled.
                             // Setting IsEventCancel true re-enters this handler for each of them.
-                            ScheduleInfoView first = ModifiedView2.FirstOrDefault();
+                            ScheduleInfoView first = ModifiedView2.Contains(siv) ? siv : ModifiedView2.FirstOrDefault();
                             if (ModifiedView2 != null)
                             {
                                 var sv3 = ModifiedView2.Where(n => n != first);
