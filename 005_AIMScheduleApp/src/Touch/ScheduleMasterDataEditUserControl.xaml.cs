@@ -160,8 +160,8 @@ namespace AIM.ScheduleApp.Touch
 			return scheduleFilePath;
 		}
 		/// <summary>
-		/// Rebuilds the whole file from _master on every save; a schedule whose element throws is
-		/// left out of the file rather than saved partially.
+		/// Rebuilds the whole file from _master on every save; if a schedule's element throws, the
+		/// save is abandoned with a warning and the existing file is kept.
 		/// </summary>
 		private void SaveMasterSchedule()
 		{
@@ -222,9 +222,9 @@ namespace AIM.ScheduleApp.Touch
 							eventElement.SetAttributeValue("time", s.StartDate.ToLongTimeString());
 							eventElement.SetAttributeValue("scriptkey", s.Key);
 							var keys = s.Key.Split('_');
-							// Assumes every script key has at least three "_"-separated parts; a
-							// shorter key throws here and drops the whole schedule from the file.
-							eventElement.SetAttributeValue("title", keys[2]);
+							// The title is the third "_"-separated part of the script key; a
+							// shorter key gets an empty title, as the touch plug-in writes it.
+							eventElement.SetAttributeValue("title", keys.Length > 2 ? keys[2] : "");
 
 							eventElement.SetAttributeValue("langs", s.Lang);
 
@@ -288,8 +288,11 @@ namespace AIM.ScheduleApp.Touch
 					}
 					aim.Add(element);
 				}
-				catch (Exception)
+				catch (Exception ex)
                 {
+					MessageBox.Show(ex.Message, "マスタースケジュール保存失敗",
+						MessageBoxButton.OK, MessageBoxImage.Warning);
+					return;
 				}
 			}
 
@@ -384,8 +387,8 @@ namespace AIM.ScheduleApp.Touch
 				eventEditor.SelectMasterScheduleValue(_schedule.Value);
 
 				eventEditor.ModeStatus(mode);
-				// Copies _oldEvent, which is set only by Do_EditEvent, not the current selection.
-				eventEditor.FromMasterEditEvent(_oldEvent);
+				// Copies the currently selected event.
+				eventEditor.FromMasterEditEvent((ScheduleInfoView)ScheduleEventListBox.SelectedItem);
 				_visibleUserControlGrid(eventEditor);
 			}
 		}
