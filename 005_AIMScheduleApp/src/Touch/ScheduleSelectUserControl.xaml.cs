@@ -169,7 +169,7 @@ namespace AIM.ScheduleApp.Touch
 
                 if (scheduleNameView != null)
                 {
-                    ScheduleListbox.Items.Add(scheduleNameView);
+                    _scheduleNames.Add(scheduleNameView);
                     ScheduleListbox.Items.Refresh();
                 }
             }
