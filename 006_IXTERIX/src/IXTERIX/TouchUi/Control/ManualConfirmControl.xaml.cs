@@ -43,12 +43,14 @@ namespace IXTERIX.TouchUi.Control
 
         private void ButtonManualNo_Click(object sender, RoutedEventArgs e)
         {
-            // Declining sends "Schedule" for the same command but leaves this panel visible and
-            // the flag unchanged.
+            // Declining hides this panel and sends "Schedule" for the same command.
+            this.Visibility = Visibility.Hidden;
+            _activeTouchUiWindow.Invoke();
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 _iRemote.RemoteExec(_command, 0, "Schedule", null);
             }));
+            MainWindow._manualConfirm = false;
         }
 
         public void Attach(IRemotePlayAgent iRemote)
