@@ -214,9 +214,9 @@ namespace IXTERIX.TouchUi.Window
             {
                 foreach (var se_item in ScheduleNameTextBox.Select(item => item.Text).ToList())
                 {
-                    // The comparison is exact and case-sensitive, and runs before trimming, so "A"
-                    // and "A " count as different here.
-                    if (!se.Add(se_item) || string.IsNullOrWhiteSpace(se_item))
+                    // The comparison is exact and case-sensitive, and ignores trailing spaces, so "A"
+                    // and "A " count as the same here.
+                    if (!se.Add(se_item.TrimEnd()) || string.IsNullOrWhiteSpace(se_item))
                     {
                         ret = false;
                         return ret;
@@ -235,8 +235,8 @@ namespace IXTERIX.TouchUi.Window
             {
                 foreach (var item in ScheduleNameTextBox)
                 {
-                    // Trailing spaces are trimmed only at save time, so two names that differ only
-                    // by trailing spaces end up equal in the result. Two boxes with the same
+                    // Trailing spaces are trimmed at save time, matching the trimmed comparison
+                    // in DuplicationCheck. Two boxes with the same
                     // original Tag share a key, and the later one overwrites the earlier.
                     itemary[item.Tag.ToString()] = item.Text.TrimEnd();
                 }
