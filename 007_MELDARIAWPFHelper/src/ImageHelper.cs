@@ -58,8 +58,8 @@ namespace MELDARIA.WPFHelper
                         {
                             // A run from wNode to the pixel before k becomes a one-row rectangle.
                             // Example: white at columns 2 to 4 on row 5 gives a rectangle from
-                            // (2,5) to (4,6).
-                            System.Windows.Media.RectangleGeometry rect = new System.Windows.Media.RectangleGeometry(new System.Windows.Rect(new System.Windows.Point((Int32)wNode, (Int32)i), new System.Windows.Point(k - 1, i + 1)));
+                            // (2,5) to (5,6).
+                            System.Windows.Media.RectangleGeometry rect = new System.Windows.Media.RectangleGeometry(new System.Windows.Rect(new System.Windows.Point((Int32)wNode, (Int32)i), new System.Windows.Point(k, i + 1)));
                             path.AddGeometry(rect);
                             wNode = -1;
                         }
@@ -71,7 +71,7 @@ namespace MELDARIA.WPFHelper
                 // loop ends.
                 if (wNode != -1)
                 {
-                    System.Windows.Media.RectangleGeometry rect = new System.Windows.Media.RectangleGeometry(new System.Windows.Rect(new System.Windows.Point((Int32)wNode, (Int32)i), new System.Windows.Point(k - 1, i + 1)));
+                    System.Windows.Media.RectangleGeometry rect = new System.Windows.Media.RectangleGeometry(new System.Windows.Rect(new System.Windows.Point((Int32)wNode, (Int32)i), new System.Windows.Point(k, i + 1)));
                     path.AddGeometry(rect);
                     wNode = -1;
                 }
