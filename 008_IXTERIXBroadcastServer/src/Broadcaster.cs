@@ -828,7 +828,7 @@ namespace IXTERIX.BroadcastServer
       {
         // The first resolver that returns a non-null result wins. Every resolver receives the
         // first prompt converter.
-        ret = item.EnumVariableParams(hints, cvt.Convert);
+        ret = item.EnumVariableParams(hints, (v, a) => cvt != null ? cvt.Convert(v, a) : "");
         if (ret != null) break;
       }
       return ret;
