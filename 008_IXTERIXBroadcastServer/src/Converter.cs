@@ -49,13 +49,16 @@ namespace IXTERIX.BroadcastServer
 
         /// <summary>
         /// Scripts are appended, not replaced; after filtering has run once, scripts added later
-        /// are kept without being filtered.
+        /// are kept only if their key is in the key list.
         /// </summary>
         public void SetScripts(List<Script> scripts)
         {
             foreach (var script in scripts)
             {
-                _scripts.Add(script);
+                if (!_initialized || _scriptkeys.Contains(script.Key))
+                {
+                    _scripts.Add(script);
+                }
             }
             FilteringScripts();
         }
