@@ -507,24 +507,31 @@ namespace IXTERIX.BroadcastServer {
         }
 
         private async void BeginConvert(string outputDBPath) {
-            var converter = this._converter;
             // Clearing the field disables the convert command through CanConvert while a run is in
             // progress. It is restored when the run ends.
-            this._converter = null;
-
-            await Task.Run(() => {
-                // Progress messages are forwarded to the front end from the background thread.
-                converter.Begin(outputDBPath, (message) => {
-                    if (this._sender != null) {
-                        this._sender.MessageTrance(RemoteTranceObject.ClassFileInfo.Command.ConvertProgressed, message);
-                    }
-                });
-            });
-
-            if (this._sender != null) {
-                this._sender.MessageTrance(RemoteTranceObject.ClassFileInfo.Command.ConvertCompleted, "Done");
+            var converter = System.Threading.Interlocked.Exchange(ref this._converter, null);
+            if (converter == null) {
+                return;
             }
-            this._converter = converter;
+
+            try {
+                await Task.Run(() => {
+                    // Progress messages are forwarded to the front end from the background thread.
+                    converter.Begin(outputDBPath, (message) => {
+                        if (this._sender != null) {
+                            this._sender.MessageTrance(RemoteTranceObject.ClassFileInfo.Command.ConvertProgressed, message);
+                        }
+                    });
+                });
+
+                if (this._sender != null) {
+                    this._sender.MessageTrance(RemoteTranceObject.ClassFileInfo.Command.ConvertCompleted, "Done");
+                }
+            } catch (Exception ex) {
+                Log.WriteEntry(this._tags["BeginConvert"], "変換に失敗しました。" + ex.Message);
+            } finally {
+                this._converter = converter;
+            }
         }
         
         private void BeginConvert(object sender, ExecutedRoutedEventArgs e) {
