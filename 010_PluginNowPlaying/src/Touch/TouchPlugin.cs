@@ -80,8 +80,8 @@ namespace Plugin.NowPlaying.Touch
 			if ( isNowPlaying ) {
 				ScriptPlayInfo[] infos = this._host.GetCurrent(0);
 				if ( infos != null ) {
-					// If GetCurrent returns null, value stays null and NowPlayingSetting would
-					// throw on ToString.
+					// If GetCurrent returns null, value stays null and the line is shown as
+					// not playing.
 					value = infos[0].FixedScript;
 				}
 			}
@@ -90,7 +90,7 @@ namespace Plugin.NowPlaying.Touch
 				// top.
 				this.ScriptViewUI.ScrollToTop();
 			}
-			this.NowPlayingUI.NowPlayingSetting(isNowPlaying, value);
+			this.NowPlayingUI.NowPlayingSetting(isNowPlaying && value != null, value);
 		}
 
 		/// <summary>
@@ -111,7 +111,7 @@ namespace Plugin.NowPlaying.Touch
 					value = infos[0].FixedScript;
 				}
 			}
-			this.NowPlayingUI.NowPlayScriptChangeSetting(isNowPlaying, value);
+			this.NowPlayingUI.NowPlayScriptChangeSetting(isNowPlaying && value != null, value);
 		}
 	}
 }
