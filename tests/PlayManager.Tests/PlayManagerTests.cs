@@ -181,6 +181,21 @@ namespace PlayManager.Tests
         }
 
         [Fact]
+        public void Repeat_queues_only_the_line_that_is_due()
+        {
+            var spis = Play(2, 1);
+            var other = new ScriptPlayInfo(spis[0].FixedScript, PlayPriority.Normal, Guid.NewGuid(), new List<string> { "ja" }) { Business = spis[0].Business, Repeat = 1, LineIndex = 1 };
+            _listener.Host.SendBinary(_listener, START, new[] { other }.ToBinary());
+            WaitFor(() => _plugin.IsNowPlaying(1));
+            End(spis, 1, ScriptPlayResult.OK);
+
+            Thread.Sleep(1100);
+            _plugin.ClockTick(this, new TickEventArgs(DateTime.Now, false));
+            // line 1 is still on air and is not queued again
+            Assert.Equal(3, _host.Queued.Count);
+        }
+
+        [Fact]
         public void Stop_cancels_the_line_by_stop_behavior()
         {
             Action<bool> stop = withRemote =>

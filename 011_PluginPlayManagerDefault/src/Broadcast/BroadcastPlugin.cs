@@ -200,11 +200,13 @@ namespace Plugin.PlayManager.Default.Broadcast
             this._lastClock = e.SignalTime;
 
             bool tf = false;
+            var dueList = new List<KeyValuePair<int, ScriptPlayInfo[]>>();
             foreach (var kv in this._playInfos) {
                 var _spi = kv.Value[0];
                 if (_spi.NextPlay != null) {
                     if (((DateTime)_spi.NextPlay).CompareTo(DateTime.Now) < 0) {
                         _spi.NextPlay = null;
+                        dueList.Add(kv);
                         tf = true;
                     }
                 }
@@ -212,7 +214,7 @@ namespace Plugin.PlayManager.Default.Broadcast
 
             if (tf)
             {
-                foreach (var item in _playInfos)
+                foreach (var item in dueList)
                 {
 
                     if (_playHost.OutputAddQueue(item.Value) == false)
