@@ -31,9 +31,10 @@ namespace Plugin.PlaySource.Buttons
         /// <param name="xml"></param>
         public void LoadXml(string xml)
         {
-            // Clears the groups but not the collected keys, so a second load appends its keys to
-            // those of the first.
+            // Clears the groups and the collected keys, so a second load replaces the keys of
+            // the first.
             Clear();
+            _keys.Clear();
             // Only group elements with a non-empty title attribute become groups; untitled groups
             // are skipped at any depth.
             foreach (var element in System.Xml.Linq.XElement.Parse(xml).XPathSelectElements("descendant::group[string(@title)]"))
