@@ -59,6 +59,16 @@ namespace Plugin.PlaySource.History.Default.Touch
         private ObservableCollection<HistoryItemView> _historyView = new ObservableCollection<HistoryItemView>();
 
         /// <summary>
+        /// The lock shared with WPF for the history view
+        /// </summary>
+        private readonly object _historyViewLock = new object();
+
+        /// <summary>
+        /// The lock shared with WPF for the categories
+        /// </summary>
+        private readonly object _categoriesLock = new object();
+
+        /// <summary>
         /// The category
         /// </summary>
         private ObservableCollection<CategoryItemView> _categories = new ObservableCollection<CategoryItemView>();
@@ -148,13 +158,13 @@ namespace Plugin.PlaySource.History.Default.Touch
             _collectionViewHistory.Source = _historyView;
             // Lets AddHistory add items from a thread other than the UI thread; ReplyHistorys
             // handling calls it directly from the remote-command callback.
-            BindingOperations.EnableCollectionSynchronization(_historyView, new object());
+            BindingOperations.EnableCollectionSynchronization(_historyView, _historyViewLock);
 
             //初期値をセット
             this.CategoryList.DataContext = _categories;
             // Categories are also added inside AddHistory, which may run off the UI thread, so
             // this list needs the same synchronization.
-            BindingOperations.EnableCollectionSynchronization(_categories, new object());
+            BindingOperations.EnableCollectionSynchronization(_categories, _categoriesLock);
             // A null Value means "no category filter", so this entry shows every group. It must
             // stay at index 0 because Initialize selects index 0.
             _categories.Add(new CategoryItemView("すべて", null));
@@ -548,7 +558,10 @@ namespace Plugin.PlaySource.History.Default.Touch
                     if (!_registerdCategories.Contains(category))
                     {
                         var ci = new CategoryItemView(category);
-                        _categories.Add(ci);
+                        lock (_categoriesLock)
+                        {
+                            _categories.Add(ci);
+                        }
                         _registerdCategories.Add(category);
                     }
                     view.Category = category;
@@ -557,7 +570,10 @@ namespace Plugin.PlaySource.History.Default.Touch
 
                     view.Languages = FormatLanguage(history);
 
-                    _historyView.Add(view);
+                    lock (_historyViewLock)
+                    {
+                        _historyView.Add(view);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -769,12 +785,12 @@ namespace Plugin.PlaySource.History.Default.Touch
         {
             try
             {
-                // The path is lowercased and "(x86)" is removed so that a 32-bit process on 64-bit
+                // The path is lowercased and " (x86)" is removed so that a 32-bit process on 64-bit
                 // Windows starts the keyboard from the 64-bit Common Files folder. Start failures
                 // are ignored.
                 Process.Start(
                     Path.Combine(
-                        Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles).ToLower().Replace("(x86)", ""),
+                        Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles).ToLower().Replace(" (x86)", ""),
                         @"microsoft shared\ink\tabtip.exe")
                 );
             }
