@@ -73,8 +73,8 @@ namespace Plugin.PlaySource.History.Default.Touch
                     scripts.Add(sc.Get(e.ScriptKey));
                 }
             }
-            // e.Business and e.UserData are read without a null check, even though e itself is
-            // checked above.
+            // Without a selected entry there is nothing to pass to the play manager.
+            if (e == null) return;
             var business = e.Business.DeepCopy();
             var guid = Guid.Empty;
             var pm = this.MainUi.PlayManagerHolder;
