@@ -48,9 +48,9 @@ namespace Plugin.PromptConverter
                     XmlDocument xmlDoc = new XmlDocument();
                     xmlDoc.Load(filePath);
 
-                    // Every child of the root is taken as an entry; only "key", "lang",
+                    // Every element child of the root is taken as an entry; only "key", "lang",
                     // "promptkey" and the inner markup are read.
-                    foreach (XmlElement ttsElm in xmlDoc.DocumentElement)
+                    foreach (XmlElement ttsElm in xmlDoc.DocumentElement.ChildNodes.OfType<XmlElement>())
                     {
                         string key = ttsElm.GetAttribute("key") + "-" + ttsElm.GetAttribute("lang");
                         string tts = ttsElm.InnerXml;
