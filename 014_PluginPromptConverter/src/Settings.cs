@@ -83,9 +83,8 @@ namespace Plugin.PromptConverter
                     }
                     else
                     {
-                        // An element lacking the attribute makes this throw; the catch turns that
-                        // into null.
-                        element = elements.FirstOrDefault(obj => (obj.Attribute("particle").Value == particle));
+                        // Elements lacking the attribute are skipped.
+                        element = elements.FirstOrDefault(obj => ((string)obj.Attribute("particle") == particle));
                     }
                     if (element != null)
                     {
