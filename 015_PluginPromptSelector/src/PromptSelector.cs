@@ -25,7 +25,7 @@ namespace Plugin.PromptSelector
             // The lazy "before" group makes the match take the first "l." whose next two
             // dot-separated fields exist, so "x.l.en.bob.y" gives lang "en", talker "bob", after
             // ".y".
-            _r = new Regex(@"^(?<before>.*?)(?<paramblock>l\.(?<lang>[^.]*)\.(?<talker>[^.]*))(?<after>.*)$");
+            _r = new Regex(@"^(?<before>.*?)(?<=^|\.)(?<paramblock>l\.(?<lang>[^.]*)\.(?<talker>[^.]*))(?<after>.*)$");
         }
 
         public bool IsInitialized

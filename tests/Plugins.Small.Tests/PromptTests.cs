@@ -70,7 +70,7 @@ namespace Plugins.Small.Tests
             var root = Path.Combine(Path.GetTempPath(), "psel-" + System.Guid.NewGuid().ToString("N"));
             // dotted names are the keys a Windows folder tree sys\l\ja\f1\... gives
             foreach (var f in new[] { "a/sys.l.ja.f1.word.gate.wav", "a/sys.l.ja.m1.word.gate.mp3", "a/sys.l.en.f1.word.gate.oga",
-                                      "a/sys.l.ja-JP.f1.chime.ogg", "a/chime2.wav", "a/readme.txt", "b/sys.l.ja.m2.word.gate.spx" })
+                                      "a/sys.l.ja-JP.f1.chime.ogg", "a/chime2.wav", "a/readme.txt", "a/arrival.l.en.f1.gate.wav", "b/sys.l.ja.m2.word.gate.spx" })
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, f)));
                 File.WriteAllText(Path.Combine(root, f), "");
@@ -92,6 +92,8 @@ namespace Plugins.Small.Tests
             Assert.Equal("sys.l.ja-JP.f1.chime", s.Select("sys.l.ja.f1.chime", "ja", "f1"));
             Assert.Equal("chime2", s.Select("CHIME2", "ja", ""));
             Assert.Null(s.Select("sys.l.ko.f1.word.gate", "ko", "f1"));
+            // "l" ending a word is no language block
+            Assert.Null(s.Select("arrival.l.ko.f1.gate", "ko", "f1"));
             Assert.Null(s.Select("sys.l.en.f1.chime", "en", "f1"));
             Assert.Null(s.Select("readme", "ja", ""));
             Assert.Null(s.Select("", "ja", ""));
