@@ -20,7 +20,7 @@ namespace Plugin.PromptSelector
             _simplifiedKey = originalKey;
             // This pattern must stay identical to PromptSelector's, apart from the case option, or
             // the two parse keys differently.
-            Regex r = new Regex(@"^(?<before>.*?)(?<paramblock>l\.(?<lang>[^.]*)\.(?<talker>[^.]*))(?<after>.*)$",
+            Regex r = new Regex(@"^(?<before>.*?)(?<=^|\.)(?<paramblock>l\.(?<lang>[^.]*)\.(?<talker>[^.]*))(?<after>.*)$",
                 RegexOptions.IgnoreCase);
             Match m = r.Match(originalKey);
             if (m.Success)
@@ -31,7 +31,7 @@ namespace Plugin.PromptSelector
 
                 // Rebuilding the block from its groups means the replace always hits, yielding
                 // before + "l.*.*" + after.
-                string paramblockFix = string.Format("l.{0}.{1}", Lang, Talker);
+                string paramblockFix = string.Format("{0}.{1}.{2}", m.Groups["paramblock"].Value.Substring(0, 1), Lang, Talker);
                 _simplifiedKey = string.Format("{0}{1}{2}",
                                                 m.Groups["before"].Value,
                                                 m.Groups["paramblock"].Value.Replace(paramblockFix, "l.*.*"),
