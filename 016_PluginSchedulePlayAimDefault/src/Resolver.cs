@@ -180,10 +180,10 @@ namespace Plugin.SchedulePlay.AimDefault
                                         return false;
                                     })
                                     .Select(key => business.Data[key] as DateTime?)// 時刻情報
+                                    .Where(t => t.HasValue)
                                     .FirstOrDefault();
-                                // The first matching non-null entry is taken, and "as DateTime?"
-                                // turns any non-DateTime value into null, so no value is passed in
-                                // that case.
+                                // The first matching entry that holds a DateTime is taken; when no
+                                // matching entry holds one, no value is passed.
                                 if (time.HasValue)
                                 {
                                     return _host.ConvertVariablePrompt(varp, time.Value);
