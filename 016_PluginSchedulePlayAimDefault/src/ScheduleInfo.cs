@@ -63,6 +63,7 @@ namespace Plugin.SchedulePlay.AimDefault
 
         public ScheduleInfo()
         {
+            _scheduleId = Guid.NewGuid();
             _sentence = "本日は晴天なり 東京特許許可局 新春シャンソンショー 生麦生米生卵";
             _guidableLangs = "日/英/中/韓";
             _isNearest = true;
