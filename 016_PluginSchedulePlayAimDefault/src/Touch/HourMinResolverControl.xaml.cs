@@ -126,9 +126,9 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
                 DateTime? dt = null;
                 var keys = new string[] { "time", searchinfo["key"] };
                 // Writes back under whichever key was found, "time" first. When neither key
-                // exists, key is null and the indexer assignment below fails.
-                var key = keys.Where(obj => business.Data.ContainsKey(obj)).FirstOrDefault();
-                if (key != null)
+                // exists, the configured key is used.
+                var key = keys.Where(obj => business.Data.ContainsKey(obj)).FirstOrDefault() ?? searchinfo["key"];
+                if (business.Data.ContainsKey(key))
                 {
                     dt = business.Data[key] as DateTime?;
                 }
