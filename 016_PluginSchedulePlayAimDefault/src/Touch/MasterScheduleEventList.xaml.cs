@@ -353,8 +353,18 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
 
             //--------　ファイル読み込み　--------//
 
-            var XMLfilePath = GetScheduleFilePath();
-            var targetScheduleXML = XElement.Load(XMLfilePath);
+            string XMLfilePath;
+            XElement targetScheduleXML;
+            try
+            {
+                XMLfilePath = GetScheduleFilePath();
+                targetScheduleXML = XElement.Load(XMLfilePath);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "マスタースケジュール保存失敗", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             // ScheduleTitle must equal the name attribute of a <schedules> element. If no element
             // matches, nothing in the file changes, but the loaded XML is still saved back
             // unchanged.
@@ -376,8 +386,8 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
                     if (ModifiedSchedule.Key != null)
                     {
                         // Keys are read as underscore-separated parts: part 0 is the channel name
-                        // and part 2 is the title. A key with fewer than three parts throws at
-                        // scriptKeyArray[2].
+                        // and part 2 is the title. A key with fewer than three parts gets an empty
+                        // title.
                         chanelName = ModifiedSchedule.Key.Split('_')[0];
 
                         var xs = new XElement("schedule", ""); //<schedule>
@@ -385,7 +395,7 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
                             xs.SetAttributeValue("time", ModifiedSchedule.StartDate.ToLongTimeString()); // 時間属性
                             xs.SetAttributeValue("scriptkey", ModifiedSchedule.Key); // スクリプトキー属性
                             var scriptKeyArray = ModifiedSchedule.Key.Split('_');
-                            xs.SetAttributeValue("title", scriptKeyArray[2]);        // 番組名属性
+                            xs.SetAttributeValue("title", scriptKeyArray.Length > 2 ? scriptKeyArray[2] : "");        // 番組名属性
                             xs.SetAttributeValue("langs", ModifiedSchedule.Lang);    // 言語属性
                             xs.SetAttributeValue("repeat", ModifiedSchedule.Repeat); // 繰り返し属性
                             xs.SetAttributeValue("interval", ModifiedSchedule.TimeSpan);
