@@ -85,7 +85,7 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
 				if (((Dictionary<string, dynamic>)business.Data).ContainsKey(key) && ((Dictionary<string, dynamic>)business.Data)[key] != null) {
 					int.TryParse(((Dictionary<string, dynamic>)business.Data)[key], out v);
 				}
-				string strv = ((Dictionary<string, dynamic>)business.Data)[key];
+				string strv = ((Dictionary<string, dynamic>)business.Data).ContainsKey(key) ? ((Dictionary<string, dynamic>)business.Data)[key] : null;
 				switch (c)
 				{
 					case -2:
@@ -117,7 +117,7 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
 
 				// Stores the value and notifies the caller only when it actually changed. A press
 				// that is ignored at full length gives no callback.
-				if (((Dictionary<string, dynamic>)business.Data)[key] != strv)
+				if (!((Dictionary<string, dynamic>)business.Data).ContainsKey(key) || ((Dictionary<string, dynamic>)business.Data)[key] != strv)
 				{
 					((Dictionary<string, dynamic>)business.Data)[key] = strv;
 					callback(strv);
