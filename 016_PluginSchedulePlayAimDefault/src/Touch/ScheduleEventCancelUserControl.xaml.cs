@@ -76,7 +76,8 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
                         {
                             // 除外予定は対象外にすること
                             var srcData = filteredData.Where(n => n != siv && n.Notify != "除外イベント" && n.Notify != "放送内容取得不可").FirstOrDefault();
-                            if (srcData != null && srcData.Notify == "時刻重複")
+                            if (srcData != null && srcData.Notify == "時刻重複"
+                                && !filteredData.Any(n => n != siv && n.Notify != "除外イベント" && n.Notify != "放送内容取得不可" && !n.IsEventCancel))
                             {
                                 srcData.IsEventCancel = false;
                                 srcData.Notify = "";
@@ -90,14 +91,14 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
                         var filteredDatas = _schedules.Where(n => n.StartDate.ToShortTimeString() == siv.StartDate.ToShortTimeString());
                         if (filteredDatas != null)
                         {
-                            // When an event is un-cancelled, the first eligible event at that time
-                            // stays active. Every other eligible event at that time is cancelled
+                            // When an event is un-cancelled, that event stays active. Every other
+                            // eligible event at that time is cancelled
                             // and flagged "時刻重複".
                             IEnumerable<ScheduleInfoView> srcDatas = filteredDatas.Where(n => n.Notify != "除外イベント" && n.Notify != "放送内容取得不可");
-                            ScheduleInfoView first = srcDatas.FirstOrDefault();
+                            ScheduleInfoView first = siv;
                             
                             
-                            // 除外予定でない最初のものを除き、すべて時刻重複設定とする
+                            // 戻したものを除き、除外予定でないものはすべて時刻重複設定とする
                             if (srcDatas != null) {
                                 IEnumerable<ScheduleInfoView> changeDatas = srcDatas.Where(n => n != first);
                                 if (changeDatas != null) {
