@@ -109,10 +109,9 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
         }
 
         public ScheduleList(ObservableCollection<ScheduleInfo> schedules)
+            : this()
         {
-            this.InitializeComponent();
             this.AddSchedule(schedules);
-            this.MoveToCurrentTimeButton.Visibility = System.Windows.Visibility.Hidden;
         }
 
         #endregion
@@ -543,7 +542,7 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
                                         callback(scheduleEvent.ScriptData, traffic, scheduleEvent.Repeat,
                                 scheduleEvent.TimeSpan, scheduleEvent.LangList);
 
-                                        Log.WriteEntry("Schedule_timer", string.Format("[運用時刻:{0}] スクリプト「{1}」の再生を開始しました。", this._parseTime.ToLongTimeString(), scheduleEvent.ScriptData.SubItems[0].ToString()));
+                                        Log.WriteEntry("Schedule_timer", string.Format("[運用時刻:{0}] スクリプト「{1}」の再生を開始しました。", this._parseTime.ToLongTimeString(), scheduleEvent.ScriptData?.SubItems[0].ToString()));
                                     }
                                     // The held event is cleared after one attempt whether or not
                                     // it played. An event carrying a Notify message is dropped
