@@ -1,5 +1,6 @@
 using System;
 using System.Xml;
+using System.Globalization;
 namespace Plugin.SchedulePlay.AimDefault.Touch
 {
     /// <summary>
@@ -19,13 +20,13 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
             // symd and std combine as "yyyy/MM/dd HH:mm", e.g. "2000/01/31 08:30". Any other shape
             // makes ParseExact throw a FormatException.
             var s = string.Format("{0} {1}", elem.GetAttribute("symd"), elem.GetAttribute("std"));
-            StartDate = DateTime.ParseExact(s, fmt, null);
+            StartDate = DateTime.ParseExact(s, fmt, CultureInfo.InvariantCulture);
             // An absent or empty eymd leaves EndDate null. When present it takes the same std time
             // as the start.
             if (!string.IsNullOrEmpty(elem.GetAttribute("eymd")))
             {
                 s = string.Format("{0} {1}", elem.GetAttribute("eymd"), elem.GetAttribute("std"));
-                EndDate = DateTime.ParseExact(s, fmt, null);
+                EndDate = DateTime.ParseExact(s, fmt, CultureInfo.InvariantCulture);
             }
             Dest = elem.GetAttribute("destination");
             DestCode = elem.GetAttribute("destcode");
