@@ -140,7 +140,7 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
                     }
                     // The filter starts from the editor's current text, which is the preset free
                     // text when one was set.
-                    LoadVariables(target, _columnNum, business.Data[varName]);
+                    LoadVariables(target, _columnNum, business.Data.ContainsKey(varName) ? business.Data[varName] : "");
                 }
             }
         }
@@ -156,6 +156,7 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
         private FreeTextEditor CreateFreeWordEditor(string hint, string lang, Action<string, Dictionary<string, string>> resultCallback, string initTextValue, int editMode)
         {
             FreeTextEditor fte = new FreeTextEditor();
+            fte.textBox.Text = initTextValue;
             fte.textBox.TextChanged += GetTextBox_IsEditChanged(lang, resultCallback);
 
             // The hint's second underscore-separated part, when present, is appended to the second
