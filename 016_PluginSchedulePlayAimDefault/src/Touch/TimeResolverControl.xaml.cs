@@ -72,6 +72,7 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
 					{
 						EtdHour.SelectedIndex = newStdDate.Hour;
 						EtdMinute.SelectedIndex = newStdDate.Minute;
+						newEtdDate = newStdDate;
 					}
 				}
 
