@@ -135,9 +135,10 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
 
             //オフセット取得
             MasterScheduleEventListUi._master = _masterScheduleList;
-            // Throws if no offset entry has this name, because FirstOrDefault returns null.
+            // Uses the offset stored for this name. If none is found, the global setting is used.
             // DateTime.Parse also throws on a malformed offset.
-            string offset = _scheduleData._scheduleOffsetList.FirstOrDefault((n) => n._name == name)._offset;
+            var repairOffset = _scheduleData._scheduleOffsetList.FirstOrDefault((n) => n._name == name);
+            string offset = repairOffset != null ? repairOffset._offset : Settings.Offset.Value;
             _masterScheduleEventEditUserControl._offset = DateTime.Parse(offset);
 
             //マスタ編集スケジュール格納変数 初期化
@@ -428,8 +429,18 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
 
             if (scheduleNameDic != null)
             {
-                string path = GetScheduleFilePath(null);
-                XElement root = XElement.Load(path);
+                string path;
+                XElement root;
+                try
+                {
+                    path = GetScheduleFilePath(null);
+                    root = XElement.Load(path);
+                }
+                catch (Exception e)
+                {
+                    MessageBox.Show(e.Message, "スケジュール名称保存失敗", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    return;
+                }
 
                 foreach (KeyValuePair<string, string> dic in scheduleNameDic)
                 {
