@@ -173,7 +173,7 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
                                                                 // part to index.
                                                                 String[] parseKey = variableKey.Split('_');
 
-                                                                if (business.Data.Keys.Contains(parseKey[1]))
+                                                                if (parseKey.Length > 1 && business.Data.Keys.Contains(parseKey[1]))
                                                                 {
                                                                     String vkey = null;
 
@@ -218,7 +218,7 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
                                                                 }
                                                                 else
                                                                 {
-                                                                    ImportErrorLog(parseKey[1], data, schedule.Key);
+                                                                    ImportErrorLog(parseKey.Length > 1 ? parseKey[1] : variableKey, data, schedule.Key);
                                                                 }
                                                             }
                                                             else
