@@ -43,6 +43,7 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
             var aimElement = new XElement(XName.Get("aim")); //親要素
             if (scheduleList != null)
             {
+                Exception buildError = null;
                 foreach (var sc in scheduleList)
                 {
                     try
@@ -112,15 +113,17 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
 
                         aimElement.Add(scheduleElement);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-                        continue;
+                        buildError = ex;
+                        break;
                     }
                 }
 
                 xDocument.Add(aimElement);
                 try
                 {
+                    if (buildError != null) throw buildError;
                     var path = GetScheduleFilePath("SaveMasterSchedule");
                     xDocument.Save(path);
                     // Both success and failure end the import with ImportFinish(true) and tell the
@@ -309,10 +312,10 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
             ScheduleListUi.LoadingSchedule = true;
             if (_masterScheduleList.ContainsKey(e))
             {
-                // This expects an offset entry for every master schedule; FirstOrDefault gives
-                // null and the ._offset access throws when one is missing.
-                _nowOperationOffset = _scheduleData._scheduleOffsetList.
-                              FirstOrDefault(n => n._name == e)._offset;
+                // Uses the offset stored for this name. If none is found, the global setting is
+                // used.
+                var repairOffset = _scheduleData._scheduleOffsetList.FirstOrDefault(n => n._name == e);
+                _nowOperationOffset = repairOffset != null ? repairOffset._offset : Settings.Offset.Value;
                 _scheduleEventEditUserControl._offset = DateTime.Parse(_nowOperationOffset);
                 // This recalculation replaces the master entry, so the copies below are taken from
                 // the recalculated list.
