@@ -157,9 +157,8 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
                             }
                             int hour = 0;
                             int min = 0;
-                            // The initial value is used only when the text is empty. A null Text
-                            // with a non-null InitValue throws at this point.
-                            if (varp.InitValue != null && varp.Text.Length < 1)
+                            // The initial value is used only when the text is null or empty.
+                            if (varp.InitValue != null && (varp.Text == null || varp.Text.Length < 1))
                             {
                                 // 初期値が日付型としてパースできる場合
                                 string[] datearr = varp.InitValue.Split(':');
@@ -171,7 +170,7 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
                                     time = new DateTime(1, 1, 1, hour, min, 0);
                                 }
                             }
-                            else
+                            else if (varp.Text != null)
                             {
                                 // 放送文字列を日付型としてパースできる場合
                                 string[] datearr = varp.Text.Split(':');
@@ -667,9 +666,8 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
                     view.ScheduleON = status;
                 }
             }
-            // Reads ScheduleListUi without the null check used above, so it throws when the UI is
-            // null.
-            if (ScheduleListUi.ScheduleONStatus)
+            // Falls back to the requested status when the UI is null.
+            if (ScheduleListUi != null ? ScheduleListUi.ScheduleONStatus : status)
             {
                 SaveSetting("ScheduleOperation", "ON");
                 return;
