@@ -714,11 +714,16 @@ namespace Plugin.TextSpeech.VoiceText
 			}
 
 			// 登録
+			_nextUserDicIndex = 1;
+			while (_userDicts.Values.Any(u => u.Index == _nextUserDicIndex))
+			{
+				_nextUserDicIndex++;
+			}
 			int ret = 0;
 			if (_engine != null)
 			{
-				// Indexes are never reused. If key "a" is loaded at index 1 and then reloaded,
-				// index 1 is unloaded and "a" moves to index 2.
+				// The lowest index not held by another key is used. If key "a" is loaded at index
+				// 1 and then reloaded, index 1 is unloaded and "a" is loaded again at index 1.
 				ret = _engine.LoadUserDict(_nextUserDicIndex, filePath);
 			}
 			else
@@ -912,9 +917,11 @@ namespace Plugin.TextSpeech.VoiceText
 							case 4: //割当域不足
 								continue;
 							case 0: //正常
-								// The whole buffer is decoded with the system ANSI code page, not
-								// with the engine code page held in _enc.
-								return Encoding.Default.GetString(value, 0, size);
+								// The bytes before the first NUL are decoded with the system ANSI
+								// code page, not with the engine code page held in _enc.
+								int len = Array.IndexOf(value, (byte)0);
+								if (len < 0) { len = size; }
+								return Encoding.Default.GetString(value, 0, len);
 							default: //異常
 								return (-ret).ToString();
 						}
