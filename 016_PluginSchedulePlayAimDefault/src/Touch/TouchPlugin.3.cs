@@ -88,8 +88,18 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
         {
             if (offsetdic != null)
             {
-                string filepath = this.GetScheduleFilePath(null);
-                XElement doc = XElement.Load(filepath);
+                string filepath;
+                XElement doc;
+                try
+                {
+                    filepath = this.GetScheduleFilePath(null);
+                    doc = XElement.Load(filepath);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(ex.Message, "日替わり時刻保存失敗", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
 
                 foreach (KeyValuePair<string, string> item in offsetdic)
                 {
