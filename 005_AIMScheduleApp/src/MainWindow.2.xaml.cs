@@ -423,7 +423,8 @@ namespace AIM.ScheduleApp
                 var tmpSchedule = _masterScheduleList.FirstOrDefault(n => n.Key == scheduleName);
                 _operationgScheduleName = tmpSchedule.Key;
                 DateTime parseOffsetTime;
-                if (DateTime.TryParse(_assembleScheduleFileOffsetList.FirstOrDefault(n => n._name == _operationgScheduleName)._offset, out parseOffsetTime))
+                var offsetEntry = _assembleScheduleFileOffsetList.FirstOrDefault(n => n._name == _operationgScheduleName);
+                if (DateTime.TryParse(offsetEntry != null ? offsetEntry._offset : Settings.Offset, out parseOffsetTime))
                 {
                     _lastCheckTime = SearchOffset(_parseTime, parseOffsetTime.Hour, parseOffsetTime.Minute);
                     _nowOffsetTime = parseOffsetTime; // ViewScheduleList below finds the next event with this offset
