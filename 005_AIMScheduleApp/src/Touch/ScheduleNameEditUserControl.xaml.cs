@@ -262,13 +262,13 @@ namespace AIM.ScheduleApp.Touch {
 				//TextBoxのコレクションのTextプロパティだけListにしたもの
 				var name = ScheduleNameTextBox.Select(item => item.Text).ToList();
 
-				// Comparison is ordinal and case-sensitive, and text is not trimmed here. "A" and
-				// "A " count as different, even though OK later trims the trailing space.
+				// Comparison is ordinal and case-sensitive, and ignores trailing spaces, as OK later
+				// trims them. "A" and "A " count as the same.
 				foreach (var item in name) {
 
 					//Hashsetに既に存在している場合はfalsseを返す
 					//空白のスケジュールでもfalseを返す
-					if (buf.Add(item) == false || string.IsNullOrWhiteSpace(item) == true) {
+					if (buf.Add(item.TrimEnd()) == false || string.IsNullOrWhiteSpace(item) == true) {
 						_result = false;
 						break;
 					}
