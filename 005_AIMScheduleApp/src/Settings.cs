@@ -265,14 +265,14 @@ namespace AIM.ScheduleApp
                     configXmlDocument.Load(Constz.File.ApplicationSetting);
                     // The lookup reads the name attribute of every setting node, so a setting
                     // element without one throws and is caught below.
-                    XmlNode hem = configXmlDocument.SelectNodes("//setting").Cast<XmlNode>().Where(node => node.Attributes["name"].Value == "OperationScheduleName").FirstOrDefault();
-                    if (hem != null)
+                    XmlNode scheduleNameNode = configXmlDocument.SelectNodes("//setting").Cast<XmlNode>().Where(node => node.Attributes["name"].Value == "OperationScheduleName").FirstOrDefault();
+                    if (scheduleNameNode != null)
                     {
                         // An empty name leaves the stored name as it is, although the file is
                         // still saved.
                         if (!string.IsNullOrEmpty(name))
                         {
-                            hem.InnerText = name;
+                            scheduleNameNode.InnerText = name;
                         }
                     }
                     configXmlDocument.Save(configXmlFileName);

@@ -1060,9 +1060,9 @@ namespace IXTERIX.BroadcastServer
         // Only the oldest fifth of the files is removed, and that share is worked out from the
         // file count, not from the bytes. For example, 120 files gives 24 deletions. Fewer than 5
         // files gives zero, so nothing is deleted even when the cache is over the limit.
-        var wellmin = files.Length / 5;//20％
+        var deleteCount = files.Length / 5;//20％
         var counter = 0;
-        for (int i = 0; i < wellmin; i++)
+        for (int i = 0; i < deleteCount; i++)
         {
           try
           {

@@ -330,14 +330,14 @@ namespace IXTERIX.Net.Tcp
                         }
 
                         //MemoryStream を すっきりさせます。
-                        byte[] sugu;
+                        byte[] remaining;
                         if (_received.Length > _received.Position)
                         {
-                            sugu = new byte[_received.Length - _received.Position];
-                            _received.Read(sugu, 0, sugu.Length);
+                            remaining = new byte[_received.Length - _received.Position];
+                            _received.Read(remaining, 0, remaining.Length);
                             _received.Close();
                             _received = new MemoryStream();
-                            _received.Write(sugu, 0, sugu.Length);
+                            _received.Write(remaining, 0, remaining.Length);
                         }
                         else
                         {

@@ -100,15 +100,15 @@ namespace AIM.ScheduleApp.Touch
                         if (ModifiedView != null)
                         {
                             // 更新対象を探す(除外イベント、放送内容取得不可でないこと）
-                            ScheduleInfoView nosc = ModifiedView.Where(n => n != siv && n.Notify != "除外イベント" && n.Notify != "放送内容取得不可").FirstOrDefault();
+                            ScheduleInfoView otherView = ModifiedView.Where(n => n != siv && n.Notify != "除外イベント" && n.Notify != "放送内容取得不可").FirstOrDefault();
                             // 残っているtipsは自分以外１件だと思うので、それを解除する。（除外イベントを除く)
-                            if (nosc != null && nosc.Notify == "時刻重複"
+                            if (otherView != null && otherView.Notify == "時刻重複"
                                 && !ModifiedView.Any(n => n != siv && n.Notify != "除外イベント" && n.Notify != "放送内容取得不可" && !n.IsEventCancel))
                             {
-                                // This assignment raises this handler again for nosc with
+                                // This assignment raises this handler again for otherView with
                                 // IsEventCancel false, which runs the branch below.
-                                nosc.IsEventCancel = false;
-                                nosc.Notify = "";
+                                otherView.IsEventCancel = false;
+                                otherView.Notify = "";
                             }
                         }
                     }

@@ -461,11 +461,11 @@ namespace Plugin.PlayManager.Default.Touch
                                     var result = new KeyValuePair<string, string>("", "");
                                     result = host.QueryDefaultVariable(GetRawDefaultValues(host, others), variableInfo);
                                     varp.Text = result.Value;
-                                    foreach (var sother in others)
+                                    foreach (var otherPrompt in others)
                                     {
-                                        if (sother != null && sother.Key != null && sother.Hint != null && sother.Key == key && sother.Hint == variableInfo["hint"])
+                                        if (otherPrompt != null && otherPrompt.Key != null && otherPrompt.Hint != null && otherPrompt.Key == key && otherPrompt.Hint == variableInfo["hint"])
                                         {
-                                            sother.ParamKey = result.Key;
+                                            otherPrompt.ParamKey = result.Key;
                                         }
                                     }
                                 }
@@ -480,11 +480,11 @@ namespace Plugin.PlayManager.Default.Touch
                                     varp.Text = result.Value;
                                 }
                                 varp.RealText = varp.Text;
-                                foreach (var sother in others)
+                                foreach (var otherPrompt in others)
                                 {
-                                    if (sother != null && sother.Key != null && sother.Hint != null && sother.Key == key && sother.Hint == variableInfo["hint"])
+                                    if (otherPrompt != null && otherPrompt.Key != null && otherPrompt.Hint != null && otherPrompt.Key == key && otherPrompt.Hint == variableInfo["hint"])
                                     {
-                                        sother.ParamKey = result.Key;
+                                        otherPrompt.ParamKey = result.Key;
                                     }
                                 }
                             }

@@ -101,10 +101,10 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
                                                     sp = scp;
 
 
-                                                    Business bzz = new Business();
+                                                    Business rebuiltBiz = new Business();
                                                     // The rebuilt business always uses the key
                                                     // "Traffic", the same as Numeric_BusinessChanged.
-                                                    bzz.Key = "Traffic";
+                                                    rebuiltBiz.Key = "Traffic";
 
                                                     foreach (var bkey in biz.Data)
                                                     {
@@ -112,7 +112,7 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
                                                         {
                                                             if (si.BusinessData.Data.Keys.Contains(bkey.Key))
                                                             {
-                                                                bzz.Data[bkey.Key] = si.BusinessData.Data[bkey.Key];
+                                                                rebuiltBiz.Data[bkey.Key] = si.BusinessData.Data[bkey.Key];
                                                             }
                                                             else
                                                             {
@@ -122,10 +122,10 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
                                                                 string[] keyArray = bkey.Key.Split('_');
                                                                 if (keyArray.Count() > 0 && si.BusinessData.Data.Keys.Contains(keyArray[0]))
                                                                 {
-                                                                    bzz.Data[keyArray[0]] = si.BusinessData.Data[keyArray[0]];
+                                                                    rebuiltBiz.Data[keyArray[0]] = si.BusinessData.Data[keyArray[0]];
                                                                     foreach (var n in sp.EnumFilterByPrimaryLanguage())
                                                                     {
-                                                                        SetItemsTree(n, bzz, others);
+                                                                        SetItemsTree(n, rebuiltBiz, others);
                                                                     }
                                                                 }
 
@@ -133,13 +133,13 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
                                                         }
                                                         else
                                                         {
-                                                            bzz.Data[key] = biz.Data[key];
+                                                            rebuiltBiz.Data[key] = biz.Data[key];
                                                         }
                                                     }
                                                     // Replace the working data with the rebuilt set,
                                                     // which keeps the selected key's value and the
                                                     // original values of the other keys.
-                                                    biz = bzz;
+                                                    biz = rebuiltBiz;
 
                                                 });
                                             si.BusinessData = biz;

@@ -18,23 +18,23 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
 			Dictionary<string, ObservableCollection<ScheduleInfo>> scheduleDic = new Dictionary<string, ObservableCollection<ScheduleInfo>>();
 
 
-			XmlDocument xdc = new XmlDocument();
+			XmlDocument xmlDoc = new XmlDocument();
 			if (File.Exists(FilePath))
 			{
 				// XmlDocument.Load throws on unreadable or malformed XML, and nothing here catches
 				// it, so the exception reaches the caller.
-				xdc.Load(FilePath);
+				xmlDoc.Load(FilePath);
 
 
 
-				var rootNode = xdc.SelectSingleNode("/aim/schedules");
+				var rootNode = xmlDoc.SelectSingleNode("/aim/schedules");
 				string type = ((XmlElement)rootNode).GetAttribute("type");
 
 
 
 					// This replaces the empty dictionary, so the result reflects only the loaded
 					// schedule data.
-					scheduleDic = LoadFixedSchedule(xdc.SelectNodes("/aim/schedules/schedule"));				
+					scheduleDic = LoadFixedSchedule(xmlDoc.SelectNodes("/aim/schedules/schedule"));				
 
 
 			}

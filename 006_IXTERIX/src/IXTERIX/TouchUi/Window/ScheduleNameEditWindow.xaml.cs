@@ -100,21 +100,21 @@ namespace IXTERIX.TouchUi.Window
         /// <param name="name">スケジュールネームデータ</param>
         private TextBox CreateTextBox(string name)
         {
-            var tekst = new TextBox()
+            var textBox = new TextBox()
             {
                 Height = 30,
                 FontSize = 18,
             };
-            tekst.TextChanged += Textbox_TextChanged;
-            tekst.TouchDown += Textbox_TouchDown;
-            tekst.StylusDown += Textbox_StylusDown;
-            tekst.PreviewMouseDown += Textbox_PreviewMouseDown;
-            tekst.Margin = new Thickness(0, 5, 0, 5);
-            tekst.Text = name;
+            textBox.TextChanged += Textbox_TextChanged;
+            textBox.TouchDown += Textbox_TouchDown;
+            textBox.StylusDown += Textbox_StylusDown;
+            textBox.PreviewMouseDown += Textbox_PreviewMouseDown;
+            textBox.Margin = new Thickness(0, 5, 0, 5);
+            textBox.Text = name;
             // Tag keeps the original name and becomes the result key, so the callback can map old
             // names to new ones.
-            tekst.Tag = name;
-            return tekst;
+            textBox.Tag = name;
+            return textBox;
         }
         /// <summary>
         /// キーボード表示処理（自動表示がオンの場合のみ）
