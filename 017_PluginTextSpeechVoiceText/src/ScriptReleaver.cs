@@ -116,7 +116,7 @@ namespace Plugin.TextSpeech.VoiceText
 
                     // blockが存在し、且つコンディションを含む場合は、
                     // childで回して、blockは追加する
-                    // (コンディションで使われるパラメーターを全て読みに変換してしまう) prompt("ConfAddress", message="") -> tts("同时次：" + message) MYLIST_PENDING_000(2016/03/02)
+                    // (コンディションで使われるパラメーターを全て読みに変換してしまう) prompt("ConfAddress", message="") -> tts("同时次：" + message)
                     if (item.HasMissingPrompt())
                     {
                         // A block holding a condition, at any depth, is walked child by child so
@@ -129,7 +129,7 @@ namespace Plugin.TextSpeech.VoiceText
                         }
                         else
                         {
-                            //blockが単なる塊だった場合は、できる限りまとめてVTMLで渡す TT_20160402_001(2016/03/02)
+                            //blockが単なる塊だった場合は、できる限りまとめてVTMLで渡す
                             List<Param> vpPos = new List<Param>();
                             // The callback records each variable prompt's key, its text and how
                             // many times that text already occurs earlier in the joined string, so

@@ -174,7 +174,7 @@ namespace Plugin.PlayManager.Default.Broadcast
             if (this._lastClock != null) {
                 var sub = e.SignalTime.Subtract(this._lastClock.Value.AddSeconds(1.0));
                 if (Math.Abs(sub.TotalSeconds) > 30.0) {
-                    // #1941 と関係するかもしれないので、次の再生予定時刻をリセットする
+                    // 次の再生予定時刻をリセットする
                     foreach (var kv in this._playInfos)
                     {
                         var _spi = kv.Value[0];

@@ -128,7 +128,7 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
                 if (varp.Hint != null)
                 {
                     //放送準備のツリーのキーが日付型のとき日付型に変換する
-                    //放送ファイル管理に条件がない場合に日付型を文字列に置き換える（バグ修正）
+                    //放送ファイル管理に条件がない場合に日付型を文字列に置き換える
                     if (varp.Hint.ToLower() == "time")
                     {
                         // True when the key is missing or holds null; a default time is filled in

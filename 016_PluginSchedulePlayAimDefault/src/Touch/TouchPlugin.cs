@@ -692,7 +692,7 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
                     // When the first repeat value is 1 the second is forced to 0 before the
                     // ScheduleInfo is built.
                     if (repeatList[0] == 1) {
-                        repeatList[1] = 0; //bug fix:2013/08/27
+                        repeatList[1] = 0;
                     }
 
                     string tempStartTime = calcStartTime.ToString("HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
