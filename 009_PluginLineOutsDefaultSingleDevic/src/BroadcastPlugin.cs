@@ -152,14 +152,14 @@ namespace Plugin.LineOuts.DefaultSingleDevice
 				Settings.Volume.Value = (int)Math.Round(e.Data * 100.0f);
 			}
 
-			// Clients receive message 1 as the 4-byte float from BitConverter, in this machine's
+			// Clients receive the Volume message as the 4-byte float from BitConverter, in this machine's
 			// byte order; this matches the reply to a volume query in OnRemoteCommand.
 			using (MemoryStream stm = new MemoryStream())
 			{
 				stm.Write(BitConverter.GetBytes(e.Data), 0, 4);
 				// _remoteHost stays null until the remoting Release is called, so volume changes
 				// before then are not sent to anyone.
-				_remoteHost?.SendBinaryToAll(this, 1, stm.ToArray());
+				_remoteHost?.SendBinaryToAll(this, (int)MessageCode.Volume, stm.ToArray());
 			}
 		}
 
@@ -235,12 +235,12 @@ namespace Plugin.LineOuts.DefaultSingleDevice
 		{
 			switch (e.Message)
 			{
-				case 1:
+				case (int)MessageCode.Volume:
 					{
 						using (MemoryStream stm = new MemoryStream())
 						{
 							stm.Write(BitConverter.GetBytes(_output.Volume), 0, 4);
-							e.Client.SendBinary(RemotingId, 1, stm.ToArray());
+							e.Client.SendBinary(RemotingId, (int)MessageCode.Volume, stm.ToArray());
 						}
 					}
 					break;
@@ -255,7 +255,7 @@ namespace Plugin.LineOuts.DefaultSingleDevice
 		{
 			switch (e.Message)
 			{
-				case 1:
+				case (int)MessageCode.Volume:
 					{
 						// Reads only the first 4 bytes as a float; the value is passed to Output
 						// unchanged, with no range check here.
@@ -263,7 +263,7 @@ namespace Plugin.LineOuts.DefaultSingleDevice
 						_output.Volume = cVol;
 					}
 					break;
-				case 2:
+				case (int)MessageCode.FadeOut:
 					{
 						// Only the first byte is read; any nonzero byte means true.
 						bool val = BitConverter.ToBoolean(e.Data, 0);

@@ -123,7 +123,7 @@ namespace IXTERIX.Broadcasting.ScriptSyncer
             _hasChanged = false;
             ScriptChanged?.Invoke(this, EventArgs.Empty);
             // Needs Release to have supplied the host first, or this dereferences null.
-            _remoteHost.SendTextToAll(this, 2, PackJson());
+            _remoteHost.SendTextToAll(this, (int)MessageCode.Data, PackJson());
         }
 
         /// <summary>
@@ -166,11 +166,11 @@ namespace IXTERIX.Broadcasting.ScriptSyncer
 
         protected override void OnRemoteCommand(ReceivedMessageEventArgs e)
         {
-            // Message 1 asks for the full script list; the reply goes only to the requesting
-            // client, tagged with the same code 2 used for broadcasts.
-            if (e.Message == 1)
+            // DataRequest asks for the full script list; the reply goes only to the requesting
+            // client, tagged with the same Data code used for broadcasts.
+            if (e.Message == (int)MessageCode.DataRequest)
             {
-                e.Client.SendText(RemotingId, 2, PackJson());
+                e.Client.SendText(RemotingId, (int)MessageCode.Data, PackJson());
             }
         }
 
