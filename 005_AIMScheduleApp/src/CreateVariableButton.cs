@@ -102,10 +102,10 @@ namespace AIM.ScheduleApp
             // top-left cell. Later calls only make it visible again.
             if (!_mainWindowOverlay.Children.Contains(_editControl))
             {
-                _editControl.SetValue(Grid.ColumnProperty, (int)0);
-                _editControl.SetValue(Grid.ColumnSpanProperty, (int)2);
-                _editControl.SetValue(Grid.RowProperty, (int)0);
-                _editControl.SetValue(Grid.RowSpanProperty, (int)2);
+                _editControl.SetValue(Grid.ColumnProperty, 0);
+                _editControl.SetValue(Grid.ColumnSpanProperty, 2);
+                _editControl.SetValue(Grid.RowProperty, 0);
+                _editControl.SetValue(Grid.RowSpanProperty, 2);
 
                 _mainWindowOverlay.Children.Add(_editControl);
             }

@@ -25,21 +25,21 @@ namespace MELDARIA.WPFHelper
                 m_sldR.Minimum = 0;
                 m_sldR.Maximum = 255;
                 m_sldR.SmallChange = 1;
-                m_sldR.Value = (double)color.R;
+                m_sldR.Value = color.R;
                 m_sldR.ValueChanged += new RoutedPropertyChangedEventHandler<double>(m_sldR_ValueChanged);
                 m_tbR.Text = color.R.ToString();
 
                 m_sldG.Minimum = 0;
                 m_sldG.Maximum = 255;
                 m_sldG.SmallChange = 1;
-                m_sldG.Value = (double)color.G;
+                m_sldG.Value = color.G;
                 m_sldG.ValueChanged += new RoutedPropertyChangedEventHandler<double>(m_sldG_ValueChanged);
                 m_tbG.Text = color.G.ToString();
 
                 m_sldB.Minimum = 0;
                 m_sldB.Maximum = 255;
                 m_sldB.SmallChange = 1;
-                m_sldB.Value = (double)color.B;
+                m_sldB.Value = color.B;
                 m_sldB.ValueChanged += new RoutedPropertyChangedEventHandler<double>(m_sldB_ValueChanged);
                 m_tbB.Text = color.B.ToString();
 

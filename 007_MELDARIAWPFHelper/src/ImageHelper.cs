@@ -50,7 +50,7 @@ namespace MELDARIA.WPFHelper
                     if (data[j] == 255 && data[j + 1] == 255 && data[j + 2] == 255)
                     {
                         if (wNode == -1)
-                            wNode = (Int32)k;
+                            wNode = k;
                     }
                     else
                     {
@@ -59,19 +59,19 @@ namespace MELDARIA.WPFHelper
                             // A run from wNode to the pixel before k becomes a one-row rectangle.
                             // Example: white at columns 2 to 4 on row 5 gives a rectangle from
                             // (2,5) to (5,6).
-                            System.Windows.Media.RectangleGeometry rect = new System.Windows.Media.RectangleGeometry(new System.Windows.Rect(new System.Windows.Point((Int32)wNode, (Int32)i), new System.Windows.Point(k, i + 1)));
+                            System.Windows.Media.RectangleGeometry rect = new System.Windows.Media.RectangleGeometry(new System.Windows.Rect(new System.Windows.Point(wNode, i), new System.Windows.Point(k, i + 1)));
                             path.AddGeometry(rect);
                             wNode = -1;
                         }
                     }
 
-                    j += (int)bmpSource.Format.BitsPerPixel / 8;
+                    j += bmpSource.Format.BitsPerPixel / 8;
                 }
                 // Closes a run that reaches the right edge. Here k equals PixelWidth after the
                 // loop ends.
                 if (wNode != -1)
                 {
-                    System.Windows.Media.RectangleGeometry rect = new System.Windows.Media.RectangleGeometry(new System.Windows.Rect(new System.Windows.Point((Int32)wNode, (Int32)i), new System.Windows.Point(k, i + 1)));
+                    System.Windows.Media.RectangleGeometry rect = new System.Windows.Media.RectangleGeometry(new System.Windows.Rect(new System.Windows.Point(wNode, i), new System.Windows.Point(k, i + 1)));
                     path.AddGeometry(rect);
                     wNode = -1;
                 }

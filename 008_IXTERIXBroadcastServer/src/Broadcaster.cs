@@ -402,7 +402,7 @@ namespace IXTERIX.BroadcastServer
               if (!_businessResolvers.Contains(resolver))
               {
                 _businessResolvers.Add(resolver);
-                (resolver as IBusinessResolver).Release(_businessResolverHost);
+                resolver.Release(_businessResolverHost);
               }
             }
           }

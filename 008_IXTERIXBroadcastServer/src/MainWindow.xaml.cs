@@ -261,7 +261,7 @@ namespace IXTERIX.BroadcastServer {
         //受信メソッド
         void _receiver_OnTrance(RemoteTranceObject.ClassFileInfo.ClassFileInfoEventArg e) {
 
-            switch ((int)e.Command) {
+            switch (e.Command) {
                 case (int)RemoteTranceObject.ClassFileInfo.Command.MessageBoxKokoniIruyo:
                 case (int)RemoteTranceObject.ClassFileInfo.Command.None: {
 

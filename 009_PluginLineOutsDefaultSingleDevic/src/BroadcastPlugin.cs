@@ -132,7 +132,7 @@ namespace Plugin.LineOuts.DefaultSingleDevice
 			{
 				// Stored volume is an integer percent while Output.Volume is a 0..1 float, e.g. 75
 				// becomes 0.75f.
-				_output.Volume = (float)Settings.Volume.Value / 100.0f;
+				_output.Volume = Settings.Volume.Value / 100.0f;
 			}
 			registry.Add(_output);
 

@@ -607,24 +607,24 @@ namespace IXTERIX.Scheduling
                 Key = BUSINESSES_NAME,
                 Data =
                 {
-                    ["time"] = (object) this._startDate,
-                    ["destination"] = (object) this._destination,
-                    ["ScheduleId"] = (object)this._scheduleId,
-                    ["StartDate"] = (object)this._startDate,
-                    ["StartDateAlt"] = (object)this._startDateAlt,
-                    ["EndDate"] = (object)this._endDate,
-                    ["EndDateAlt"] = (object)this._endDateAlt,
-                    ["BoardingGate"] = (object)this._boardingGate,
-                    ["BoardingGateAlt"] = (object)this._boardingGateAlt,
-                    ["Destination"] = (object)this._destination,
-                    ["DestinationAlt"] = (object)this._destinationAlt,
-                    ["DestCode"] = (object)this._destCode,
-                    ["DestCodeAlt"] = (object)this._destCodeAlt,
-                    ["Delay"] = (object)this._delay,
-                    ["Reason"] = (object)this._reason,
-                    ["GuidableLangs"] = (object)this._guidableLangs,
-                    ["Interval"] = (object)this._interval,
-                    ["PlayGuid"] = (object)this._playGuid
+                    ["time"] = this._startDate,
+                    ["destination"] = this._destination,
+                    ["ScheduleId"] = this._scheduleId,
+                    ["StartDate"] = this._startDate,
+                    ["StartDateAlt"] = this._startDateAlt,
+                    ["EndDate"] = this._endDate,
+                    ["EndDateAlt"] = this._endDateAlt,
+                    ["BoardingGate"] = this._boardingGate,
+                    ["BoardingGateAlt"] = this._boardingGateAlt,
+                    ["Destination"] = this._destination,
+                    ["DestinationAlt"] = this._destinationAlt,
+                    ["DestCode"] = this._destCode,
+                    ["DestCodeAlt"] = this._destCodeAlt,
+                    ["Delay"] = this._delay,
+                    ["Reason"] = this._reason,
+                    ["GuidableLangs"] = this._guidableLangs,
+                    ["Interval"] = this._interval,
+                    ["PlayGuid"] = this._playGuid
                 }
             };
             return biz;

@@ -753,7 +753,7 @@ namespace Plugin.PlayManager.Default.Touch
                     {
                         break;
                     }
-                    ArrayList pl = (ArrayList)param.FromBinary<ArrayList>();
+                    ArrayList pl = param.FromBinary<ArrayList>();
 
                     Script script0 = pl[0] as Script;
                     var variableKey0 = pl[1] as string;
@@ -773,7 +773,7 @@ namespace Plugin.PlayManager.Default.Touch
                     {
                         break;
                     }
-                    ArrayList pl2 = (ArrayList)param.FromBinary<ArrayList>();
+                    ArrayList pl2 = param.FromBinary<ArrayList>();
 
                     Script script2 = pl2[0] as Script;
                     var variableKey2 = pl2[1] as string;
@@ -794,7 +794,7 @@ namespace Plugin.PlayManager.Default.Touch
                     {
                         break;
                     }
-                    ArrayList pl3 = (ArrayList)param.FromBinary<ArrayList>();
+                    ArrayList pl3 = param.FromBinary<ArrayList>();
 
                     Script script3 = pl3[0] as Script;
                     var variableKey3 = pl3[1] as string;
@@ -817,7 +817,7 @@ namespace Plugin.PlayManager.Default.Touch
                     {
                         break;
                     }
-                    ArrayList pl4 = (ArrayList)param.FromBinary<ArrayList>();
+                    ArrayList pl4 = param.FromBinary<ArrayList>();
 
                     Script script4 = pl4[0] as Script;
                     Business business4 = pl4[1] as Business;

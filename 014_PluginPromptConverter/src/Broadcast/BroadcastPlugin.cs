@@ -43,7 +43,7 @@ namespace Plugin.PromptConverter.Broadcast
             List<IPromptConverter> registry)
         {
             // Registers the same instance on every call.
-            registry.Add((IPromptConverter)_converter);
+            registry.Add(_converter);
         }
 
         public void Prepare()

@@ -60,8 +60,8 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
 
 			string key = searchinfo["key"];
 			string result = "";
-			if (((Dictionary<string, dynamic>)business.Data).ContainsKey(key) && ((Dictionary<string, dynamic>)business.Data)[key] != null) {
-				result = ((Dictionary<string, dynamic>)business.Data)[key];
+			if (business.Data.ContainsKey(key) && business.Data[key] != null) {
+				result = business.Data[key];
 			}
 			// Shows the value already stored under the key as soon as the control is prepared.
 			if (applyValue != null){
@@ -82,10 +82,10 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
 				int c = Convert.ToInt32((sender as ColorButton).Tag);
 				string key = searchinfo["key"];
 				int v = 0;
-				if (((Dictionary<string, dynamic>)business.Data).ContainsKey(key) && ((Dictionary<string, dynamic>)business.Data)[key] != null) {
-					int.TryParse(((Dictionary<string, dynamic>)business.Data)[key], out v);
+				if (business.Data.ContainsKey(key) && business.Data[key] != null) {
+					int.TryParse(business.Data[key], out v);
 				}
-				string strv = ((Dictionary<string, dynamic>)business.Data).ContainsKey(key) ? ((Dictionary<string, dynamic>)business.Data)[key] : null;
+				string strv = business.Data.ContainsKey(key) ? business.Data[key] : null;
 				switch (c)
 				{
 					case -2:
@@ -117,9 +117,9 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
 
 				// Stores the value and notifies the caller only when it actually changed. A press
 				// that is ignored at full length gives no callback.
-				if (!((Dictionary<string, dynamic>)business.Data).ContainsKey(key) || ((Dictionary<string, dynamic>)business.Data)[key] != strv)
+				if (!business.Data.ContainsKey(key) || business.Data[key] != strv)
 				{
-					((Dictionary<string, dynamic>)business.Data)[key] = strv;
+					business.Data[key] = strv;
 					callback(strv);
 				}
 				return;

@@ -41,7 +41,7 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
             {
                 var button = new ColorSelectableButton();
                 button.Style = this.FindResource("ScriptEditVariableButtonStyle") as Style;
-                button.Width = (double)width;
+                button.Width = width;
                 if (converter != null)
                 {
                     button.Content = converter(param.Key, "");

@@ -190,8 +190,8 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
 
                         if (isContainsKey)
                         {
-                            int hour = ((dynamic)biz.Data[vKey]).Hour;
-                            int minute = ((dynamic)biz.Data[vKey]).Minute;
+                            int hour = biz.Data[vKey].Hour;
+                            int minute = biz.Data[vKey].Minute;
 
                             // The output is not zero-padded, so 9:05 becomes "9:5".
                             varp.Text = string.Format("{0}:{1}", hour, minute);

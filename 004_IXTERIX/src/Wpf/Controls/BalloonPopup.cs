@@ -20,9 +20,9 @@ namespace IXTERIX.Wpf.Controls
         /// </summary>
         public BalloonPopup()
         {
-            this.TimeoutOneshot = new System.Timers.Timer((double)this.Timeout);
+            this.TimeoutOneshot = new System.Timers.Timer(this.Timeout);
             this.TimeoutOneshot.Elapsed += this.TimeoutOneshot_Elapsed;
-            this.SelectOneshot = new System.Timers.Timer((double)this.Timeout);
+            this.SelectOneshot = new System.Timers.Timer(this.Timeout);
             this.SelectOneshot.Elapsed += this.SelectOneshot_Elapsed;
             this.TimeoutOneshot.AutoReset = false;
             // Transparency allows the non-rectangular balloon shape. StaysOpen false closes the
@@ -120,12 +120,12 @@ namespace IXTERIX.Wpf.Controls
         {
             if (interval > 0)
             {
-                this.TimeoutOneshot.Interval = (double)interval;
+                this.TimeoutOneshot.Interval = interval;
             }
             else
             {
                 // 無制限（とはいってもタイマの上限値で、実用上の時間は厳しい・・・）
-                this.TimeoutOneshot.Interval = (double)int.MaxValue;
+                this.TimeoutOneshot.Interval = int.MaxValue;
             }
         }
 
@@ -172,7 +172,7 @@ namespace IXTERIX.Wpf.Controls
         public void HideAfter(int millisec)
         {
             // Restarting resets the countdown. The interval must be positive, or Timer throws.
-            this.SelectOneshot.Interval = (double)millisec;
+            this.SelectOneshot.Interval = millisec;
             this.SelectOneshot.Start();
         }
 

@@ -66,7 +66,7 @@ namespace IXTERIX.Wpf.Controls
 
         #region プロパティ SupportBehavior CornerRadius InnerBorderBrush InnerBorderThickness InnerBorderMargin
 
-        public static readonly DependencyProperty SupportBehaviorProperty = DependencyProperty.Register("SupportBehavior", typeof(SupportBehaviors), typeof(ColorButton), new FrameworkPropertyMetadata((SupportBehaviors)SupportBehaviors.None, FrameworkPropertyMetadataOptions.AffectsArrange));
+        public static readonly DependencyProperty SupportBehaviorProperty = DependencyProperty.Register("SupportBehavior", typeof(SupportBehaviors), typeof(ColorButton), new FrameworkPropertyMetadata(SupportBehaviors.None, FrameworkPropertyMetadataOptions.AffectsArrange));
         /// <summary>
         /// Reuses Border's CornerRadius property so template bindings to a Border line up directly.
         /// </summary>

@@ -24,7 +24,7 @@ namespace MELDARIA.DotNetHelper
         {
             // Full path of the entry assembly's main module, the executable file itself; callers
             // take its directory part.
-            return (string)(Assembly.GetEntryAssembly().GetModules()[0].FullyQualifiedName);
+            return Assembly.GetEntryAssembly().GetModules()[0].FullyQualifiedName;
         }
         #endregion
         #region 個人用ファイル(Documentsフォルダ)のパスを取得する
