@@ -147,8 +147,7 @@ namespace MELDARIA.WPFHelper
             gropuGeo.Children.Add(new System.Windows.Media.RectangleGeometry(new Rect(0,0,w,h)));
             System.Windows.Media.GeometryDrawing geoGraw = new System.Windows.Media.GeometryDrawing();
             geoGraw.Geometry = gropuGeo;
-            System.Windows.Media.SolidColorBrush brush = new System.Windows.Media.SolidColorBrush(newColor);
-            geoGraw.Brush = brush;
+            geoGraw.Brush = new System.Windows.Media.SolidColorBrush(newColor);
             geoGraw.Pen = new System.Windows.Media.Pen(geoGraw.Brush, 0.0);
             var img1 = new System.Windows.Media.DrawingImage(geoGraw);
             // Frozen so the image is immutable and cheaper to render.

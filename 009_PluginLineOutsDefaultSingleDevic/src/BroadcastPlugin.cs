@@ -259,8 +259,7 @@ namespace Plugin.LineOuts.DefaultSingleDevice
 					{
 						// Reads only the first 4 bytes as a float; the value is passed to Output
 						// unchanged, with no range check here.
-						float cVol = BitConverter.ToSingle(e.Data, 0);
-						_output.Volume = cVol;
+						_output.Volume = BitConverter.ToSingle(e.Data, 0);
 					}
 					break;
 				case (int)MessageCode.FadeOut:

@@ -1215,10 +1215,8 @@ namespace Plugin.TextSpeech.VoiceText
 
 				// ISOCode and Lang are optional. A value stored as a non-string type makes the
 				// cast throw, and that becomes UnknownException 500351.
-				string isoCode = (string)regSampling.GetValue("ISOCode");
-				ei.IsoCode = isoCode;
-				string lang = (string)regSampling.GetValue("Lang");
-				ei.Lang = lang;
+				ei.IsoCode = (string)regSampling.GetValue("ISOCode");
+				ei.Lang = (string)regSampling.GetValue("Lang");
 
 				string speakerid = (string)regSampling.GetValue("SpeakerID");
 				if (speakerid == null) { throw new RegistoryException(LogLevel.Critical, 500313, string.Format("{0}\\{1}のレジストリ値「SpeakerID」が見つかりません。", ei.Speaker, ei.Sampling), regSampling.Name); }

@@ -733,8 +733,7 @@ namespace IXTERIX.Common
             using (MemoryStream ms = new MemoryStream(data))
             using (StreamReader sr = new StreamReader(ms, Encoding.UTF8))
             {
-                string content = sr.ReadToEnd();
-                return content;
+                return sr.ReadToEnd();
             }
         }
 
@@ -753,14 +752,11 @@ namespace IXTERIX.Common
             // any other type give Guid.Empty.
             if (obj is Guid)
             {
-                Guid guid = (Guid)obj;
-                return guid;
+                return (Guid)obj;
             }
             else if (obj is String)
             {
-                String guidstring = (String)obj;
-                var rslt = Guid.Parse(guidstring);
-                return rslt;
+                return Guid.Parse((String)obj);
             }
             else return Guid.Empty;
         }

@@ -685,8 +685,7 @@ namespace Plugin.PlaySource.History.Default.Touch
                 }
             }
 
-            var ret = string.Join("/", unsorted);
-            return ret;
+            return string.Join("/", unsorted);
         }
 
         /// <summary>

@@ -322,8 +322,7 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
                 parseSecond = _parseTime.Second;
             }
             //分析時刻変換
-            int analysisTime = (parseHour * 3600 + parseMinute * 60 + parseSecond - offsetSeconds + 86400) % 86400;
-            return analysisTime;
+            return (parseHour * 3600 + parseMinute * 60 + parseSecond - offsetSeconds + 86400) % 86400;
         }
 
         /// <summary>
@@ -777,8 +776,7 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
 
             // New views are sorted and checked for overlaps before binding, and the callback
             // receives the checked list before it is bound.
-            ObservableCollection<ScheduleInfoView> items = this.CheckTimeOverlap(new ObservableCollection<ScheduleInfoView>(sortedSchedules));
-            this._schedules = items;
+            this._schedules = this.CheckTimeOverlap(new ObservableCollection<ScheduleInfoView>(sortedSchedules));
 
             if (callback != null)
                 callback(this._schedules);

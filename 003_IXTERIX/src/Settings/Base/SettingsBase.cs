@@ -269,16 +269,14 @@ namespace IXTERIX.Settings.Base
 				// "saved empty".
 				return null;
 			}
-			var obj = ListSerializer<T>.FromXml(innerXml);
-			return obj;
+			return ListSerializer<T>.FromXml(innerXml);
 		}
 		public Dictionary<TKey, TValue> GetDictionary<TKey, TValue>(string name)
 		{
 			string innerXml = GetInnerXml(name);
 			if (innerXml == null) return null;
 
-			var obj = DictionarySerializer<TKey, TValue>.FromXml(innerXml);
-			return obj;
+			return DictionarySerializer<TKey, TValue>.FromXml(innerXml);
 		}
 		// --------
 		// SetValue
