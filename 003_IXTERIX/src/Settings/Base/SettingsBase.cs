@@ -21,7 +21,7 @@ namespace IXTERIX.Settings.Base
 	public abstract class SettingsBase
 	{
 		/// <summary>
-		/// Round-trip format for DateTime values: seven fractional digits and the UTC offset, so a
+		/// Round-trip format for DateTime values: six fractional digits and the UTC offset, so a
 		/// stored local time keeps its offset and sub-second part.
 		/// </summary>
 		private const string XmlFormatDateTime = "yyyy-MM-dd\\THH:mm:ss.ffffffzzz";
