@@ -195,6 +195,7 @@ namespace IXTERIX.Tests
             {
                 rx.ReceivedMessage += (s, e) => got.Add(e);
                 rx.ReceivedBinary += (s, e) => got.Add(e);
+                using (var raw = new System.Net.Sockets.UdpClient()) raw.Send(new byte[0], 0, ep); // an empty datagram
                 tx.SendMessage(ep, 3, 42);
                 tx.SendBinary(ep, 3, 43, new byte[] { 1, 2 });
                 object o;

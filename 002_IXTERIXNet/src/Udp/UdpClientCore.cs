@@ -155,9 +155,6 @@ namespace IXTERIX.Net.Udp
             {
                 // 送信
                 _socket.Send(packet, packet.Length, ep);
-
-                // Every Send also posts another BeginReceive on the socket.
-                _socket.BeginReceive(this.ReceivedCallback, null);
             }
         }
 
@@ -171,127 +168,125 @@ namespace IXTERIX.Net.Udp
             byte[] buf = new byte[0];
             IPEndPoint ep = null;
 
-            try
+            // The lock is held to the end, so Close waits until this datagram has been handled.
+            lock (syncSocket)
             {
-				// After Close, EndReceive is skipped or throws. The catch swallows the error, buf
-				// stays empty, and the method returns below without re-arming.
-				if (_socket == null) { return; }
-
-                lock (syncSocket)
+                try
                 {
+					// After Close, EndReceive is skipped and the method returns without re-arming.
+					if (_socket == null) { return; }
+
                     buf = this._socket.EndReceive(ar, ref ep);
                 }
-            }
-            catch
-            { }
+                catch
+                { }
 
-			// An empty result ends the receive loop, because no further BeginReceive is posted.
-			if (buf.Length == 0)
-			{
-				return;
-			}
+				// A failed receive or an empty datagram is skipped, and the next receive is posted.
+				if (buf.Length == 0)
+				{
+					this._socket.BeginReceive(this.ReceivedCallback, null);
+					return;
+				}
 
-			// Datagrams accumulate here. One frame may span several datagrams, and one datagram
-			// may hold several frames.
-			this._received.Write(buf, 0, buf.Length);
+				// Datagrams accumulate here. One frame may span several datagrams, and one datagram
+				// may hold several frames.
+				this._received.Write(buf, 0, buf.Length);
 
-            // Exceeding the limit with buffered bytes closes the whole client, not just this
-            // frame.
-            if (this._received.Length > this.MaxReceiveLenght)
-            {
-                Close();
-                return;
-            }
-
-            while (this._received.Length >= HeaderLength)
-            {
-                byte[] header = new byte[HeaderLength];
-
-                // The header is always read from offset 0, because after each complete frame the
-                // buffer is rebuilt with the leftover bytes at the start.
-                this._received.Seek(0, SeekOrigin.Begin);
-                this._received.Read(header, 0, HeaderLength);
-
-                if (BitConverter.ToInt32(header, 0) != UdpClientCore.Magic)
+                // Exceeding the limit with buffered bytes closes the whole client, not just this
+                // frame.
+                if (this._received.Length > this.MaxReceiveLenght)
                 {
                     Close();
                     return;
                 }
 
-                int length = BitConverter.ToInt32(header, 4);
-
-                // A negative length or one above the limit is treated as corrupt and closes the
-                // client.
-                if (length < 0 || length > this.MaxReceiveLenght)
+                while (this._received.Length >= HeaderLength)
                 {
-                    Close();
-                    return;
-                }
+                    byte[] header = new byte[HeaderLength];
 
-                // Position is 8 here, so this tests for header plus full payload. Example: length
-                // 20 needs at least 28 buffered bytes.
-                if (this._received.Length >= length + this._received.Position)
-                {
-                    byte[] data = new byte[length];
-                    this._received.Read(data, 0, data.Length);
+                    // The header is always read from offset 0, because after each complete frame the
+                    // buffer is rebuilt with the leftover bytes at the start.
+                    this._received.Seek(0, SeekOrigin.Begin);
+                    this._received.Read(header, 0, HeaderLength);
 
-                    byte[] remainingData;
-
-                    // Leftover bytes move to a fresh stream so the next frame's magic sits at
-                    // offset 0.
-                    if (this._received.Length > this._received.Position)
+                    if (BitConverter.ToInt32(header, 0) != UdpClientCore.Magic)
                     {
-                        remainingData = new byte[this._received.Length - this._received.Position];
-                        this._received.Read(remainingData, 0, remainingData.Length);
+                        Close();
+                        return;
+                    }
 
-                        this._received.Close();
-                        this._received = new MemoryStream();
-                        this._received.Write(remainingData, 0, remainingData.Length);
+                    int length = BitConverter.ToInt32(header, 4);
+
+                    // A negative length or one above the limit is treated as corrupt and closes the
+                    // client.
+                    if (length < 0 || length > this.MaxReceiveLenght)
+                    {
+                        Close();
+                        return;
+                    }
+
+                    // Position is 8 here, so this tests for header plus full payload. Example: length
+                    // 20 needs at least 28 buffered bytes.
+                    if (this._received.Length >= length + this._received.Position)
+                    {
+                        byte[] data = new byte[length];
+                        this._received.Read(data, 0, data.Length);
+
+                        byte[] remainingData;
+
+                        // Leftover bytes move to a fresh stream so the next frame's magic sits at
+                        // offset 0.
+                        if (this._received.Length > this._received.Position)
+                        {
+                            remainingData = new byte[this._received.Length - this._received.Position];
+                            this._received.Read(remainingData, 0, remainingData.Length);
+
+                            this._received.Close();
+                            this._received = new MemoryStream();
+                            this._received.Write(remainingData, 0, remainingData.Length);
+                        }
+                        else
+                        {
+                            this._received.Close();
+                            this._received = new MemoryStream();
+                        }
+
+                        // The queue is shared with the worker thread.
+                        lock (_queue)
+                        {
+                            // ep belongs to the latest datagram, which may not be the sender of a
+                            // frame's earlier parts.
+                            _queue.Enqueue(new ReceiveInfo(ep, data));
+                        }
+
+                        try
+                        {
+                            // Only one worker run at a time. If it is busy, its loop or
+                            // RunWorkerCompleted picks up this item.
+                            if (!Worker.IsBusy) { Worker.RunWorkerAsync(); }
+                        }
+                        catch (Exception ex) {
+                            try
+                            {
+                                // Thrown and caught at once only so the error goes to the log with its
+                                // context.
+                                throw new Exceptions.SocketException(LogLevel.ERR, 4050, "UDP受信バッファ処理中にエラーが発生しました。", ep, ex, this._received);
+                            }
+                            catch (BaseException eex)
+                            {
+                                Log.WriteException(eex);
+                            }
+                        }
                     }
                     else
                     {
-                        this._received.Close();
-                        this._received = new MemoryStream();
-                    }
-
-                    // The queue is shared with the worker thread.
-                    lock (_queue)
-                    {
-                        // ep belongs to the latest datagram, which may not be the sender of a
-                        // frame's earlier parts.
-                        _queue.Enqueue(new ReceiveInfo(ep, data));
-                    }
-
-                    try
-                    {
-                        // Only one worker run at a time. If it is busy, its loop or
-                        // RunWorkerCompleted picks up this item.
-                        if (!Worker.IsBusy) { Worker.RunWorkerAsync(); }
-                    }
-                    catch (Exception ex) {
-                        try
-                        {
-                            // Thrown and caught at once only so the error goes to the log with its
-                            // context.
-                            throw new Exceptions.SocketException(LogLevel.ERR, 4050, "UDP受信バッファ処理中にエラーが発生しました。", ep, ex, this._received);
-                        }
-                        catch (BaseException eex)
-                        {
-                            Log.WriteException(eex);
-                        }
+                        // Incomplete frame: move to the end so the next datagram is appended after the
+                        // partial data.
+                        this._received.Seek(0, SeekOrigin.End);
+                        break;
                     }
                 }
-                else
-                {
-                    // Incomplete frame: move to the end so the next datagram is appended after the
-                    // partial data.
-                    this._received.Seek(0, SeekOrigin.End);
-                    break;
-                }
-            }
 
-            lock (syncSocket)
-            {
                 this._socket.BeginReceive(this.ReceivedCallback, null);
             }
         }
