@@ -533,7 +533,7 @@ namespace IXTERIX.Net.Tcp
 
 				using (var ms = new MemoryStream(data, 3, data.Length - 3))
 				{
-					var bf = new BinaryFormatter();
+					var bf = new BinaryFormatter { Binder = new ErrorBinder() };
 
 					ex = (BaseException)bf.Deserialize(ms);
 				}
@@ -642,6 +642,23 @@ namespace IXTERIX.Net.Tcp
 					return idx;
 			}
 			return -1;
+		}
+
+		/// <summary>
+		/// An error from the peer is read only as exceptions with their Data entries (a dictionary
+		/// of values and enums), so no other type is built from what arrives.
+		/// </summary>
+		private sealed class ErrorBinder : System.Runtime.Serialization.SerializationBinder
+		{
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				var type = Type.GetType(typeName + ", " + assemblyName);
+				if (type == null || !(typeof(Exception).IsAssignableFrom(type) || type.IsEnum || type.FullName.StartsWith("System.Collections.ListDictionaryInternal")))
+				{
+					throw new System.Runtime.Serialization.SerializationException(typeName);
+				}
+				return type;
+			}
 		}
 	}
 }
