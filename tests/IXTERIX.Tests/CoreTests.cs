@@ -92,6 +92,9 @@ namespace IXTERIX.Tests
             Assert.Empty(r.GetList<int>("empty"));
             Assert.Null(r.GetList<int>("missing"));
             Assert.Equal(1, r.GetDictionary<string, int>("dic")["a"]);
+
+            File.WriteAllText(path, "<aim><settings>"); // a broken file gives its own error to the caller's fallback
+            Assert.Throws<System.Xml.XmlException>(() => new ApplicationSetting(path, false));
             Directory.Delete(dir, true);
         }
 

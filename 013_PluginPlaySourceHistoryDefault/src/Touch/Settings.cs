@@ -16,7 +16,16 @@ namespace Plugin.PlaySource.History.Default.Touch
         static Settings()
         {
             string path = SettingsBase.GetConfigPath(Assembly.GetExecutingAssembly());
-            var config = new TimeStampSetting(path, !File.Exists(path));
+            TimeStampSetting config;
+            try
+            {
+                config = new TimeStampSetting(path, !File.Exists(path));
+            }
+            catch (System.Exception)
+            {
+                // 読めない設定ファイルは他の設定と同じく既定値で作り直す
+                config = new TimeStampSetting(path, true);
+            }
             // 設定が無ければ既定の4言語
             Languages.Initilize(config.GetDictionary<string, string>("Languages") ?? new Dictionary<string, string>
             {

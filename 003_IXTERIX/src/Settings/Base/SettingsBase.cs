@@ -80,13 +80,14 @@ namespace IXTERIX.Settings.Base
 			{
 				try
 				{
-					// If loading fails, _doc stays the empty XDocument from the field initializer
-					// and OnPrepareRootNode receives that.
+					// If loading fails, the error goes on to the caller, whose fallback creates
+					// the document anew.
 					this._doc = XDocument.Load(configPath);
 				}
 				catch (Exception ex)
 				{
                     Console.WriteLine(ex.Message);
+					throw;
 				}
 			}
 			else
