@@ -305,6 +305,8 @@ namespace Plugin.PlayManager.Default
             }
             catch (Exception)
             {
+                // As with Repeats, the entries read before the failure are kept.
+                Intervals.Initilize(intervals);
                 Log.WriteException(new ParamException(LogLevel.Error, 500121,
                     "繰り返し間隔選択肢(Intervals)が取得できませんでした。", null, null));
             }

@@ -254,6 +254,23 @@ namespace PlayManager.Tests
             _plugin.Close();
             var saved = XDocument.Load(Path.ChangeExtension(typeof(BroadcastPlugin).Assembly.Location, ".setting"));
             Assert.Equal("3", saved.Descendants("setting").Single(e => (string)e.Attribute("name") == "LastRepeat").Value);
+
+            var path = Path.ChangeExtension(new Uri(typeof(BroadcastPlugin).Assembly.CodeBase).LocalPath, ".setting");
+            var file = new TimeStampSetting(path, true);
+            file.SetValue("Intervals", new Dictionary<string, string> { { "20", "20秒" }, { "020", "20秒" } }); // one key written twice
+            file.Save();
+            var setup = AppDomain.CurrentDomain.SetupInformation;
+            setup.ShadowCopyFiles = "false"; // Settings loads once per domain, from beside the assembly
+            var domain = AppDomain.CreateDomain("settings", null, setup);
+            domain.DoCallBack(ReadIntervals);
+            Assert.Equal("20秒", domain.GetData("20"));
+            AppDomain.Unload(domain);
+            File.Delete(path);
+        }
+
+        private static void ReadIntervals()
+        {
+            AppDomain.CurrentDomain.SetData("20", Setting<Dictionary<int, string>>("Intervals").Value[20]);
         }
 
         [Fact]
