@@ -45,11 +45,11 @@ namespace Plugin.SchedulePlay.AimDefault.Touch
         {
             // Builds a fresh collection and re-points Source at it. ChangeScheduleNameList instead
             // appends to whatever collection is current.
-            _scheduleNames = new ObservableCollection<ScheduleNameView>();
 
-            // With null names the old Source and selection stay as they were.
+            // With null names the old collection, Source and selection stay as they were.
             if (this._names != null)
             {
+                _scheduleNames = new ObservableCollection<ScheduleNameView>();
                 foreach (string name in this._names)
                 {
                     if (!string.IsNullOrEmpty(name))
