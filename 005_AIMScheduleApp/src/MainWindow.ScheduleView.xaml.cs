@@ -203,7 +203,7 @@ namespace AIM.ScheduleApp
                 // view; the lock object is new on every call.
                 BindingOperations.EnableCollectionSynchronization(_nowOperatingSchedule, new object());
 
-                if (IsPlaying && _canSchedulePlay && pathFrom != "CollapsedScheduleCancelUserControlGrid")
+                if (IsPlaying && _canSchedulePlay && pathFrom != "CollapsedScheduleCancelUserControlGrid" && _nowPlayingScheduleEvent != null)
                 {
                     // The playing event is looked up again by time and key in the new collection,
                     // because the old object belongs to the replaced copy. If no match is found,
@@ -234,13 +234,20 @@ namespace AIM.ScheduleApp
             }
             _ctForCopySch = new CancellationTokenSource();
             var ct = _ctForCopySch.Token;
-            await Task.Run(() =>
+            try
             {
-                _copySchedule = BinaryExtension.DeepCopy(schedule);
-                // The token only stops the task before it starts; once the copy has begun, it
-                // still finishes and writes its result.
-                _ctForCopySch = null ;
-            }, ct);
+                await Task.Run(() =>
+                {
+                    var copy = BinaryExtension.DeepCopy(schedule);
+                    // A copy cancelled by a newer request ends here and writes nothing.
+                    ct.ThrowIfCancellationRequested();
+                    _copySchedule = copy;
+                    _ctForCopySch = null ;
+                }, ct);
+            }
+            catch (OperationCanceledException)
+            {
+            }
         }
         /// <summary>
         /// マスタースケジュール編集で使用する放送内容の一覧
