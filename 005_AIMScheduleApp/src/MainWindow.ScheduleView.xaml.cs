@@ -424,8 +424,8 @@ namespace AIM.ScheduleApp
             }
             else
             {
-                // An unknown name passes a null key here, and the offset lookup below would then
-                // throw on a missing entry.
+                // An unknown name passes a null key here, and the offset below then falls back to
+                // Settings.Offset.
                 RecalculationAnalysisTime(_masterScheduleList.FirstOrDefault(n => n.Key == scheduleName).Key);
                 var tmpSchedule = _masterScheduleList.FirstOrDefault(n => n.Key == scheduleName);
                 _operationgScheduleName = tmpSchedule.Key;
