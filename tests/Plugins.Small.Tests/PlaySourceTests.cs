@@ -45,8 +45,10 @@ namespace Plugins.Small.Tests
         static readonly string Root = Path.Combine(Path.GetTempPath(), "plsrc-" + Guid.NewGuid().ToString("N"));
         static PlaySourceTests() { Folder.OverrideProgramDataRoot(Root); }
 
-        /// <summary>Server host with the plug-in registered (as LoadPlugins) and a connected client of its id.</summary>
-        static string[] Ask(IRemotingServer plugin, Func<RemotingClientHost, Peer, bool> send)
+        /// <summary>Server host with the plug-in registered (as LoadPlugins) and a connected client of its id;
+        /// the questions go over one link, as the touch side keeps it (links opened right after others close
+        /// can miss their reply under Mono).</summary>
+        static List<string[]> Ask(IRemotingServer plugin, params Func<RemotingClientHost, Peer, bool>[] questions)
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
@@ -61,8 +63,13 @@ namespace Plugins.Small.Tests
                 host.Listen("127.0.0.1", port);
                 client.RegisterClient(peer);
                 client.Connect("127.0.0.1", port);
-                Assert.True(send(client, peer));
-                return peer.Next();
+                var replies = new List<string[]>();
+                foreach (var send in questions)
+                {
+                    Assert.True(send(client, peer));
+                    replies.Add(peer.Next());
+                }
+                return replies;
             }
         }
 
@@ -76,10 +83,13 @@ namespace Plugins.Small.Tests
             return spi;
         }
 
-        static List<HistoryInfo> Since(IRemotingServer plugin, DateTime since, out string until)
+        static Func<RemotingClientHost, Peer, bool> Since(DateTime since)
         {
-            var reply = Ask(plugin, (c, p) => c.SendText(p, (int)MessageCode.RequestHistory, since.ToString(IXTERIX.Common.Constz.Iso8601.DateTime)));
-            until = reply[0];
+            return (c, p) => c.SendText(p, (int)MessageCode.RequestHistory, since.ToString(IXTERIX.Common.Constz.Iso8601.DateTime));
+        }
+
+        static List<HistoryInfo> Histories(string[] reply)
+        {
             return Newtonsoft.Json.JsonConvert.DeserializeObject<List<HistoryInfo>>(reply[1]);
         }
 
@@ -103,12 +113,12 @@ namespace Plugins.Small.Tests
             Assert.Equal(new object[] { "s1", 2, 30, "b", "g1", "en" }, new object[] { rec.ScriptKey, rec.Repeat, rec.Interval, rec.Business.Key, (string)rec.UserData["Group"], rec.History[0].Languages[1] });
             Assert.Equal(name.Substring(0, 23), rec.Date.ToString("yyyyMMdd-HHmmss.fffffff"));
 
-            string until;
-            Assert.Equal(new[] { "old", "s1" }, Since(plugin, new DateTime(2019, 12, 31), out until).Select(h => h.ScriptKey).OrderBy(k => k));
-            Assert.Equal(new[] { "s1" }, Since(plugin, new DateTime(2020, 1, 2), out until).Select(h => h.ScriptKey));
-            Assert.Equal(rec.Date.ToString(IXTERIX.Common.Constz.Iso8601.DateTime), until);
+            var replies = Ask(plugin, Since(new DateTime(2019, 12, 31)), Since(new DateTime(2020, 1, 2)), Since(rec.Date));
+            Assert.Equal(new[] { "old", "s1" }, Histories(replies[0]).Select(h => h.ScriptKey).OrderBy(k => k));
+            Assert.Equal(new[] { "s1" }, Histories(replies[1]).Select(h => h.ScriptKey));
+            Assert.Equal(rec.Date.ToString(IXTERIX.Common.Constz.Iso8601.DateTime), replies[1][0]);
             // the client sends the until back: nothing newer
-            Assert.Empty(Since(plugin, rec.Date, out until));
+            Assert.Empty(Histories(replies[2]));
         }
 
         [Fact]
@@ -122,7 +132,7 @@ namespace Plugins.Small.Tests
             plugin.Initialize();
             Assert.Equal(new[] { "dep1", "dep2", "arr1" }, converter.Keys);
 
-            var json = Ask(plugin, (c, p) => c.SendMessage(p, 1))[0];
+            var json = Ask(plugin, (c, p) => c.SendMessage(p, 1))[0][0];
             var groups = Plugin.PlaySource.Buttons.ScriptButtonGroupCollection.FromJson(json);
             Assert.Equal(new[] { "出発:dep1,dep2", "到着:arr1" }, groups.Select(g => g.Title + ":" + string.Join(",", g.Keys)));
         }
